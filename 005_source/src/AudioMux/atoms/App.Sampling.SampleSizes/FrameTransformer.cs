@@ -1,0 +1,61 @@
+using System;
+namespace App.Sampling.SampleSizes
+{
+    internal sealed class FrameTransformer
+  {
+    internal Containers.Span[] Descriptors;
+    internal readonly short[][] Coefficients;
+    internal int[] Shifts;
+    internal int Index;
+    internal int Band;
+    internal bool IsCompact;
+    internal bool IsSigned;
+    internal bool IsActive;
+    internal bool IsReversed;
+    private Containers.Span[] bufferA;
+    private Containers.Span[] bufferB;
+    internal int Depth;
+    internal Containers.Span[] Residuals;
+    internal Containers.Span[] Predictions;
+    internal Containers.Span Previous;
+    internal Containers.Span Current;
+
+    public void Transform(int quantizer, int band, short[] block, int multiplier, short[] deltas)
+    {
+      sbyte direction = (sbyte) this.Shifts[band];
+      short[] numArray = this.Coefficients[band];
+      block[0] += deltas[0];
+      numArray[0] = (short) ((int) block[0] * multiplier);
+      if (quantizer == 0 || quantizer > 34)
+        numArray[0] = (short) Math.Min(Math.Max((int) numArray[0], -2048), 2047);
+      if ((int) direction == 1)
+      {
+        for (int i = 1; i < 8; ++i)
+        {
+          short value = (short) ((int) block[i] + (int) deltas[i]);
+          block[i] = value;
+          numArray[i] = value;
+          numArray[i + 7] = block[i * 8];
+        }
+      }
+      else if ((int) direction == 2)
+      {
+        for (int i = 1; i < 8; ++i)
+        {
+          short value = (short) ((int) block[i * 8] + (int) deltas[i]);
+          block[i * 8] = value;
+          numArray[i + 7] = value;
+          numArray[i] = block[i];
+        }
+      }
+      else
+      {
+        for (int i = 1; i < 8; ++i)
+        {
+          numArray[i] = block[i];
+          numArray[i + 7] = block[i * 8];
+        }
+      }
+    }
+  }
+}

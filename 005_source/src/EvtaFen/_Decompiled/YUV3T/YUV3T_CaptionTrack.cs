@@ -1,0 +1,13 @@
+using App.Formats;
+using Containers;
+
+namespace App.Boxes
+{
+    internal sealed class TrakBox : Box
+    {
+        public TrakBox()
+            : base(BoxTypes.trak)
+        {
+        }
+    }
+}

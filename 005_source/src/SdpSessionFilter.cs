@@ -1,0 +1,16 @@
+using System.Windows;
+namespace H263Codec
+{
+    internal sealed class SdpSessionFilter : App.Boxes.Box
+    {
+        public string Sdp;
+
+        public override Containers.BoxWriter ProcessSession(Containers.BoxWriter writer)
+        {
+            Containers.BoxWriter output = new Containers.BoxWriter();
+            output.WriteNullTerminatedUtf8(Sdp);
+            output.AppendTo(writer);
+            return base.ProcessSession(output);
+        }
+    }
+}

@@ -1,0 +1,98 @@
+namespace App.Metadata.Names
+{
+    internal sealed class StringTable
+    {
+        private static readonly char[] key;
+
+        private static readonly string[] cache;
+
+        internal static string GetString(int id)
+        {
+            int index = id ^ 289419375;
+            string cached = cache[index];
+            if (cached != null)
+            {
+                return cached;
+            }
+            string encoded = index switch
+            {
+                0 => "", 
+                1 => "", 
+                2 => "", 
+                3 => "", 
+                4 => "", 
+                5 => "", 
+                6 => "ဂ", 
+                7 => "㼛ဂ", 
+                8 => "ߚ㽊၂Ძ᥈⹚", 
+                9 => "㚊ޑ㼇", 
+                10 => "", 
+                11 => "", 
+                12 => "", 
+                13 => "", 
+                14 => "ၒᲠ᥍⸖", 
+                15 => "㽚", 
+                16 => "ޚ", 
+                17 => "", 
+                18 => "", 
+                19 => "", 
+                20 => "", 
+                21 => "", 
+                22 => "၊Ტᤕ", 
+                23 => "", 
+                24 => "", 
+                25 => "", 
+                26 => "", 
+                27 => "⹑Ӄ㚕߄㼕", 
+                28 => "", 
+                29 => "", 
+                30 => "", 
+                31 => "", 
+                32 => "", 
+                33 => "", 
+                34 => "", 
+                35 => "", 
+                36 => "", 
+                37 => "", 
+                38 => "တ", 
+                39 => "", 
+                40 => "", 
+                41 => "㚕߄", 
+                42 => "", 
+                43 => "", 
+                44 => "", 
+                45 => "", 
+                46 => "", 
+                47 => "", 
+                48 => "", 
+                49 => "㚃߀㼔ၘᲵ", 
+                50 => "", 
+                51 => "", 
+                52 => "", 
+                53 => "", 
+                54 => "", 
+                55 => "", 
+                56 => "", 
+                57 => "", 
+                58 => "", 
+                _ => null, 
+            };
+            int length = encoded.Length;
+            char[] decoded = new char[length];
+            char[] keyChars = key;
+            int keyLength = keyChars.Length;
+            for (int i = 0; i < length; i++)
+            {
+                decoded[i] = (char)(encoded[i] ^ keyChars[(i + id) % keyLength]);
+            }
+            string result = (cache[index] = new string(decoded));
+            return result;
+        }
+
+        static StringTable()
+        {
+            key = new char[8] { '㽺', 'ဿ', '᳐', '\u1979', '⸧', 'Ҫ', '㛱', 'ޡ' };
+            cache = new string[59];
+        }
+    }
+}
