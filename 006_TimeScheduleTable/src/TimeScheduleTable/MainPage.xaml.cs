@@ -189,6 +189,7 @@ namespace TimeScheduleTable
                         rect.Fill = new SolidColorBrush(Colors.White);
                         rect.Cursor = Cursors.Hand;
                         rect.MouseLeftButtonDown += new MouseButtonEventHandler(rect_MouseLeftButtonDown);
+                        rect.MouseEnter += new MouseEventHandler(rect_MouseEnter);
                     }
 
                 }
