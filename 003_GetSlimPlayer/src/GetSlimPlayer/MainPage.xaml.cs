@@ -127,7 +127,7 @@ namespace GetSlimPlayer
             WebResponse response = request.EndGetResponse(asyncResult);
             Stream recvStream = response.GetResponseStream();
             byte[] recvByte = new byte[response.ContentLength];
-            recvStream.Read(recvByte, 0, (int)response.ContentLength);
+            recvStream.ReadExactly(recvByte, 0, (int)response.ContentLength);
             
             this.Dispatcher.BeginInvoke(() =>
             {

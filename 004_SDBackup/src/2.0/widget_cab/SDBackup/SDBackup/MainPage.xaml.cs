@@ -183,8 +183,8 @@ namespace SDBackup
 
             Stream receiveStream = response.GetResponseStream();
 
-            byte[] recvByte = new byte[receiveStream.Length];
-            receiveStream.Read(recvByte, 0, (int)receiveStream.Length);            
+            byte[] recvByte = new byte[response.ContentLength];
+            receiveStream.ReadExactly(recvByte, 0, recvByte.Length);            
 
             if (_megamode == false)
             {
