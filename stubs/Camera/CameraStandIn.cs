@@ -1,0 +1,59 @@
+// Stand-in of the camera (a device): starts the sides it is given ports for, each on 127.0.0.1, and logs what they
+// are asked. Tests start it in-process (port 0 takes a free port) and read the ports it took.
+using System;
+using System.Collections.Generic;
+
+namespace Camera
+{
+    public class CameraOptions
+    {
+        public int? HttpPort;       // --http PORT: the web server (the widgets' downloads)
+        public string ZipDir;       // --zip-dir DIR: the files POST /home/SlimPlayer.zip answers zipped
+        public bool Mega;           // --mega: a MEGA-mode camera (SD backups as AVI)
+
+        // null when the arguments are not understood
+        public static CameraOptions Parse(string[] args)
+        {
+            CameraOptions o = new CameraOptions();
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--http" && i + 1 < args.Length) o.HttpPort = int.Parse(args[++i]);
+                else if (args[i] == "--zip-dir" && i + 1 < args.Length) o.ZipDir = args[++i];
+                else if (args[i] == "--mega") o.Mega = true;
+                else return null;
+            }
+            return o;
+        }
+    }
+
+    public sealed class CameraStandIn : IDisposable
+    {
+        readonly CameraOptions _options;
+        readonly Action<string> _log;
+        HttpSide _http;
+
+        public CameraStandIn(CameraOptions options, Action<string> log = null)
+        {
+            _options = options;
+            _log = log ?? Console.WriteLine;
+        }
+
+        public int HttpPort { get { return _http.Port; } }
+
+        public void Start()
+        {
+            if (_options.HttpPort != null)
+            {
+                _http = new HttpSide(_options.HttpPort.Value, _options, _log);
+                _log("HTTP on http://127.0.0.1:" + _http.Port + "/");
+            }
+        }
+
+        public void Stop()
+        {
+            if (_http != null) _http.Stop();
+        }
+
+        public void Dispose() { Stop(); }
+    }
+}
