@@ -38,6 +38,19 @@ namespace Tests
             return Run(commands).Last(l => l.StartsWith("= ")).Substring(2);
         }
 
+        // Waits (up to 20 s) for a line, printed by a command or by the plug-in's own threads, that starts with the
+        // prefix, looking from line number start on; returns it.
+        public string WaitFor(string prefix, int start = 0)
+        {
+            for (int waited = 0; waited < 20000; waited += 20)
+            {
+                string line = Lines.Skip(start).FirstOrDefault(l => l.StartsWith(prefix));
+                if (line != null) return line;
+                System.Threading.Thread.Sleep(20);
+            }
+            throw new TimeoutException("no line " + prefix + " in " + string.Join(" | ", Lines.Skip(start)));
+        }
+
         public void Dispose() { _host.Stop(); }
     }
 }
