@@ -1,7 +1,6 @@
 using EvtaFen.Interfaces;
 using System;
 using System.IO;
-using System.Windows.Resources;
 using App.Sampling.ShadowSync;
 using Codec.Dsp;
 using NalUnits;

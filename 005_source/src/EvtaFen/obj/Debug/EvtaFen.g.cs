@@ -415,15 +415,6 @@ namespace H263Codec2 {
 namespace NalUnits {
     
     
-    internal static class Bootstrap {
-        
-        static Bootstrap() {
-        }
-        
-        public static void Initialize() {
-        }
-    }
-    
     /// <summary>
     /// SampleTableBox
     /// </summary>

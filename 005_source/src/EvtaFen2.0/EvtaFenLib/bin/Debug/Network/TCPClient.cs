@@ -224,6 +224,8 @@ namespace EvtaFen.Network
                             {
                                 Close();
                                 m_State = State.Disconnected;
+                                parameters.Buffer = new ArraySegment<byte>(completeArgs.Buffer, 0, 0);
+                                if (m_OnReceive != null) m_OnReceive(this, parameters);
                                 if (m_OnDisconnect != null)
                                 {
                                     m_OnDisconnect(this, null);

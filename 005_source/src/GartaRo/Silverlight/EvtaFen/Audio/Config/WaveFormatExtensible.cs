@@ -6,6 +6,8 @@ namespace EvtaFen.Audio.Config
 {
     public class WaveFormatExtensible
     {
+        public const Int16 WAVE_FORMAT_PCM = 1;
+
         private Int16 _FormatTag;
         private Int16 _Channels;
         private Int32 _SamplesPerSec;

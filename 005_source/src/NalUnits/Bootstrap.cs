@@ -1,0 +1,12 @@
+namespace NalUnits {
+    
+    
+    internal static class Bootstrap {
+        
+        static Bootstrap() {
+        }
+        
+        public static void Initialize() {
+        }
+    }
+}
