@@ -207,7 +207,7 @@ namespace App.Metadata.Names
         }
         static StringLookupA()
         {
-            StringLookupA.Key = "KEY_PLACEHOLDER".ToCharArray();
+            StringLookupA.Key = new char[8] { '㽺', 'ဿ', '᳐', '\u1979', '⸧', 'Ҫ', '㛱', 'ޡ' };
             StringLookupA.cache = new string[59];
         }
     }

@@ -222,7 +222,7 @@ namespace App.Metadata.Names
     }
     static StringLookupB()
     {
-      StringLookupB.Key = "KEY_PLACEHOLDER".ToCharArray();
+      StringLookupB.Key = new char[8] { '㽺', 'ဿ', '᳐', '\u1979', '⸧', 'Ҫ', '㛱', 'ޡ' };
       StringLookupB.cache = new string[64];
     }
   }
