@@ -66,6 +66,10 @@ namespace App.Sampling.CompositionOffsets
                         }
                     }
                 }
+                for (int column = 1; column < (columns * 2); column++)
+                {
+                    this.FilterVerticalEdge(yPlane, (yOffset + ((((rows * 2) - 1) * 8) * lumaStride)) + (column * 8), lumaStride, transformers[((rows - 1) * transformerStride) + (column / 2)].Band, strong);
+                }
             }
             if ((flags & 8) != 0)
             {

@@ -9,12 +9,12 @@ namespace EvtaFen.Video.H264
         BitReader2 bsp;
 
         #region Vars
-        long[] MinCoeffPos;
-        long[] MinRunPos;
-        int[,] ZigZag_4x4;
-        int[,] ZigZag_8x8;
-        byte[] pZigZag_4x4;
-        byte[] pZigZag_8x8;
+        long[] MinCoeffPos = { 1, 2, 2, 1 };   // crop unit x by chroma_format_idc
+        long[] MinRunPos = { 1, 2, 1, 1 };     // crop unit y by chroma_format_idc
+        int[,] ZigZag_4x4 = { { 0, 1, 4, 8, 5, 2, 3, 6, 9, 12, 13, 10, 7, 11, 14, 15 } };
+        int[,] ZigZag_8x8 = { { 0, 1, 8, 16, 9, 2, 3, 10, 17, 24, 32, 25, 18, 11, 4, 5, 12, 19, 26, 33, 40, 48, 41, 34, 27, 20, 13, 6, 7, 14, 21, 28, 35, 42, 49, 56, 57, 50, 43, 36, 29, 22, 15, 23, 30, 37, 44, 51, 58, 59, 52, 45, 38, 31, 39, 46, 53, 60, 61, 54, 47, 55, 62, 63 } };
+        byte[] pZigZag_4x4 = new byte[16];
+        byte[] pZigZag_8x8 = new byte[64];
 
         long chroma_format_idc = 0;
         bool separate_colour_plane_flag = false;
@@ -36,6 +36,14 @@ namespace EvtaFen.Video.H264
         byte[] Reformatted;
         string ReformattedString;
 
+        /// <summary>
+        /// Takes the sprop-parameter-sets value of an SDP fmtp line: base64 SPS, comma, base64 PPS.
+        /// </summary>
+        public H264ParameterSet(string parameterSets)
+        {
+            ParameterSetString = parameterSets;
+            ParseParameterSetString();
+        }
 
         /// <summary>
         /// Gets H264Metrics for this resource stream based on the parameter set data stored in the stream.
@@ -324,6 +332,7 @@ namespace EvtaFen.Video.H264
             string[] split = ParameterSetString.Split(',');
             byte[] arSPS = Convert.FromBase64String(split[0]);
             byte[] arPPS = Convert.FromBase64String(split[1]);
+            ParameterSetByte = arSPS;
 
             // Add NAL start codes
             byte[] arNormalizedSPS = new byte[arSPS.Length + NormalizedStartCode.Length];
