@@ -4,7 +4,7 @@ using System.Text;
 using Names = App.Metadata.Names;
 using Tables = Text.Tables;
 
-namespace EvtaFen.Protocols.Streaming.Sdp {
+namespace EvtaFen.Protocols.Streaming {
     public class ParserHelper {
 
         public ParserHelper() {}
@@ -68,6 +68,12 @@ namespace EvtaFen.Protocols.Streaming.Sdp {
         public static string CarriageReturn {
             get {
                 return Tables.XorStringDecoderA.Decode(289419385);
+            }
+        }
+
+        public static string Space {
+            get {
+                return " ";
             }
         }
 

@@ -70,7 +70,7 @@ namespace EvtaFen.Protocols.Streaming.Sdp {
         public override string ToString() {
             System.Text.StringBuilder sb = new System.Text.StringBuilder(Names.StringTable.GetString(289419368));
             if (this.IsProperty) {
-                sb.AppendFormat(Names.StringTable.GetString(289419367), this.KeyValue.Value, ParserHelper.CarriageReturnLineFeed);
+                sb.AppendFormat(Names.StringTable.GetString(289419367), this.KeyValue.Key, ParserHelper.CarriageReturnLineFeed);
                 return sb.ToString();
             }
 

@@ -11,7 +11,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
         public override string ToString()
         {
-            return string.Format("{0}{1}", this.content, ParserHelper.CarriageReturnLineFeed);
+            return string.Format("Require: {0}{1}", this.content, ParserHelper.CarriageReturnLineFeed);
         }
 
         public override bool Parse(string line)

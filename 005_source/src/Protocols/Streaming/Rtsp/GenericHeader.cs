@@ -24,8 +24,8 @@ namespace EvtaFen.Protocols.Streaming.Rtsp {
 
         public override string ToString()
         {
-            StringBuilder sb = new StringBuilder("Generic");
-            sb.AppendFormat(" {0}{1}{2}", HeaderName, HeaderValue, ParserHelper.CarriageReturnLineFeed);
+            StringBuilder sb = new StringBuilder();
+            sb.AppendFormat("{0} {1}{2}", HeaderName, HeaderValue, ParserHelper.CarriageReturnLineFeed);
             return (sb.ToString());
         }
 

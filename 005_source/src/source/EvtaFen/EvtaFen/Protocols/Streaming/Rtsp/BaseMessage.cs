@@ -244,6 +244,8 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
                 return typeof(IfModifiedSince);
             else if (name == "REQUIRE")
                 return typeof(Require);
+            else if (name == "LOCATION")
+                return typeof(Location);
             return null;
         }
     }

@@ -13,7 +13,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
         public override string ToString()
         {
-            return String.Format("{0}{1}", this.Length, ParserHelper.CarriageReturnLineFeed);
+            return String.Format("Content-Length: {0}{1}", this.Length, ParserHelper.CarriageReturnLineFeed);
         }
 
         public override bool Parse(string line)

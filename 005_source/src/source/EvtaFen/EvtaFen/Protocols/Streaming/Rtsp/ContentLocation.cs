@@ -14,7 +14,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
         public override string ToString()
         {
-            return String.Format("{0}{1}", this.Url.ToString(), ParserHelper.CarriageReturnLineFeed);
+            return String.Format("Content-Location: {0}{1}", this.Url.ToString(), ParserHelper.CarriageReturnLineFeed);
         }
 
         public override bool Parse(string line)

@@ -15,7 +15,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
         public override string ToString()
         {
-            return String.Format("{0}{1}", content, ParserHelper.CarriageReturnLineFeed);
+            return String.Format("Content-Type: {0}{1}", content, ParserHelper.CarriageReturnLineFeed);
         }
 
         public override bool Parse(string line)

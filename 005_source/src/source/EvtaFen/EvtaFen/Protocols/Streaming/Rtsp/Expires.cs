@@ -15,7 +15,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
         public override string ToString()
         {
-            return String.Format("{0}{1}", this.HttpTime.ToString("r"), ParserHelper.CarriageReturnLineFeed);
+            return String.Format("Expires: {0}{1}", this.HttpTime.ToString("r"), ParserHelper.CarriageReturnLineFeed);
         }
 
         public override bool Parse(string line)

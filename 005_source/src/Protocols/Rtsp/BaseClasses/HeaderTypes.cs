@@ -1,0 +1,36 @@
+namespace EvtaFen.Protocols.Streaming.Rtsp
+{
+    public enum HeaderTypes
+    {
+        REQUESTLINE,
+        RESPONSELINE,
+        ACCEPT,
+        ALLOW,
+        AUTHORIZATION,
+        CACHE_CONTROL,
+        CONTENT_BASE,
+        CONTENT_LENGTH,
+        CONTENT_LOCATION,
+        CONTENT_TYPE,
+        CSEQ,
+        DATE,
+        EOS_REASON,
+        EVENT_TYPE,
+        EXPIRES,
+        IF_MODIFIED_SINCE,
+        LAST_MODIFIED,
+        LOCATION,
+        PUBLIC,
+        RANGE,
+        REQUIRE,
+        RTPINFO,
+        SCALE,
+        SERVER,
+        SESSION,
+        SPEED,
+        TIMESTAMP,
+        TRANSPORT,
+        USER_AGENT,
+        WWW_AUTHENTICATE
+    }
+}

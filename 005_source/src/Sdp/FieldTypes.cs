@@ -1,0 +1,17 @@
+namespace EvtaFen.Protocols.Streaming.Sdp {
+    public enum FieldTypes {
+        Attribute,
+        Bandwidth,
+        Connection,
+        Email,
+        Info,
+        Media,
+        Origin,
+        Phone,
+        Session,
+        Version,
+        Time,
+        Uri
+    }
+
+}

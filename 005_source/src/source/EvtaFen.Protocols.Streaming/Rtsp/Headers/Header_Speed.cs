@@ -1,0 +1,32 @@
+namespace EvtaFen.Protocols.Streaming.Rtsp
+{
+    public class Speed : BaseHeader
+    {
+        public Speed()
+        {
+            HeaderType = HeaderTypes.SPEED;
+        }
+
+        private string _Content;
+
+        public string Content
+        {
+            get { return _Content; }
+            set { _Content = value; }
+        }
+
+        public override string ToString()
+        {
+            return string.Format("Speed: {0}{1}", _Content, ParserHelper.CarriageReturnLineFeed);
+        }
+
+        public override bool Parse(string line)
+        {
+            int start = 0;
+
+            _Content = ParserHelper.NextStringByToken(line, ref start, ParserHelper.CarriageReturn);
+
+            return true;
+        }
+    }
+}
