@@ -5,12 +5,12 @@ namespace H263Codec
     {
         public string Sdp;
 
-        public override Containers.BoxWriter ProcessSession(Containers.BoxWriter writer)
+        public override Containers.BoxWriter Write(Containers.BoxWriter writer)
         {
             Containers.BoxWriter output = new Containers.BoxWriter();
             output.WriteNullTerminatedUtf8(Sdp);
             output.AppendTo(writer);
-            return base.ProcessSession(output);
+            return base.Write(output);
         }
     }
 }

@@ -7,10 +7,10 @@ namespace App.Metadata.Names
 	{
 		public string Location;
 		public LocationFilter(byte version, uint flags)
-			: base(ႣႭ.BoxTypes.url, version, flags)
+			: base(BoxTypes.url, version, flags)
 		{
 		}
-		public override BoxWriter Apply(BoxWriter writer)
+		public override BoxWriter Write(BoxWriter writer)
 		{
 			BoxWriter body = new BoxWriter();
 			if ((base.Flags & 1u) == 0 && !string.IsNullOrEmpty(Location))
@@ -18,7 +18,7 @@ namespace App.Metadata.Names
 				body.WriteNullTerminatedUtf8(Location);
 			}
 			body.AppendTo(writer);
-			return base.Apply(body);
+			return base.Write(body);
 		}
 	}
 }

@@ -6,6 +6,7 @@ using App.Sampling.SampleSizes;
 using Containers;
 using Text.Tables;
 using ႣႭ;
+using BoxWriter = Containers.BoxWriter;
 
 namespace Mp4.Boxes
 {

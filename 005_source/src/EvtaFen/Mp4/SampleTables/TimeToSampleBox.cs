@@ -59,7 +59,7 @@ namespace Mp4.SampleTables
                 retVal.SampleCount += entry.SampleCount;
                 retVal.Dts += entry.SampleCount * entry.SampleDelta;
                 retVal.Index = i;
-                if (retVal.SampleCount >= sampleNumber)
+                if (retVal.SampleCount > sampleNumber)
                 {
                     var stepBack = retVal.SampleCount - sampleNumber;
                     retVal.SampleCount = retVal.SampleCount - stepBack;

@@ -1,4 +1,3 @@
-using App.Formats;
 using Containers;
 
 namespace App.Boxes

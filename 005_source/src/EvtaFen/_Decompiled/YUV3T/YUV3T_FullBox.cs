@@ -1,6 +1,5 @@
 using Containers;
 using System;
-using App.Formats;
 
 namespace App.Boxes
 {

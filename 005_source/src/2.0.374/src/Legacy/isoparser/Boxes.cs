@@ -22,18 +22,18 @@ namespace App.Metadata.Names
 {
     internal sealed partial class NameBox : IDataEntryBox
     {
-        public override BoxWriter Process(BoxWriter inner)
+        public override BoxWriter Write(BoxWriter inner)
         {
             var writer = new BoxWriter();
             writer.WriteNullTerminatedUtf8(this.Name);
             writer.WriteNullTerminatedUtf8(this.Location);
             writer.AppendTo(inner);
-            return base.Process(writer);
+            return base.Write(writer);
         }
     }
 }
 
-namespace App.Sampling.SampleSizes
+namespace App.Sampling.ShadowSync
 {
     #region 'stsz' Sample Size Box
     internal sealed partial class SampleSizeBox : FullBox
@@ -41,6 +41,7 @@ namespace App.Sampling.SampleSizes
         public override BoxWriter Write(BoxWriter inner)
         {
             var writer = new BoxWriter();
+            writer.WriteUInt32(0u);
             writer.WriteUInt32((uint)this.SampleNumbers.LongCount());
             foreach (uint sampleNumber in this.SampleNumbers)
             {

@@ -2,7 +2,7 @@ using Containers;
 
 using App.Boxes;
 
-using App.Common;
+using ႣႭ;
 
 
 namespace App.Compression.Motion
@@ -12,11 +12,11 @@ namespace App.Compression.Motion
         public byte[] Buffer;
 
         public BufferedMessageFilter()
-            : base(DescriptorTag.DecoderSpecificInfo)
+            : base(DescriptorTags.DecoderSpecificInfo)
         {
         }
 
-        public override BoxWriter Process(BoxWriter payload)
+        public override BoxWriter WriteDescriptor(BoxWriter payload)
         {
             BoxWriter writer = new BoxWriter();
 
@@ -25,7 +25,7 @@ namespace App.Compression.Motion
 
             writer.AppendTo(payload);
 
-            return base.Process(writer);
+            return base.WriteDescriptor(writer);
         }
     }
 }

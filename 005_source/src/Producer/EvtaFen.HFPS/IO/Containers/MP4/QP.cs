@@ -1,5 +1,6 @@
 using System;
 using EvtaFen.IO.Containers;
+using Bitstream = App.Compression.Motion;
 
 namespace App.Sampling.CompositionOffsets
 {
@@ -194,7 +195,7 @@ namespace App.Sampling.CompositionOffsets
         /// <exclude/>
         public MediaPackage ReadNextPackage()
         {
-            if (!timeToSample.IsBeforeDuration(CurrentSampleNumber))
+            if (!timeToSample.IsBeforeDuration(timeToSample.FindSample(CurrentSampleNumber).Dts))
             {
                 TrackStatus = TrackStatus.TRACK_STREAM_END;
                 return null;
@@ -212,8 +213,9 @@ namespace App.Sampling.CompositionOffsets
             return new MediaPackage()
                    {
                        Buffer = reader.ReadAt((long)chunkOffset + sampleOffset, sampleSize),
+                       DataLength = (int)sampleSize,
                        startTime = (double)sample.Dts / mediaHeader.TimeScale,
-                       endTime = (double)sample.Duration / mediaHeader.TimeScale
+                       endTime = (double)(sample.Dts + sample.Duration) / mediaHeader.TimeScale
                    };
         }
 
@@ -277,8 +279,8 @@ namespace App.Sampling.CompositionOffsets
 
             App.Sampling.SampleSizes.DataInformationBox dataInfo = new App.Sampling.SampleSizes.DataInformationBox();
             mediaInfo.AddChild(dataInfo);
-            StringTable.DataReferenceBox dataReference = new StringTable.DataReferenceBox(BoxVersion);
-            dataReference.AddEntry(true, StringTable.TextDecoder.DecodeText(289419373));
+            App.Metadata.Names.DataReferenceBox dataReference = new App.Metadata.Names.DataReferenceBox(BoxVersion);
+            dataReference.AddEntry(true, App.Metadata.Names.TextDecoder.DecodeText(289419373));
             dataInfo.AddChild(dataReference);
 
             NalUnits.SampleTableBox sampleTable = new NalUnits.SampleTableBox();

@@ -1,0 +1,6 @@
+namespace App.Sampling.SyncSamples
+{
+    internal sealed class MacroblockPredictionState
+    {
+    }
+}

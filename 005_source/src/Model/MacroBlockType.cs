@@ -1,0 +1,6 @@
+namespace Model
+{
+    internal enum MacroBlockType
+    {
+    }
+}
