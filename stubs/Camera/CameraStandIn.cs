@@ -10,6 +10,8 @@ namespace Camera
         public int? HttpPort;       // --http PORT: the web server (the widgets' downloads)
         public string ZipDir;       // --zip-dir DIR: the files POST /home/SlimPlayer.zip answers zipped
         public bool Mega;           // --mega: a MEGA-mode camera (SD backups as AVI)
+        public int? RtspPort;       // --rtsp PORT: the RTSP server (rtsp://127.0.0.1:PORT/live)
+        public string RtspAuth;     // --rtsp-auth USER:PASSWORD: RTSP requests need these Digest credentials
 
         // null when the arguments are not understood
         public static CameraOptions Parse(string[] args)
@@ -20,6 +22,8 @@ namespace Camera
                 if (args[i] == "--http" && i + 1 < args.Length) o.HttpPort = int.Parse(args[++i]);
                 else if (args[i] == "--zip-dir" && i + 1 < args.Length) o.ZipDir = args[++i];
                 else if (args[i] == "--mega") o.Mega = true;
+                else if (args[i] == "--rtsp" && i + 1 < args.Length) o.RtspPort = int.Parse(args[++i]);
+                else if (args[i] == "--rtsp-auth" && i + 1 < args.Length) o.RtspAuth = args[++i];
                 else return null;
             }
             return o;
@@ -31,6 +35,7 @@ namespace Camera
         readonly CameraOptions _options;
         readonly Action<string> _log;
         HttpSide _http;
+        RtspSide _rtsp;
 
         public CameraStandIn(CameraOptions options, Action<string> log = null)
         {
@@ -39,6 +44,7 @@ namespace Camera
         }
 
         public int HttpPort { get { return _http.Port; } }
+        public int RtspPort { get { return _rtsp.Port; } }
 
         public void Start()
         {
@@ -47,11 +53,17 @@ namespace Camera
                 _http = new HttpSide(_options.HttpPort.Value, _options, _log);
                 _log("HTTP on http://127.0.0.1:" + _http.Port + "/");
             }
+            if (_options.RtspPort != null)
+            {
+                _rtsp = new RtspSide(_options.RtspPort.Value, _options, _log);
+                _log("RTSP on rtsp://127.0.0.1:" + _rtsp.Port + RtspSide.Resource);
+            }
         }
 
         public void Stop()
         {
             if (_http != null) _http.Stop();
+            if (_rtsp != null) _rtsp.Stop();
         }
 
         public void Dispose() { Stop(); }

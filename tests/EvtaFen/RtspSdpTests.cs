@@ -80,7 +80,8 @@ namespace Tests.EvtaFen
             Assert.Equal("rtsp://127.0.0.1:8554/live/trackID=2", info.Tracks[1].Url.ToString());
             Assert.Equal(7, info.Tracks[1].Sequence);
             Assert.Equal(160, info.Tracks[1].RtpTime);
-            Assert.Equal("4711;timeout=60", ((Session)response.Response.FindHeader(HeaderTypes.SESSION)).SessionID);
+            Session session = (Session)response.Response.FindHeader(HeaderTypes.SESSION);
+            Assert.Equal(("4711", 60), (session.SessionID, session.TimeoutSeconds));
             Assert.NotNull(response.Response.FindHeader(HeaderTypes.LOCATION));
             Assert.Equal("X-Camera:", response.Response.get_GenericHeaders(0).HeaderName);
             Assert.Equal(play, response.ToString());

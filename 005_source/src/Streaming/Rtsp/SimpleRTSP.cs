@@ -888,7 +888,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
                                 if (sdpFormatParameters != null)
                                 {
-                                    AttributeKeyValue configUri = sdpFormatParameters.FindKeyValue("h264-sps");
+                                    AttributeKeyValue configUri = sdpFormatParameters.FindKeyValue("sprop-parameter-sets");
 
                                     if (configUri != null)
                                     {
@@ -916,7 +916,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
                             int videoClockRate;
 
-                            if (int.TryParse(upper.Substring(clockIndex + 1), out videoClockRate))
+                            if (int.TryParse(upper.Substring(clockIndex), out videoClockRate))
                             {
                                 this.videoClock = videoClockRate;
                             }

@@ -1,6 +1,5 @@
 using System.Windows;
 using EvtaFen.Protocols.Streaming.Sdp;
-using System.Windows.Messaging;
 
 namespace EvtaFen.Protocols.Streaming.Rtsp
 {

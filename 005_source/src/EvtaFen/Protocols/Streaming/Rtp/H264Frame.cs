@@ -77,7 +77,13 @@ namespace EvtaFen.Protocols.Streaming.Rtp
             
             int count = 0;
             byte[] b =   new byte[TotalPayloadSize + PacketCount * 3];
-            count = CopyData(ref b, null,count);
+            while (PacketCount > 0)
+            {
+                int bytesCopied = CopyData(ref b, null, count);
+                if (bytesCopied == count)
+                    break;
+                count = bytesCopied;
+            }
             if (count == 0)
             {
                 b = null;

@@ -41,8 +41,8 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
             int start = 0;
 
             //Get the Header Field from the Header String sent
-            SessionID = ParserHelper.NextStringByToken(modifiedString, ref start, ParserHelper.Space);
-            string val = ParserHelper.FindKeyValue(modifiedString, ref start, ParserHelper.Space);
+            SessionID = ParserHelper.NextStringByToken(modifiedString, ref start, ";");
+            string val = ParserHelper.FindKeyValue(modifiedString, ref start, "timeout");
 
             if (!int.TryParse(val, out _timeout))
             {

@@ -1,10 +1,6 @@
 using System;
 using EvtaFen.Protocols.Streaming.Sdp;
 using EvtaFen.Video.H264;
-using EvtaFen.Metrics;
-using EvtaFen.Protocols.Streaming.Rtsp.RtspDataModel;
-using EvtaFen.Protocols.Streaming.Rtsp.Utilities;
-using EvtaFen.Protocols.Streaming.Rtsp.Helpers;
 
 
 

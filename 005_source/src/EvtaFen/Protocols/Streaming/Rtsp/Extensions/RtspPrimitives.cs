@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using EvtaFen.Protocols.Streaming.Rtsp.Exceptions;
 using EvtaFen.Network;
-using EvtaFen.Protocols.Streaming.Rtsp.Utilities;
-using EvtaFen.Protocols.Streaming.Rtsp.Helpers;
 using System.Collections.ObjectModel;
 using System.Windows; 
 

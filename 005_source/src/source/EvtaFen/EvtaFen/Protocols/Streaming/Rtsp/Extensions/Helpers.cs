@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using EvtaFen.Utility;   
 using EvtaFen.Protocols.Streaming.Rtp;
 using EvtaFen.Protocols.Streaming.Sdp;
 

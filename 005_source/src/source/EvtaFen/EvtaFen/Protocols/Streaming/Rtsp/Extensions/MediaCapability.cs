@@ -1,7 +1,6 @@
 using EvtaFen.Protocols.Streaming.Sdp;
 
 using EvtaFen.Protocols.Streaming.Rtp;
-using EvtaFen.Utility;   
 using EvtaFen.Video.H264;
 
 
