@@ -10,6 +10,10 @@ namespace Camera
         public int? HttpPort;       // --http PORT: the web server (the widgets' downloads)
         public string ZipDir;       // --zip-dir DIR: the files POST /home/SlimPlayer.zip answers zipped
         public bool Mega;           // --mega: a MEGA-mode camera (SD backups as AVI)
+        public int? VnpPort;        // --vnp PORT: the VNP server (VNPClient's protocol)
+        public string User = "admin", Password = "admin";   // --user NAME, --password WORD: the account VNP logs in with
+        public int[] Profiles = { 7, 3, 2 };   // --profiles h264,mpeg4,mjpeg: the video codec of profile 1, 2, ...
+        public int Temperature = 25;           // --temperature C: what its sensor reads
 
         // null when the arguments are not understood
         public static CameraOptions Parse(string[] args)
@@ -20,6 +24,20 @@ namespace Camera
                 if (args[i] == "--http" && i + 1 < args.Length) o.HttpPort = int.Parse(args[++i]);
                 else if (args[i] == "--zip-dir" && i + 1 < args.Length) o.ZipDir = args[++i];
                 else if (args[i] == "--mega") o.Mega = true;
+                else if (args[i] == "--vnp" && i + 1 < args.Length) o.VnpPort = int.Parse(args[++i]);
+                else if (args[i] == "--user" && i + 1 < args.Length) o.User = args[++i];
+                else if (args[i] == "--password" && i + 1 < args.Length) o.Password = args[++i];
+                else if (args[i] == "--temperature" && i + 1 < args.Length) o.Temperature = int.Parse(args[++i]);
+                else if (args[i] == "--profiles" && i + 1 < args.Length)
+                {
+                    string[] names = args[++i].Split(',');
+                    o.Profiles = new int[names.Length];
+                    for (int p = 0; p < names.Length; p++)
+                    {
+                        o.Profiles[p] = names[p] == "h264" ? 7 : names[p] == "mpeg4" ? 3 : names[p] == "mjpeg" ? 2 : 0;
+                        if (o.Profiles[p] == 0) return null;
+                    }
+                }
                 else return null;
             }
             return o;
@@ -31,6 +49,7 @@ namespace Camera
         readonly CameraOptions _options;
         readonly Action<string> _log;
         HttpSide _http;
+        VnpSide _vnp;
 
         public CameraStandIn(CameraOptions options, Action<string> log = null)
         {
@@ -40,6 +59,11 @@ namespace Camera
 
         public int HttpPort { get { return _http.Port; } }
 
+        public int VnpPort { get { return _vnp.Port; } }
+
+        // A device event (VNPStreamer's EventType, alarm port) to every VNP client logged in.
+        public void SendEvent(int type, int port) { _vnp.SendEvent(type, port); }
+
         public void Start()
         {
             if (_options.HttpPort != null)
@@ -47,11 +71,17 @@ namespace Camera
                 _http = new HttpSide(_options.HttpPort.Value, _options, _log);
                 _log("HTTP on http://127.0.0.1:" + _http.Port + "/");
             }
+            if (_options.VnpPort != null)
+            {
+                _vnp = new VnpSide(_options.VnpPort.Value, _options, _log);
+                _log("VNP on 127.0.0.1:" + _vnp.Port + " (user " + _options.User + ")");
+            }
         }
 
         public void Stop()
         {
             if (_http != null) _http.Stop();
+            if (_vnp != null) _vnp.Stop();
         }
 
         public void Dispose() { Stop(); }

@@ -31,7 +31,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
 
         public void Connect(string ipAddress, Int32 port)
         { 
-            Debug.WriteLine("VNP DeviceSession : SERVER IPADDRESS = {0}", ipAddress);
+            Debug.WriteLine("VNP DeviceSession : SERVER IPADDRESS = {0}", (object)ipAddress);
 
             if (ipAddress.Contains(":") == true)
                 this._tcpClient = new TCPClient(AddressFamily.InterNetworkV6, true, 255, 65535);
@@ -57,7 +57,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
                 // ---------------------
                 if (receivedBytes == 0)
                 {
-                    Debug.WriteLine("******************** Device Session was disconnected at {0} ********************", DateTime.Now.ToString());
+                    Debug.WriteLine("******************** Device Session was disconnected at {0} ********************", (object)DateTime.Now.ToString());
 
                     if (OnDisconnected != null)
                         OnDisconnected(1);

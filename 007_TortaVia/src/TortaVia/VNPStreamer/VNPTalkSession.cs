@@ -32,7 +32,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
          
         public void Connect(string ipAddress, int port, byte[] abytDeviceSessionID)
         {
-            Debug.WriteLine("VNP TalkSession : SERVER IPADDRESS = {0}", ipAddress);
+            Debug.WriteLine("VNP TalkSession : SERVER IPADDRESS = {0}", (object)ipAddress);
 
             if (ipAddress.Contains(":") == true)
                 this._tcpClient = new TCPClient(AddressFamily.InterNetworkV6, true, 255, 65535);

@@ -57,7 +57,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
 
         public void Connect(string ipAddress, int port, byte[] abytDeviceSessionID)
         {
-            System.Diagnostics.Debug.WriteLine("VNP MediaSession : SERVER IPADDRESS = {0}", ipAddress);
+            System.Diagnostics.Debug.WriteLine("VNP MediaSession : SERVER IPADDRESS = {0}", (object)ipAddress);
                 
             if(ipAddress.Contains(":"))
             {

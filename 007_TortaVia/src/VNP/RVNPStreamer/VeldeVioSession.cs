@@ -50,7 +50,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
 
         public void Connect(string ipAddress, int port, byte[] abytDeviceSessionID)
         {
-            System.Diagnostics.Debug.WriteLine("VNP FirmwareUpgradeSessionSession : SERVER IPADDRESS = {0}", ipAddress);
+            System.Diagnostics.Debug.WriteLine("VNP FirmwareUpgradeSessionSession : SERVER IPADDRESS = {0}", (object)ipAddress);
                 
             if(ipAddress.Contains(":"))
             {
@@ -112,7 +112,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
                         }
                         firstTime = 1;
                       
-                        if(result == AsyncResult.ERROR)
+                        if(result == AsyncResult.Error)
                         {
                             System.Diagnostics.Debug.WriteLine("Send Error at " + _sendOffset + ", # of bytes : " + filePart.Length);
                             _fs.Seek(-(filePart.Length), SeekOrigin.Current);
