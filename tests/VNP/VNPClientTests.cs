@@ -164,8 +164,9 @@ namespace Tests.VNP
                 c.Client.ChangeProfile(1 | 2, 3);
                 c.ClientSays("video MJPEG MPEG_IVOP");
                 c.Client.MediaStop();
-                c.CameraSays("VNP MEDIA_REQUEST close");
-                c.ClientCountIs("video MJPEG", int.Parse(c.CameraSays("stopped after").Split(' ')[^3]));
+                string session = c.CameraSays("profile 3 codec 2").Split(' ')[^1];
+                c.CameraSays("VNP MEDIA_REQUEST close media session " + session);
+                c.ClientCountIs("video MJPEG", int.Parse(c.CameraSays("media session " + session + " stopped after").Split(' ')[^3]));
                 Assert.False(c.ClientSaid("disconnected"));
             }
         }
