@@ -95,7 +95,10 @@ namespace Camera
             {
                 foreach (Session s in _sessions)
                 {
-                    try { Answer(s, DeviceEvent, 0, 0, evt, 0, 3); } catch (IOException) { } catch (ObjectDisposedException) { }
+                    try { Answer(s, DeviceEvent, 0, 0, evt, 0, 3); }
+                    catch (IOException) { }
+                    catch (ObjectDisposedException) { }
+                    catch (InvalidOperationException) { }
                 }
             }
         }
