@@ -237,7 +237,7 @@ namespace App.Compression.Motion {
                     centerX[block] = this.DivideByTwo(((int)(predictor.dx)));
                     centerY[block] = this.DivideByTwo(((int)(predictor.dy)));
                     if ((QuantSettings.UMV == 1)) {
-                        this.EmitMotionCode(predictor, mbX, mbY);
+                        this.ComputeMvLimits(ref minX, ref maxX, ref minY, ref maxY, mbY, mbX, predictor, 0);
                     }
                 }
                 for (row = -MinOne; (row <= MinOne); row = (row + 1)) {
@@ -295,7 +295,7 @@ namespace App.Compression.Motion {
                                     predictor.dy = base.MedianShort(blockVectors[0].dy, blockVectors[1].dy, blockVectors[2].dy);
                                 }
                             }
-                            this.EmitMotionCode(predictor, mbX, mbY);
+                            this.ComputeMvLimits(ref minX, ref maxX, ref minY, ref maxY, mbY, mbX, predictor, 0);
                         }
                         this.FindPath(current, (currentOffset + blockOffset[block]), reference, (referenceOffset + blockOffset[block]), stride, minX, maxX, minY, maxY, bestX[block], bestY[block], 
                                     ref bestCost[block], blockVectors[block], costTable, (block * windowSize), centerX[block], centerY[block]);
@@ -319,7 +319,7 @@ namespace App.Compression.Motion {
                                     predictor.dy = base.MedianShort(blockVectors[0].dy, blockVectors[1].dy, blockVectors[2].dy);
                                 }
                             }
-                            this.EmitMotionCode(predictor, mbX, mbY);
+                            this.ComputeMvLimits(ref minX, ref maxX, ref minY, ref maxY, mbY, mbX, predictor, 0);
                         }
                         this.FindBestMotionVector(current, (currentOffset + blockOffset[block]), reference, (referenceOffset + blockOffset[block]), stride, minX, maxX, minY, maxY, bestX[block], bestY[block], 
                                     ref bestCost[block], blockVectors[block], blockRange);

@@ -138,7 +138,7 @@ namespace App.Compression.Motion
                     count--;
                     if (block[index] <= 0)
                     {
-                        block[index] = (short)(quantizer * (2 * block[index] - 1) - 1);
+                        block[index] = (short)(quantizer * (2 * block[index] - 1) + 1);
                     }
                     else
                     {
@@ -212,7 +212,7 @@ namespace App.Compression.Motion
                     count--;
                     if (block[index] <= 0)
                     {
-                        block[index] = (short)(quantizer * (2 * block[index] - 1) - 1);
+                        block[index] = (short)(quantizer * (2 * block[index] - 1) + 1);
                     }
                     else
                     {

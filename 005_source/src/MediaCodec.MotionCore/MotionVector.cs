@@ -1,8 +1,16 @@
 namespace MediaCodec.MotionCore
 {
+    /// <summary>
+    /// A motion vector in half samples.
+    /// </summary>
     internal sealed class MotionVector
     {
         public short dx;
         public short dy;
+
+        public void Reset()
+        {
+            dx = dy = 0;
+        }
     }
 }

@@ -113,12 +113,12 @@ namespace App.Compression.Motion
 
             int quant = QuantSettings.PicQuant;
             int mbIndex = 0;
-            lumaBlocks[0] = lumaBlocks[1] = lumaBlocks[2] = lumaBlocks[3] = blockBuffers[this.currentRefIndex].PY;
-            lumaBlocks[4] = blockBuffers[this.currentRefIndex].PCb;
-            lumaBlocks[5] = blockBuffers[this.currentRefIndex].PCr;
-            chromaBlocks[0] = chromaBlocks[1] = chromaBlocks[2] = chromaBlocks[3] = blockBuffers[this.mbCols].PY;
-            chromaBlocks[4] = blockBuffers[this.mbCols].PCb;
-            chromaBlocks[5] = blockBuffers[this.mbCols].PCr;
+            lumaBlocks[0] = lumaBlocks[1] = lumaBlocks[2] = lumaBlocks[3] = blockBuffers[this.currentRefIndex].PlaneY;
+            lumaBlocks[4] = blockBuffers[this.currentRefIndex].PlaneCb;
+            lumaBlocks[5] = blockBuffers[this.currentRefIndex].PlaneCr;
+            chromaBlocks[0] = chromaBlocks[1] = chromaBlocks[2] = chromaBlocks[3] = blockBuffers[this.mbCols].PlaneY;
+            chromaBlocks[4] = blockBuffers[this.mbCols].PlaneCb;
+            chromaBlocks[5] = blockBuffers[this.mbCols].PlaneCr;
 
             /* Mode decision for every MB */
             for (int gob = 0; gob < QuantSettings.num_gobs_in_pic; gob++)

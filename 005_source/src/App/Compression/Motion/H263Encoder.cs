@@ -201,7 +201,7 @@ namespace App.Compression.Motion
 			{
 				if (rateAccumulator != 0 && gob != 0)
 				{
-					ႠႷ(gob);
+					WriteGobHeader(gob);
 					gobFirstMb = gob * QuantSettings.num_MBrows_in_gob;
 				}
 
@@ -222,7 +222,7 @@ namespace App.Compression.Motion
 
 						this.SetBlockIntraFlags(macroblocks[mb], 1);
 
-						Ⴈ(lumaOffset, cbOffset, crOffset, coefficients);
+						LoadIntraBlocks(lumaOffset, cbOffset, crOffset, coefficients);
 
 						if (QuantSettings.AdvIntra != 0)
 						{
@@ -238,7 +238,7 @@ namespace App.Compression.Motion
 								ClearIntraPredictionFlags(mb);
 							}
 
-							this.Ⴀ(macroblocks[mb], coefficients, ref predictionMode);
+							this.SelectIntraPrediction(macroblocks[mb], coefficients, ref predictionMode);
 							cbp = DecodeMacroblock(blockOffsets, macroblocks[mb], coefficients, codedCounts, quant, predictionMode);
 						}
 						else
@@ -269,7 +269,7 @@ namespace App.Compression.Motion
 					}
 				}
 			}
-			ႠႳ();
+			FinishPicture();
 		}
 
 		private void ReconstructMacroblock(int lumaOffset, int cbOffset, int crOffset, short[] coefficients, int quant, int cbp, int[] codedCounts)

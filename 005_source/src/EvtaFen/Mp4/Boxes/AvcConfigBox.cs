@@ -93,10 +93,10 @@ namespace Mp4.Boxes
         #region Fields
 
         public float[,] Block8x8;
-        private float[] values;
-        private float[] butterfly;
-        private float[,] matrix;
-        private Int16[] block;
+        private float[] values = new float[8];
+        private float[] butterfly = new float[8];
+        private float[,] matrix = new float[8, 8];
+        private Int16[] block = new Int16[64];
         #endregion
 
         #region Methods
@@ -210,7 +210,7 @@ namespace Mp4.Boxes
             {
                 for (var col = 0; col < 8; col++)
                 {
-                    destination[destinationOffset + row * 8 + col] = (Int16)matrix[row, col];
+                    destination[destinationOffset + row * 8 + col] = (Int16)Math.Round(matrix[row, col]);
                 }
             }
         }
@@ -285,7 +285,7 @@ namespace Mp4.Boxes
                 var start = destinationOffset + row * 8;
                 for (var col = 0; col < 8; col++)
                 {
-                    destination[start + col] = (Int16)matrix[row, col];
+                    destination[start + col] = (Int16)Math.Round(matrix[row, col]);
                 }
             }
         }

@@ -410,8 +410,7 @@ namespace H263Codec
 		protected void ClampVectorToBounds(MediaCodec.MotionCore.MotionVector vector, MediaCodec.MotionCore.MotionVector result, Model.BlockBounds bounds, int x, int y, int size)
 		{
 			this.ClampShortIntoOut(vector.dx, bounds.x - x << 1, bounds.x - x + bounds.width - size << 1, ref result.dx);
-			this.ClampShortIntoOut((short)(vector.dy << 1), bounds.y - y << 1, bounds.y - y + bounds.height - size << 1, ref result.dy);
-			result.dy >>= 1;
+			this.ClampShortIntoOut(vector.dy, bounds.y - y << 1, bounds.y - y + bounds.height - size << 1, ref result.dy);
 		}
 		protected void FillShortBlock(short value, short[] dest, int offset)
 		{
@@ -468,7 +467,7 @@ namespace H263Codec
 			int i;
 			for (i = 0; i < 4; i++)
 			{
-				vectors[i].Ⴃ();
+				vectors[i].Reset();
 			}
 		}
 		private void ClearRows8(short[] values, int offset, int stride)

@@ -284,7 +284,7 @@ namespace App.Compression.Motion
 			else
 			{
 				if (code == 0) BitStream.PutBits(1, 4);
-				else BitStream.PutBits(code, 7);
+				else BitStream.PutBits(code, 6);
 			}
 		}
 
@@ -305,7 +305,7 @@ namespace App.Compression.Motion
 
 		private void WriteInvertedCbpy(Model.MacroBlockType type, int cbpy)
 		{
-			if ((int)type > 2)
+			if ((int)type <= 2)
 			{ cbpy = 15 - cbpy; }
 
 			BitStream.PutBits(cbpyCodes[cbpy].code, cbpyCodes[cbpy].len);
