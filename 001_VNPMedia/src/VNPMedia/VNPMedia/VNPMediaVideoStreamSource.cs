@@ -162,7 +162,7 @@ namespace SELRELIA.DRAMEREL.VNPMedia
                 {
                     if (_skipCurrentGOP)
                     {
-                        if (MediaVideoHeader.GetFrameType(mediaVideoHeader) != FrameType.IFrame)
+                        if (MediaVideoHeader.GetFrameType(mediaVideoHeader) != FrameType.MPEG_IVOP)
                             return;
                         else
                             _skipCurrentGOP = false;
@@ -170,7 +170,7 @@ namespace SELRELIA.DRAMEREL.VNPMedia
 
                     if (_dropMode)
                     {
-                        if (MediaVideoHeader.GetFrameType(mediaVideoHeader) != FrameType.IFrame)
+                        if (MediaVideoHeader.GetFrameType(mediaVideoHeader) != FrameType.MPEG_IVOP)
                         {
                             if (++_pFrameCount > _availableGOPSize)
                                 return;

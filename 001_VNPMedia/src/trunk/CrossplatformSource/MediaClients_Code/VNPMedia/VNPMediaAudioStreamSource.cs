@@ -75,7 +75,7 @@ namespace SELRELIA.DRAMEREL.VNPMedia
             _mediaStreamDescriptions = new List<MediaStreamDescription>();
             _mediaSourceAttributes = new Dictionary<MediaSourceAttributesKeys, string>();
 
-            if (_audioCodecType == CodecType.G711MuLaw || _audioCodecType == CodecType.G711ALaw)
+            if (_audioCodecType == CodecType.G711_MULAW || _audioCodecType == CodecType.G711_APLAW)
             {
                 _audioStreamDescription = null;
 
@@ -93,7 +93,7 @@ namespace SELRELIA.DRAMEREL.VNPMedia
                 _audioStreamDescription = new MediaStreamDescription(MediaStreamType.Audio, audioStreamAttributes);
                 _mediaStreamDescriptions.Add(_audioStreamDescription); 
                 _speechDecoder = new SpeechDecoder();
-                if (_audioCodecType == CodecType.G711ALaw)
+                if (_audioCodecType == CodecType.G711_APLAW)
                 {
                     _speechDecoder.Codec = SpeechCodec.Law_A;
                 }
