@@ -16,6 +16,7 @@ namespace Camera
         public string User = "admin", Password = "admin";   // --user NAME, --password WORD: the account VNP logs in with
         public int[] Profiles = { 7, 3, 2 };   // --profiles h264,mpeg4,mjpeg: the video codec of profile 1, 2, ...
         public int Temperature = 25;           // --temperature C: what its sensor reads
+        public int Audio = 17;                 // --audio mulaw|alaw: the G.711 law of its VNP audio (CodecType)
 
         // null when the arguments are not understood
         public static CameraOptions Parse(string[] args)
@@ -32,6 +33,7 @@ namespace Camera
                 else if (args[i] == "--user" && i + 1 < args.Length) o.User = args[++i];
                 else if (args[i] == "--password" && i + 1 < args.Length) o.Password = args[++i];
                 else if (args[i] == "--temperature" && i + 1 < args.Length) o.Temperature = int.Parse(args[++i]);
+                else if (args[i] == "--audio" && i + 1 < args.Length && (args[i + 1] == "mulaw" || args[i + 1] == "alaw")) o.Audio = args[++i] == "alaw" ? 16 : 17;
                 else if (args[i] == "--profiles" && i + 1 < args.Length)
                 {
                     string[] names = args[++i].Split(',');

@@ -1,5 +1,5 @@
 // Stand-in of the camera (a device): `Camera [--http PORT] [--zip-dir DIR] [--mega] [--vnp PORT] [--user NAME]
-// [--password WORD] [--profiles h264,mpeg4,mjpeg] [--temperature C] [--rtsp PORT] [--rtsp-auth USER:PASSWORD]` serves on 127.0.0.1 until it is stopped (Ctrl+C).
+// [--password WORD] [--profiles h264,mpeg4,mjpeg] [--temperature C] [--audio mulaw|alaw] [--rtsp PORT] [--rtsp-auth USER:PASSWORD]` serves on 127.0.0.1 until it is stopped (Ctrl+C).
 // A port of 0 takes a free one; the ports taken are printed. A typed `event TYPE PORT` sends a VNP device event.
 using System;
 using System.Threading;
@@ -13,7 +13,7 @@ namespace Camera
             CameraOptions options = CameraOptions.Parse(args);
             if (options == null)
             {
-                Console.Error.WriteLine("usage: Camera [--http PORT] [--zip-dir DIR] [--mega] [--vnp PORT] [--user NAME] [--password WORD] [--profiles h264,mpeg4,mjpeg] [--temperature C] [--rtsp PORT] [--rtsp-auth USER:PASSWORD]");
+                Console.Error.WriteLine("usage: Camera [--http PORT] [--zip-dir DIR] [--mega] [--vnp PORT] [--user NAME] [--password WORD] [--profiles h264,mpeg4,mjpeg] [--temperature C] [--audio mulaw|alaw] [--rtsp PORT] [--rtsp-auth USER:PASSWORD]");
                 return 2;
             }
             CameraStandIn camera = new CameraStandIn(options);

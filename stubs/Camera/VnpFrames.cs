@@ -1,7 +1,7 @@
 // Stand-in of the camera (a device): the media its VNP side sends, built here rather than filmed. A 320 x 240 grey
 // picture as H.264 (SPS, PPS and an IDR picture of I_16x16 macroblocks with no residual each GOP, then P pictures that
 // skip every macroblock), as MPEG-4 Visual (VO, VOL and I-VOP each GOP, then P-VOPs whose macroblocks are all not
-// coded) or as MJPEG (a baseline grey-scale JPEG of DC-only blocks), and a 440 Hz tone as G.711 µ-law.
+// coded) or as MJPEG (a baseline grey-scale JPEG of DC-only blocks), and a 440 Hz tone as G.711 µ-law or A-law.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +11,7 @@ namespace Camera
     static class VnpFrames
     {
         public const int Width = 320, Height = 240, Gop = 10;
-        public const int H264 = 7, Mpeg4 = 3, Mjpeg = 2, G711MuLaw = 17;     // the VNP codec numbers (CodecType)
+        public const int H264 = 7, Mpeg4 = 3, Mjpeg = 2, G711MuLaw = 17, G711ALaw = 16;     // the VNP codec numbers (CodecType)
         const int Macroblocks = Width / 16 * Height / 16;
 
         // The frame at index (0 = the GOP's first) of a GOP.
@@ -100,13 +100,22 @@ namespace Camera
             return jpeg.ToArray();
         }
 
-        // count samples of a 440 Hz tone at 8 kHz from sample on, as G.711 µ-law
-        public static byte[] Tone(ref int sample, int count)
+        // count samples of a 440 Hz tone at 8 kHz from sample on, as G.711 µ-law (or A-law: codec G711ALaw)
+        public static byte[] Tone(ref int sample, int count, int codec = G711MuLaw)
         {
             byte[] law = new byte[count];
             for (int i = 0; i < count; i++, sample++)
             {
                 int pcm = (int)(8000 * Math.Sin(2 * Math.PI * 440 * sample / 8000.0));
+                if (codec == G711ALaw)
+                {
+                    // 13-bit magnitude; segment = its top bit above the 5th, 4 bits below it; even bits inverted
+                    int a = Math.Min(Math.Abs(pcm), 32767) >> 3, segment = 0;
+                    while (a >> (segment + 5) != 0)
+                        segment++;
+                    law[i] = (byte)(((pcm >= 0 ? 0x80 : 0) | (segment << 4) | ((a >> Math.Max(segment, 1)) & 0x0F)) ^ 0x55);
+                    continue;
+                }
                 int sign = pcm < 0 ? 0x80 : 0;
                 pcm = Math.Min(Math.Abs(pcm), 32635) + 0x84;
                 int exponent = 7;

@@ -401,8 +401,8 @@ namespace Camera
                     }
                     if (st.Audio)
                     {
-                        byte[] audio = VnpFrames.Tone(ref sample, 400), header = new byte[12];
-                        header[0] = VnpFrames.G711MuLaw;
+                        byte[] audio = VnpFrames.Tone(ref sample, 400, _options.Audio), header = new byte[12];
+                        header[0] = (byte)_options.Audio;
                         BitConverter.GetBytes(audio.Length).CopyTo(header, 4);
                         BitConverter.GetBytes(n * 50).CopyTo(header, 8);
                         Send(media, st.ID, 2, header, audio);

@@ -15,9 +15,9 @@ namespace Tests.VNP
         public readonly VNPClient Client = new VNPClient();
         readonly List<string> _camera = new List<string>(), _client = new List<string>();
 
-        public CameraAndClient(int temperature = 25)
+        public CameraAndClient(int temperature = 25, int audio = 17)
         {
-            Camera = new CameraStandIn(new CameraOptions { VnpPort = 0, Temperature = temperature }, line => Add(_camera, line));
+            Camera = new CameraStandIn(new CameraOptions { VnpPort = 0, Temperature = temperature, Audio = audio }, line => Add(_camera, line));
             Camera.Start();
             Client.OnVideoFrameCompleted += (h, frame) =>
             {
