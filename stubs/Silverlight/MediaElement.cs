@@ -3,7 +3,7 @@
 // and Play was called, a thread per stream it reported asks for a sample (GetSampleAsync) and asks again when that
 // sample has been reported (a video sample after one frame of the display at least), until Stop or the end of the
 // stream (a sample without a stream). It counts the samples of each stream type and keeps the bytes of the last one;
-// it draws, decodes and plays nothing.
+// it draws, decodes and plays nothing. A source that SetSource replaces is closed (CloseMedia) first.
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -25,8 +25,10 @@ namespace System.Windows.Controls
 
         public void SetSource(MediaStreamSource source)
         {
+            MediaStreamSource old;
             lock (_lock)
             {
+                old = _source;
                 _run = null;
                 _source = source;
                 _streams = null;
@@ -40,6 +42,7 @@ namespace System.Windows.Controls
             source.Element = this;
             new Thread(() =>
             {
+                if (old != null && old != source) old.CloseMedia();
                 source.OpenMediaAsync();
                 lock (_lock)
                 {

@@ -33,6 +33,9 @@ namespace System.Windows.Media
             if (Element != null) Element.SampleCompleted(this, mediaStreamSample);
         }
 
+        // the element never asks for diagnostics
+        protected void ReportGetDiagnosticCompleted(MediaStreamSourceDiagnosticKind diagnosticKind, long diagnosticValue) { }
+
         // the element never seeks (live media)
         protected void ReportSeekCompleted(long timeSeekedTo) { }
     }

@@ -130,7 +130,7 @@ namespace EvtaFen.Audio
             else
             {
                 double speedRatio = OutputFrequency / InputFrequency;
-                double buffer = 0;
+                double buffer = speedRatio;
 
                 tempBuffer = new short[(int)(InputBuffer.Length * speedRatio)];
                 int Inptr = 0;

@@ -26,8 +26,8 @@ namespace EvtaFen.Audio
                 RtpCodec = value;
                 switch (RtpCodec)
                 {
-                    case SpeechCodec.G711U: SampleFrequency = 8000; break;
-                    case SpeechCodec.G711A: SampleFrequency = 8000; break;
+                    case SpeechCodec.G711U: SampleFrequency = 8000; PayloadType = 0; break;
+                    case SpeechCodec.G711A: SampleFrequency = 8000; PayloadType = 8; break;
                     default: break;
                 }
             }

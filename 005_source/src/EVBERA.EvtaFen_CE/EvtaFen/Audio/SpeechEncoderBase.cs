@@ -41,7 +41,7 @@ namespace EvtaFen.Audio
 
                 prep -= size;
                 offset += size;
-                var timestampToAdd = (uint)((size * frequency) / 1000);
+                var timestampToAdd = (uint)size;
 
                 var packet = new RTPPacket()
                 {

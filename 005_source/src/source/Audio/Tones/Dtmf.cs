@@ -557,7 +557,7 @@ namespace EvtaFen.Audio.Tones
 
 			for (i = 0; i < count; i++)
 			{
-				sample = unchecked((sbyte)samples[i].Real);
+				sample = samples[i].Real;
 				for (j = 0; j < length; j++)
 				{
 					previous = goertzelQ1[j];

@@ -1,0 +1,4 @@
+// named by PCMMediaStreamSource's usings; it takes nothing from it
+namespace EvtaFen.Exceptions
+{
+}
