@@ -22,7 +22,17 @@ namespace System.Windows.Browser
         }
     }
 
-    public class HtmlObject : ScriptObject { }
+    public class HtmlEventArgs : EventArgs
+    {
+        public bool DefaultPrevented { get; private set; }
+        public void PreventDefault() { DefaultPrevented = true; }
+    }
+
+    // the page's DOM events the plug-in listens to; the host raises none of them
+    public class HtmlObject : ScriptObject
+    {
+        public bool AttachEvent(string eventName, EventHandler<HtmlEventArgs> handler) { return true; }
+    }
 
     public class HtmlElement : HtmlObject
     {

@@ -44,6 +44,8 @@ namespace Silverlight
             ScriptableObjects.Clear();
             PageElements.Clear();
             PageFunctions.Clear();
+            lock (System.Windows.Messaging.LocalMessageReceiver.Listening) System.Windows.Messaging.LocalMessageReceiver.Listening.Clear();
+            lock (System.Windows.Media.CaptureSource.Started) System.Windows.Media.CaptureSource.Started.Clear();
             DocumentUri = documentUri;
             Deployment.Current.Dispatcher.Shutdown();
             Deployment.Current = new Deployment(new Dispatcher());
@@ -93,5 +95,24 @@ namespace Silverlight
         }
 
         public static void Click(Button button) { button.RaiseClick(); }
+
+        // A local message to the receiver of that name that listens, raised on the UI thread; false if none listens.
+        public static bool SendMessage(string receiverName, string message)
+        {
+            System.Windows.Messaging.LocalMessageReceiver r;
+            lock (System.Windows.Messaging.LocalMessageReceiver.Listening)
+                if (!System.Windows.Messaging.LocalMessageReceiver.Listening.TryGetValue(receiverName, out r)) return false;
+            RunOnUI(() => r.Raise(message));
+            return true;
+        }
+
+        // PCM from the microphone, to every capture source that runs; how many got it.
+        public static int Capture(byte[] pcm)
+        {
+            System.Windows.Media.CaptureSource[] started;
+            lock (System.Windows.Media.CaptureSource.Started) started = System.Windows.Media.CaptureSource.Started.ToArray();
+            foreach (System.Windows.Media.CaptureSource c in started) c.Deliver(pcm);
+            return started.Length;
+        }
     }
 }

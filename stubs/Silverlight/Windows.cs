@@ -175,6 +175,7 @@ namespace System.Windows
         public Visibility Visibility { get { return (Visibility)GetValue(VisibilityProperty); } set { SetValue(VisibilityProperty, value); } }
         public double Opacity { get { return (double)GetValue(OpacityProperty); } set { SetValue(OpacityProperty, value); } }
         public bool IsHitTestVisible { get; set; } = true;
+        public Transform RenderTransform { get; set; }
 
         // the element that holds this one (the logical parent in the stand-in's tree)
         internal DependencyObject ParentElement { get; set; }
@@ -305,6 +306,8 @@ namespace System.Windows
             if (cc != null && cc.Content != null) yield return cc.Content;
             UserControl uc = element as UserControl;
             if (uc != null && uc.Content != null) yield return uc.Content;
+            ItemsControl ic = element as ItemsControl;
+            if (ic != null) foreach (object i in ic.Items) if (i is UIElement) yield return i;
         }
 
         public static object Find(object root, string name)

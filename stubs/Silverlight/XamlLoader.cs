@@ -60,8 +60,9 @@ namespace Silverlight
                 EventInfo ev = type.GetEvent(name);
                 if (ev != null)
                 {
-                    MethodInfo handler = component.GetType().GetMethods(Members).First(m => m.Name == a.Value && m.GetParameters().Length == 2);
-                    ev.AddEventHandler(target, Delegate.CreateDelegate(ev.EventHandlerType, component, handler));
+                    MethodInfo handler = component.GetType().GetMethods(Members | BindingFlags.Static).First(m => m.Name == a.Value && m.GetParameters().Length == 2);
+                    ev.AddEventHandler(target, handler.IsStatic ? Delegate.CreateDelegate(ev.EventHandlerType, handler)
+                        : Delegate.CreateDelegate(ev.EventHandlerType, component, handler));
                     continue;
                 }
                 PropertyInfo p = type.GetProperty(name, Members);
@@ -158,6 +159,7 @@ namespace Silverlight
             if (type == typeof(Color)) return Colors.Parse(text);
             if (typeof(Brush).IsAssignableFrom(type)) return new SolidColorBrush(Colors.Parse(text));
             if (type == typeof(Cursor)) return typeof(Cursors).GetField(text).GetValue(null);
+            if (type == typeof(ImageSource)) return new System.Windows.Media.Imaging.BitmapImage(new Uri(text, UriKind.RelativeOrAbsolute));
             double[] n = text == "Auto" || text.EndsWith("*") ? null
                 : text.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(x => double.Parse(x, inv)).ToArray();
             if (type == typeof(GridLength))

@@ -117,6 +117,11 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
             return this.veldeVioSession.IsReady;
         }
 
+        public bool IsConnectedMedia
+        {
+            get { return vnpMediaSession != null && vnpMediaSession.IsConnected; }
+        }
+
         public void SendFirmwareFile(FileStream fs)
         {
             this.veldeVioSession.Send(fs);

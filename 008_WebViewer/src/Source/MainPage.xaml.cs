@@ -10,12 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using VNP.Media;
-using VNP.Streamer;
-using VNP.Media.AAC;
-using VNP.Media.G711;
-using VNP.Media.MP4;
-using VNP.Media.MP4.Demuxer;
 
 using System.Windows.Browser;
 using System.Windows.Threading;

@@ -15,7 +15,6 @@ using System.IO.IsolatedStorage;
 
 using SELRELIA.DRAMEREL.VNPStreamer;
 using SELRELIA.DRAMEREL.VNPMedia;
-using SELRELIA.DRAMEREL.VNPMedia.Media.Transforms.Video;
 using System.Windows.Messaging;
 
 namespace WebViewer
@@ -49,6 +48,8 @@ namespace WebViewer
             RETAIN,
             ZOOMWIDEN,
             ABANDONED_DETECT,
+            DIGIZOOM,
+            MONITORING,
             MAX
         };
 
@@ -156,7 +157,7 @@ namespace WebViewer
         private Rectangle _eventrect;
 
         CaptureSource _captureSource;
-        AudioCaptureSink _audioSink;
+        EvtaFen.Audio.Devices.PCMAudioSink _audioSink;
 
         VNPClient _VNPClient;
         VNPMediaVideoStreamSource _VNPMediaVideoSource;

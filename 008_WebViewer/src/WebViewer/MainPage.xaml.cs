@@ -7,8 +7,6 @@ using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using VNPStreamer.API;
-using VNPMedia.API;
 using System.Diagnostics;
 using System.Windows.Browser;
 

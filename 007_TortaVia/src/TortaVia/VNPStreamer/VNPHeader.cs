@@ -46,6 +46,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
     public enum CodecType:int 
     {
         NONE = 0,
+        AAC = 18,   // the playback audio the WebViewer asks for; no VNP frame of this code carries it
         H264 = 7,
         MPEG4 = 3,
         MJPEG = 2,

@@ -6,14 +6,11 @@ using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using VNPStreamer;
 using System.Xml;
 using System.IO;
 using System.Text;
 using System.Collections.Generic;
 using System.Windows.Browser;
-using VNPMedia.Plugin.Codec.STREAMER;
-using VNPPlayer;
 
 namespace WebViewer
 {

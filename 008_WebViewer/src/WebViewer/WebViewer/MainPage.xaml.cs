@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Browser;
-using VNPStreamer;
 namespace WebViewer
 {
     public partial class MainPage : UserControl

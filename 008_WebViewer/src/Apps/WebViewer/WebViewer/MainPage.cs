@@ -481,7 +481,7 @@ namespace WebViewer
         private void StartLivePlay()
         {
             TemperatureDisplay.Visibility = Visibility.Collapsed;
-            if (_videoCodecType == SELRELIA.DRAMEREL.VNPStreamer.CodecType.Unknown)
+            if (_videoCodecType == SELRELIA.DRAMEREL.VNPStreamer.CodecType.NONE)
             {
                 MessageBox.Show(WebViewer.Resources.Strings.FAILURE);
                 Debug.WriteLine("StopPlay() : 5");
@@ -544,10 +544,9 @@ namespace WebViewer
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += delegate(object s, DoWorkEventArgs e)
             {
-                _VNPClient.Start((int)SELRELIA.DRAMEREL.VNPStreamer.StreamType.Video | ((_audioCodecType == SELRELIA.DRAMEREL.VNPStreamer.CodecType.Unknown) ? 0 : (int)SELRELIA.DRAMEREL.VNPStreamer.StreamType.Audio), _ipAddress, _devicePort, _profileID, _username, _password, null);
+                _VNPClient.Start((int)SELRELIA.DRAMEREL.VNPStreamer.MediaRequestMode.VIDEO | ((_audioCodecType == SELRELIA.DRAMEREL.VNPStreamer.CodecType.NONE) ? 0 : (int)SELRELIA.DRAMEREL.VNPStreamer.MediaRequestMode.LISTEN), _ipAddress, _devicePort, _profileID, _username, _password);
                 Debug.WriteLine("CONNNECT OK.....");
             };
-            bw.RunWorkerAsync();
 
             bw.RunWorkerCompleted += delegate(object s, RunWorkerCompletedEventArgs e)
             {
@@ -582,7 +581,7 @@ namespace WebViewer
                         HtmlPage.Window.Invoke("Refresh", "");
                     }
 
-                    if (_videoCodecType == SELRELIA.DRAMEREL.VNPStreamer.CodecType.JPEG)
+                    if (_videoCodecType == SELRELIA.DRAMEREL.VNPStreamer.CodecType.MJPEG)
                     {
                         VNPViewer.Visibility = Visibility.Collapsed;
                         VNPJpgViewer.Visibility = Visibility.Visible;
@@ -600,13 +599,14 @@ namespace WebViewer
                     }
                 }
             };
+            bw.RunWorkerAsync();
         }
 
         private void PauseLivePlay()
         {
             this.Dispatcher.BeginInvoke(() =>
             {
-                _VNPClient.Pause();
+                _VNPClient.MediaStop();
             });
         }
 
@@ -615,7 +615,7 @@ namespace WebViewer
             TemperatureDisplay.Visibility = Visibility.Collapsed;
             this.Dispatcher.BeginInvoke(() =>
             {
-                _VNPClient.Resume();
+                _VNPClient.ChangeProfile(1 | (_audioCodecType == SELRELIA.DRAMEREL.VNPStreamer.CodecType.NONE ? 0 : 2), _profileID);
             });
         }
 
@@ -625,7 +625,7 @@ namespace WebViewer
 
         private void StartSearch()
         {
-            if (_videoCodecType == SELRELIA.DRAMEREL.VNPStreamer.CodecType.Unknown)
+            if (_videoCodecType == SELRELIA.DRAMEREL.VNPStreamer.CodecType.NONE)
             {
                 MessageBox.Show(WebViewer.Resources.Strings.FAILURE);
                 Debug.WriteLine("StopPlay() : 9");
@@ -648,8 +648,7 @@ namespace WebViewer
             }
 
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += new DoWorkEventHandler(SearchConnThread);
-            bw.RunWorkerAsync();
+            bw.DoWork += new DoWorkEventHandler(PlaybackWorker_DoWork);
 
             bw.RunWorkerCompleted += delegate(object s, RunWorkerCompletedEventArgs e)
             {
@@ -662,7 +661,7 @@ namespace WebViewer
                     VNPSound.Play();
                 }
 
-                if (_videoCodecType == SELRELIA.DRAMEREL.VNPStreamer.CodecType.JPEG)
+                if (_videoCodecType == SELRELIA.DRAMEREL.VNPStreamer.CodecType.MJPEG)
                 {
                     VNPViewer.Visibility = Visibility.Collapsed;
                     VNPJpgViewer.Visibility = Visibility.Visible;
@@ -677,6 +676,7 @@ namespace WebViewer
                     VNPJpgViewer.Visibility = Visibility.Collapsed;
                 }
             };
+            bw.RunWorkerAsync();
         }
 
         private void StopPlay()
@@ -736,14 +736,22 @@ namespace WebViewer
         private void OnEvent(SELRELIA.DRAMEREL.VNPStreamer.EventType evtType, int alarmPort)
         {
             // DIDO, IVA, MD : alarm
-            if (evtType == SELRELIA.DRAMEREL.VNPStreamer.EventType.DIDO || evtType == SELRELIA.DRAMEREL.VNPStreamer.EventType.IVA || evtType == SELRELIA.DRAMEREL.VNPStreamer.EventType.MD
-                || evtType == SELRELIA.DRAMEREL.VNPStreamer.EventType.PRE_ALARM || evtType == SELRELIA.DRAMEREL.VNPStreamer.EventType.AUDIO_DETECTED || evtType == SELRELIA.DRAMEREL.VNPStreamer.EventType.FACE_DETECTION)
+            if (evtType == SELRELIA.DRAMEREL.VNPStreamer.EventType.EVENT_ALARM || evtType == SELRELIA.DRAMEREL.VNPStreamer.EventType.IV_RULEEVENT_START || evtType == SELRELIA.DRAMEREL.VNPStreamer.EventType.MOTION_DETECTION_START)
             {
                 if (_pageMode == PageMode.Live)
                 {
                     this.Dispatcher.BeginInvoke(() => 
                     {
                         // alarm for live image
+                        SetEventClear();
+                        _eventrect = new Rectangle();
+                        _eventrect.IsHitTestVisible = false;
+                        _eventrect.Fill = new SolidColorBrush(Colors.Transparent);
+                        _eventrect.Stroke = new SolidColorBrush(Colors.Yellow);
+                        _eventrect.StrokeThickness = 5;
+                        _eventrect.Width = Width;
+                        _eventrect.Height = Height;
+                        LayoutRoot.Children.Add(_eventrect);
                     });
                 }
             }
@@ -771,10 +779,27 @@ namespace WebViewer
             });
         }
 
+        // zoom of 1x .. 12x in the camera's units, as DrawOverlay_MouseLeftButtonUp sends it
+        static readonly int[] AREAZOOM_STEPS = { 32772, 34010, 34558, 34894, 35134, 35322, 35476, 35608, 35720, 35818, 35900, 35952 };
+
         private void OnAreazoomPositionReceived(int mode, int x, int y, int zoom)
         {
             this.Dispatcher.BeginInvoke(() =>
             {
+                // in SetAreaZoom's units: VNPClient converts those of _AZMode 0 for the camera
+                _curPan = _AZMode == 0 ? x * 0.009375 : x;
+                _curTilt = _AZMode == 0 ? y * 0.01125 - 5 : y;
+                _curZoom_org = _AZMode == 0 ? zoom + 0x8000 : zoom;
+                _curZoom = Math.Max(1, AREAZOOM_STEPS.Count(step => step <= _curZoom_org));
+                if (_isNewAreazoomRequestSent)
+                {
+                    _isNewAreazoomRequestSent = false;
+                    _nPTZindex = 0;
+                    _nStepPT[0, 0] = _curPan;
+                    _nStepPT[0, 1] = _curTilt;
+                    _nStepZ[0] = _curZoom_org;
+                }
+                DisableAreaZoomMove(false);
             });
         }
 

@@ -28,6 +28,7 @@ namespace WebViewer
             {
                 Dispatcher.BeginInvoke(() =>
                 {
+                    TimeDisplay.Text = string.Format("{0:0000}-{1:00}-{2:00} {3:00}:{4:00}:{5:00}", year, month, day, hour, minute, second);
                 });
             }
         }
@@ -54,6 +55,12 @@ namespace WebViewer
         {
             Dispatcher.BeginInvoke(() =>
             {
+                // "number:name," for each preset the camera holds
+                PresetListComboBox.Items.Clear();
+                PresetListComboBox.Items.Add(Strings.GOTO_PRESET);
+                foreach (string preset in presetList.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                    PresetListComboBox.Items.Add(Strings.PRESET + " " + preset.Replace(':', ' ').Trim());
+                PresetListComboBox.SelectedIndex = 0;
             });
         }
 
@@ -183,14 +190,14 @@ namespace WebViewer
                 }
 
             }
-            return stream.GetBuffer();
+            return stream.ToArray();
         }
         
         private void DecodeAndRenderJPEGFrame()
         {
             while (_isRunning)
             {
-                VNPMediaFrameInfo fInfo =  _VNPMediaVideoSource.GetNextVideoFrame();
+                FrameInfo fInfo =  _VNPMediaVideoSource.GetNextVideoFrame();
                 if (fInfo == null)
                 {
 
@@ -200,7 +207,7 @@ namespace WebViewer
                 {
                     try
                     {
-                        MemoryStream aa = new MemoryStream(fInfo._FrameData);
+                        MemoryStream aa = new MemoryStream(fInfo.Frame);
                         if (!reduceJpegFrame)
                             VNPJpgViewer.Source = PictureDecoder.DecodeJpeg(aa, _width, _height);
                         else
@@ -221,8 +228,8 @@ namespace WebViewer
                         if (!_VNPClient.IsConnectedMedia)
                         {
                             Debug.WriteLine("StopPlay() : 1");
+                            _VNPClient.MediaStop();
                             StopPlay();
-                            _VNPClient.ReleaseMediaSession();
                         }
                     }
 
@@ -299,7 +306,7 @@ namespace WebViewer
             if (!perm)
                 perm = CaptureDeviceConfiguration.RequestDeviceAccess();
 
-            if (_videoCodecType == CodecType.JPEG)
+            if (_videoCodecType == CodecType.MJPEG)
                 PauseLivePlay();
 
             if (perm)
@@ -326,27 +333,29 @@ namespace WebViewer
                     catch (Exception f)
                     {
                         _isFailStatus = true;
-                        if (_videoCodecType == CodecType.JPEG)
+                        if (_videoCodecType == CodecType.MJPEG)
                             ResumeLivePlay();
                         HtmlPage.Window.Alert(Strings.TXT_AUDIOCAPTUREDEVERR);
                         return false;
                     }
 
-                    _audioSink = new AudioCaptureSink();
-                    _audioSink.AudioCaptured += new AudioCaptureSink.AudioCapturedEventHandler(OnAudioCaptured);
+                    _audioSink = new EvtaFen.Audio.Devices.PCMAudioSink();
+                    _audioSink.OnData += (sink, sampleTime, duration, data) => OnAudioCaptured(data);
                     _audioSink.CaptureSource = captureSource;
                 }
 
                 _audioSink.CaptureSource.Start();
             }
-            if (_videoCodecType == CodecType.JPEG)
+            if (_videoCodecType == CodecType.MJPEG)
                 ResumeLivePlay();
             return perm;
         }
 
         void OnAudioCaptured(byte[] data)
         {
-            _VNPClient.SendTalkPacket(G711uEncoder.MuLawEncode(data));
+            EvtaFen.Audio.SpeechEncoder encoder = new EvtaFen.Audio.SpeechEncoder { Codec = EvtaFen.Audio.SpeechCodec.G711U };
+            encoder.Init();
+            _VNPClient.SendTalkPacket(encoder.Encode(data));
         }
 
         private void StopTalk()
@@ -429,7 +438,7 @@ namespace WebViewer
                     HtmlPage.Window.Invoke("Refresh", "");
                 }
 
-                if (_videoCodecType == CodecType.JPEG)
+                if (_videoCodecType == CodecType.MJPEG)
                 {
                     VNPViewer.Visibility = Visibility.Collapsed;
                     VNPJpgViewer.Visibility = Visibility.Visible;
@@ -484,7 +493,7 @@ namespace WebViewer
         }
         private void ProfileChange()
         {
-            if (_videoCodecType == CodecType.UNKNOWN)
+            if (_videoCodecType == CodecType.NONE)
             {
                 MessageBox.Show(Strings.FAILURE);
                 Debug.WriteLine("StopPlay() : 8");
@@ -502,7 +511,7 @@ namespace WebViewer
                     Application.Current.Host.InitParams["model"].Equals("SPE-400") ||
                     Application.Current.Host.InitParams["model"].Equals("SPE-100"))
                 {
-                    _VNPMediaVideoSource = new VNPMediaVideoStreamSource(_width, _height, _videoCodecType, 100, 2000000);
+                    _VNPMediaVideoSource = new VNPMediaVideoStreamSource(_width, _height, _videoCodecType, 100, 2000000, false);
                     if (!_isNoAudio)
                         _VNPMediaAudioSource = new VNPMediaAudioStreamSource(_audioCodecType, 100);
                 }
@@ -512,7 +521,7 @@ namespace WebViewer
                 }
                 else
                 {
-                    _VNPMediaVideoSource = new VNPMediaVideoStreamSource(_width, _height, _videoCodecType, 100, 1000000);
+                    _VNPMediaVideoSource = new VNPMediaVideoStreamSource(_width, _height, _videoCodecType, 100, 1000000, false);
                     if (!_isNoAudio)
                         _VNPMediaAudioSource = new VNPMediaAudioStreamSource(_audioCodecType, 100);
                 }
@@ -543,7 +552,7 @@ namespace WebViewer
                 VNPSound.SetSource(_VNPMediaAudioSource);
                 VNPSound.Play();
             }
-            if (_videoCodecType == CodecType.JPEG)
+            if (_videoCodecType == CodecType.MJPEG)
             {
                 VNPViewer.Visibility = Visibility.Collapsed;
                 VNPJpgViewer.Visibility = Visibility.Visible;

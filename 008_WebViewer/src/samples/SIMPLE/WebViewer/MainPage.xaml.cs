@@ -10,8 +10,6 @@ namespace WebViewer
     using System.Windows.Controls.Primitives;
     using System.Windows.Threading;
     using System.Windows.Browser;
-    using VNP.Media.SilverlightMediaFramework.Plugins.Primitives;
-    using VNP.Media.SilverlightMediaFramework.Core.Media;
 
     public partial class MainPage : UserControl
     {

@@ -1,5 +1,6 @@
 using EvtaFen.Diagnostics;
 using System.Windows;
+using System.Windows.Media;
 namespace EvtaFen.Audio.Devices
 {
     public class PCMAudioSink : AudioSink

@@ -468,8 +468,8 @@ namespace WebViewer
 
             _VNPMediaVideoSource.OnError -= VNPClient_OnError;
 
-            PauseLivePlay();
-            ResumeLivePlay();
+            ProfileChange_ParseOnly();
+            ProfileChange();
         }
 
         [ScriptableMember]
