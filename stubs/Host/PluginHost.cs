@@ -104,6 +104,12 @@ namespace Host
                 HostHooks.Mouse(e, MouseCommands[verb], p, verb == "wheel" ? (int)n[n.Length - 1] : 0);
             }
             else if (verb == "show") HostHooks.Print(Show(words[1]));
+            else if (verb == "message")
+            {
+                if (!HostHooks.SendMessage(words[1], words[2])) HostHooks.Print("Error: no receiver " + words[1]);
+            }
+            else if (verb == "capture") HostHooks.Print("Captured: " + HostHooks.Capture(System.IO.File.ReadAllBytes(words[1])));
+            else if (verb == "escape") _app.Host.Content.IsFullScreen = false;
             else HostHooks.Print("Error: unknown command " + verb);
             return result;
         }
@@ -125,7 +131,7 @@ namespace Host
         {
             UIElement e = Find(reference);
             StringBuilder sb = new StringBuilder(e.GetType().Name + " " + reference + ":");
-            foreach (string name in new[] { "Visibility", "Opacity", "Width", "Height", "IsEnabled", "Text", "Content", "Fill", "Stroke", "Tag", "Cursor" })
+            foreach (string name in new[] { "Visibility", "Opacity", "Width", "Height", "IsEnabled", "Text", "Content", "Fill", "Stroke", "Tag", "Cursor", "Source", "Volume" })
             {
                 PropertyInfo p = e.GetType().GetProperty(name);
                 object v = p == null ? null : p.GetValue(e);
