@@ -138,6 +138,9 @@ namespace Host
                 if (v != null && !(v is double && double.IsNaN((double)v))) sb.Append(" " + name + "=" + System.Convert.ToString(v, CultureInfo.InvariantCulture));
             }
             if (e is Panel) sb.Append(" Children=" + ((Panel)e).Children.Count);
+            MediaElement m = e as MediaElement;
+            if (m != null) sb.Append(" VideoSamples=" + m.SampleCount(System.Windows.Media.MediaStreamType.Video) + " AudioSamples=" + m.SampleCount(System.Windows.Media.MediaStreamType.Audio));
+            if (e is ItemsControl) sb.Append(" Items=" + string.Join("|", ((ItemsControl)e).Items));
             return sb.ToString();
         }
 

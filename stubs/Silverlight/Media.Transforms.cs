@@ -12,7 +12,7 @@ namespace System.Windows.Media
     [ContentProperty("Children")]
     public sealed class TransformGroup : Transform
     {
-        public TransformCollection Children { get; set; } = new TransformCollection();
+        public TransformCollection Children { get; } = new TransformCollection();
     }
 
     public sealed class ScaleTransform : Transform
@@ -46,7 +46,7 @@ namespace System.Windows.Media
     [ContentProperty("Children")]
     public sealed class GeometryGroup : Geometry
     {
-        public GeometryCollection Children { get; set; } = new GeometryCollection();
+        public GeometryCollection Children { get; } = new GeometryCollection();
     }
 
     public sealed class LineGeometry : Geometry
@@ -60,7 +60,7 @@ namespace System.Windows.Media
     [ContentProperty("Figures")]
     public sealed class PathGeometry : Geometry
     {
-        public PathFigureCollection Figures { get; set; } = new PathFigureCollection();
+        public PathFigureCollection Figures { get; } = new PathFigureCollection();
     }
 
     public abstract class PathSegment : DependencyObject { }
@@ -71,7 +71,7 @@ namespace System.Windows.Media
     public sealed class PathFigure : DependencyObject
     {
         public Point StartPoint { get; set; }
-        public PathSegmentCollection Segments { get; set; } = new PathSegmentCollection();
+        public PathSegmentCollection Segments { get; } = new PathSegmentCollection();
         public bool IsClosed { get; set; }
         public bool IsFilled { get; set; } = true;
     }

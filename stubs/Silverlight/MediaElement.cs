@@ -69,6 +69,13 @@ namespace System.Windows.Controls
             }
         }
 
+        // a live source has no position to keep: pausing stops asking for samples, Play asks again
+        public void Pause() { Stop(); }
+
+        // how loud the audio would play (0 .. 1), and how much the pipeline would buffer before it plays
+        public double Volume { get; set; } = 0.5;
+        public TimeSpan BufferingTime { get; set; } = TimeSpan.FromSeconds(5);
+
         // The samples of a stream type reported since SetSource, and the bytes of the last.
         public int SampleCount(MediaStreamType type)
         {

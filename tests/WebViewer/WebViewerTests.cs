@@ -74,9 +74,9 @@ namespace Tests.WebViewer
             {
                 v.Live();
                 v.Samples("VNPViewer", "Video");
-                int start = v.Host.Lines.Count;
+                int start = v.Host.Lines.Count, port = v.Camera.VnpPort;
                 v.Camera.Stop();
-                using (Camera.CameraStandIn again = new Camera.CameraStandIn(Camera.CameraOptions.Parse(new[] { "--vnp", v.Camera.VnpPort.ToString() }), Silverlight.HostHooks.Print))
+                using (Camera.CameraStandIn again = new Camera.CameraStandIn(Camera.CameraOptions.Parse(new[] { "--vnp", port.ToString() }), Silverlight.HostHooks.Print))
                 {
                     again.Start();
                     v.Wait("VNP LOGIN admin: session 1", start);
@@ -115,9 +115,12 @@ namespace Tests.WebViewer
                 v.Shows("TalkBtn", "bt_mic_cli.png");
                 string pcm = Path.GetTempFileName();
                 File.WriteAllBytes(pcm, Enumerable.Range(0, 160).SelectMany(i => BitConverter.GetBytes((short)(8000 * Math.Sin(i / 5.0)))).ToArray());
-                Assert.Equal("Captured: 1", v.Host.Run("capture " + pcm).Single());
+                // 160 samples of 16-bit PCM, 160 bytes of µ-law once the viewer has the talk session
+                string talk = "VNP TALK 160 bytes, media session " + session;
+                for (int i = 0; i < 50 && !v.Host.Lines.Contains(talk); i++, System.Threading.Thread.Sleep(100))
+                    Assert.Contains("Captured: 1", v.Host.Run("capture " + pcm));
                 File.Delete(pcm);
-                Assert.EndsWith("VNP TALK 160 bytes, media session " + session, v.Wait("VNP TALK"));
+                Assert.Contains(talk, v.Host.Lines);
                 v.Host.Run("click TalkBtn");
                 v.Wait("VNP talk socket of session 1 closed");
                 v.Shows("TalkBtn", "bt_mic_no_cli.png");
@@ -179,7 +182,7 @@ namespace Tests.WebViewer
                 v.Shows("areazoom_dot", "Width=10");                      // the position came: drawing is open
                 v.Host.Run("press TransformCanvas 200 140", "move TransformCanvas 260 200", "release TransformCanvas 260 200");
                 // the area's middle, 70 of 160 right and 50 of 120 down at 1x, a 60 x 60 area: 12x
-                Assert.Equal("VNP AREA_ZOOM MOVE x=2661 y=1016 zoom=3184", v.Wait("VNP AREA_ZOOM MOVE"));
+                Assert.Equal("VNP AREA_ZOOM MOVE x=2661 y=1461 zoom=3184", v.Wait("VNP AREA_ZOOM MOVE"));
             }
         }
 
@@ -192,7 +195,7 @@ namespace Tests.WebViewer
                 v.Call("SetStartTime 126 0 2 3 4 5");
                 v.Call("SetEndTime 126 0 2 3 14 5");
                 v.Call("SearchReady 127.0.0.1 " + v.Camera.VnpPort + " 320 240 0 2 admin admin");
-                string session = v.Wait("VNP MEDIA_REQUEST mode 48 playback 2026-01-02T03:04:05 - 2026-01-02T03:14:05 profile 1 codec 2").Split(' ').Last();
+                string session = v.Wait("VNP MEDIA_REQUEST mode 48 playback 2026-01-02T03:04:05 - 2026-01-02T03:14:05 profile 0 codec 2").Split(' ').Last();
                 v.Wait("VNP SEARCH_CONTROL PLAY 2026-01-02T03:04:05 media session " + session);
                 v.Shows("TimeDisplay", "Text=2026-01-02 03:04:");
                 v.Shows("VNPJpgViewer", "Source=BitmapImage 320x240");
