@@ -140,7 +140,7 @@ namespace Host
             if (e is Panel) sb.Append(" Children=" + ((Panel)e).Children.Count);
             MediaElement m = e as MediaElement;
             if (m != null) sb.Append(" VideoSamples=" + m.SampleCount(System.Windows.Media.MediaStreamType.Video) + " AudioSamples=" + m.SampleCount(System.Windows.Media.MediaStreamType.Audio));
-            if (e is ItemsControl) sb.Append(" Items=" + string.Join("|", ((ItemsControl)e).Items));
+            if (e is ItemsControl) sb.Append(" Items=" + string.Join("|", ((ItemsControl)e).Items.Select(i => i is ContentControl ? ((ContentControl)i).Content : i)));
             return sb.ToString();
         }
 
