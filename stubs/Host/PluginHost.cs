@@ -74,7 +74,8 @@ namespace Host
                 List<string> args = words.Skip(2).ToList();
                 if (verb == "call")
                 {
-                    MethodInfo m = obj.GetType().GetMethods().First(x => x.Name == target[1] && x.GetParameters().Length == args.Count);
+                    MethodInfo m = obj.GetType().GetMethods().FirstOrDefault(x => x.Name == target[1] && x.GetParameters().Length == args.Count);
+                    if (m == null) throw new ArgumentException(target[0] + " has no " + target[1] + " taking " + args.Count + " arguments");
                     ParameterInfo[] ps = m.GetParameters();
                     result = m.Invoke(obj, args.Select((a, i) => Convert(a, ps[i].ParameterType)).ToArray());
                     if (m.ReturnType != typeof(void)) HostHooks.Print("= " + result);
