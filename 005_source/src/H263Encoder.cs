@@ -25,21 +25,21 @@ namespace H263Codec
                 }
 
                 byte[] a = picture.PlaneY;
-                int p = (py << 4) * mbc;
+                int p = picture.PredOffsetY + (py << 4) * mbc;
                 byte[] b = picture.PlaneCb;
-                int t = (pcb << 3) * mbc;
+                int t = picture.PredOffsetCb + (pcb << 3) * mbc;
                 byte[] f = picture.PlaneCr;
-                int x = (pcr << 3) * mbc;
+                int x = picture.PredOffsetCr + (pcr << 3) * mbc;
                 Macroblock[] dt = VideoSeq.MBinfo;
                 int dx = mpr * mbc;
                 for (int id = 0; id < mpr; id = id + 1)
                 {
                     int source;
-                    if (dt[dx + id].type != MacroBlockType.Stuffing)
+                    if (dt[dx + id].type != MacroBlockType.NotCoded)
                     {
                         source = dx + id;
                     }
-                    else if (dt[dx + id - mpr].type != MacroBlockType.Stuffing)
+                    else if (dt[dx + id - mpr].type != MacroBlockType.NotCoded)
                     {
                         source = dx + id - mpr;
                     }
@@ -69,16 +69,16 @@ namespace H263Codec
                 }
 
                 byte[] a = picture.PlaneY;
-                int p = (py << 4) * mbc;
+                int p = picture.PredOffsetY + (py << 4) * mbc;
                 byte[] b = picture.PlaneCb;
-                int t = (pcb << 3) * mbc;
+                int t = picture.PredOffsetCb + (pcb << 3) * mbc;
                 byte[] f = picture.PlaneCr;
-                int x = (pcr << 3) * mbc;
+                int x = picture.PredOffsetCr + (pcr << 3) * mbc;
                 Macroblock[] dt = VideoSeq.MBinfo;
                 int dx = mpr * mbc;
                 int dy;
                 int fr;
-                if (dt[dx].type != MacroBlockType.Stuffing)
+                if (dt[dx].type != MacroBlockType.NotCoded)
                 {
                     dy = dt[dx].quant;
                     this.ApplyPredictionRow(a, p, py, dy);
@@ -89,14 +89,14 @@ namespace H263Codec
                     p = p + 16;
                     t = t + 8;
                     x = x + 8;
-                    if (dt[dx + id].type != MacroBlockType.Stuffing)
+                    if (dt[dx + id].type != MacroBlockType.NotCoded)
                     {
                         dy = dt[dx + id].quant;
                         fr = (header.oppmodes.modQuant != 0) ? quantTable[dy] : dy;
                         this.CopyInterBlocks(a, p, py, b, t, pcb, f, x, pcr, dy, fr);
                         this.ApplyPredictionRow(a, p, py, dy);
                     }
-                    else if (dt[dx + id - 1].type != MacroBlockType.Stuffing)
+                    else if (dt[dx + id - 1].type != MacroBlockType.NotCoded)
                     {
                         dy = dt[dx + id - 1].quant;
                         fr = (header.oppmodes.modQuant != 0) ? quantTable[dy] : dy;
@@ -130,11 +130,11 @@ namespace H263Codec
             for (mbc = 1; mbc < mpc; mbc = mbc + 1)
             {
                 a = picture.PlaneY;
-                p = (py << 4) * mbc;
+                p = picture.PredOffsetY + (py << 4) * mbc;
                 b = picture.PlaneCb;
-                t = (pcb << 3) * mbc;
+                t = picture.PredOffsetCb + (pcb << 3) * mbc;
                 f = picture.PlaneCr;
-                x = (pcr << 3) * mbc;
+                x = picture.PredOffsetCr + (pcr << 3) * mbc;
                 dt = VideoSeq.MBinfo;
                 dx = mpr * mbc;
                 if (VideoSeq.GOBboundary[mbc] <= 0)
@@ -175,11 +175,11 @@ namespace H263Codec
             }
 
             a = picture.PlaneY;
-            p = (py << 4) * (mpc - 1);
+            p = picture.PredOffsetY + (py << 4) * (mpc - 1);
             b = picture.PlaneCb;
-            t = (pcb << 3) * (mpc - 1);
+            t = picture.PredOffsetCb + (pcb << 3) * (mpc - 1);
             f = picture.PlaneCr;
-            x = (pcr << 3) * (mpc - 1);
+            x = picture.PredOffsetCr + (pcr << 3) * (mpc - 1);
             dt = VideoSeq.MBinfo;
             dx = mpr * (mpc - 1);
             dy = dt[dx].quant;
@@ -340,15 +340,15 @@ namespace H263Codec
             byte[] py = source.PlaneY;
             byte[] pcb = source.PlaneCb;
             byte[] pcr = source.PlaneCr;
-            int vpy = (row * y + column) * 16;
-            int vpcb = (row * z + column) * 8;
-            int vpcr = (row * a + column) * 8;
+            int vpy = source.PredOffsetY + (row * y + column) * 16;
+            int vpcb = source.PredOffsetCb + (row * z + column) * 8;
+            int vpcr = source.PredOffsetCr + (row * a + column) * 8;
             byte[] py2 = target.PlaneY;
-            int vpy2 = (row * b + column) * 16;
+            int vpy2 = target.PredOffsetY + (row * b + column) * 16;
             byte[] pcb2 = target.PlaneCb;
-            int vpcb2 = (row * p + column) * 8;
+            int vpcb2 = target.PredOffsetCb + (row * p + column) * 8;
             byte[] pcr2 = target.PlaneCr;
-            int vpcr2 = (row * t + column) * 8;
+            int vpcr2 = target.PredOffsetCr + (row * t + column) * 8;
             int mbc;
             for (mbc = row * mbPerRow + column; mbc < row * mbPerRow + column + count; mbc = mbc + 1)
             {
@@ -470,17 +470,17 @@ namespace H263Codec
 
             if (VideoSeq.VideoPicture.oppmodes.altInterVLC != 0)
             {
-                if (this.ReadAltInterCoefficients(block, blockOffset + 64, ref a, b, VlcSelectorA) != OkResult
-                    && ReadCoefficients(block, blockOffset + 64, ref a, 1, b, VlcSelectorA) != OkResult)
+                if (this.DecodeAltInterCoefficients(block, blockOffset + 64, ref a, b, VlcSelectorA) != OkResult
+                    && DecodeAltInterCoefficientsEscape(block, blockOffset + 64, ref a, 1, b, VlcSelectorA) != OkResult)
                 {
                     this.ReportError(StringDecoder.Decode(289419367));
                     return;
                 }
 
-                this.DequantizeBlock(block, blockOffset + 64, a, quant, b);
-                this.InverseScanBlock(block, blockOffset + 64, block, blockOffset, a, VlcSelectorB);
+                this.DequantizeCoefficients(block, blockOffset + 64, a, quant, b);
+                this.ScatterCoefficients(block, blockOffset + 64, block, blockOffset, a, VlcSelectorB);
             }
-            else if (ReadCoefficients(block, blockOffset, ref a, quant, b) != OkResult)
+            else if (DecodeInterCoefficients(block, blockOffset, ref a, quant, b) != OkResult)
             {
                 this.ReportError(BoxWriter.GetString(289419368));
                 return;
@@ -492,7 +492,7 @@ namespace H263Codec
             }
             else
             {
-                this.InverseTransform(block, blockOffset);
+                this.InverseTransformFull(block, blockOffset);
             }
 
             PredictChromaFromResidual(dest, destOffset, stride, block, blockOffset, reference, refOffset, stride, vector, mode);

@@ -5,3 +5,5 @@ namespace System.Windows.Ink { internal static class NamespaceMarker { } }
 namespace System.Windows.Media.Animation { internal static class NamespaceMarker { } }
 
 namespace System.Windows.Controls.Primitives { internal static class NamespaceMarker { } }
+
+namespace System.Windows.Documents { internal static class NamespaceMarker { } }

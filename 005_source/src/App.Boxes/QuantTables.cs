@@ -3,7 +3,7 @@ namespace App.Boxes
     /// <summary>
     /// Writes H.263 transform coefficients (TCOEF): each (LAST, RUN, LEVEL) event as its variable length code and
     /// sign, or as ESCAPE with LAST, RUN and an 8-bit LEVEL (with modified quantisation, Annex T, a LEVEL beyond
-    /// ±127 as -128 followed by an 11-bit extended level).
+    /// ±127 as -128 followed by an 11-bit extended level); and reads them back (DecodeCoefficient).
     /// </summary>
     internal sealed class QuantTables
     {
@@ -92,6 +92,71 @@ namespace App.Boxes
             {
                 stream.PutBits(level & 255, 8);
             }
+        }
+
+        /// <summary>
+        /// Reads one event with the TCOEF table (<paramref name="intraTable"/> 0) or the INTRA TCOEF table of
+        /// Annex I (1). Returns false where no code matches or the escaped LEVEL is one H.263 does not allow.
+        /// </summary>
+        public bool DecodeCoefficient(App.Compression.Motion.BitReader stream, int intraTable, int modQuant, ref int run, ref int level, ref int last)
+        {
+            int[] lookup = intraTable != 0 ? IntraLookup : TcoefLookup;
+            uint bits = stream.PeekBits(LookupBits);
+            if ((bits >> (LookupBits - EscapeLength)) == EscapeCode)
+            {
+                stream.SkipBits(EscapeLength);
+                last = (int)stream.GetBits(1);
+                run = (int)stream.GetBits(6);
+                level = (sbyte)stream.GetBits(8);
+                if (level == -128 && modQuant != 0)
+                {
+                    int low = (int)stream.GetBits(5);
+                    level = (((int)stream.GetBits(6) << 5) | low) << 21 >> 21;
+                }
+                return level != 0 && level != -128;
+            }
+            int entry = lookup[bits];
+            if (entry < 0)
+            {
+                return false;
+            }
+            stream.SkipBits((entry & 15) + 1);
+            int magnitude = (entry >> 4) & 63;
+            run = (entry >> 10) & 63;
+            last = entry >> 16;
+            level = (bits >> (LookupBits - 1 - (entry & 15)) & 1) != 0 ? -magnitude : magnitude;
+            return true;
+        }
+
+        const int LookupBits = 13; /* the longest code and its sign */
+        static readonly int[] TcoefLookup = Lookup(TcoefCodes, TcoefLevels);
+        static readonly int[] IntraLookup = Lookup(IntraTcoefCodes, IntraTcoefLevels);
+
+        // Each code, with any bits after it, to its length | |LEVEL| << 4 | RUN << 10 | LAST << 16.
+        static int[] Lookup(int[] codes, int[][] levels)
+        {
+            int[] lookup = new int[1 << LookupBits];
+            for (int i = 0; i < lookup.Length; i++)
+            {
+                lookup[i] = -1;
+            }
+            int index = 0;
+            for (int last = 0; last < 2; last++)
+            {
+                for (int run = 0; run < levels[last].Length; run++)
+                {
+                    for (int magnitude = 1; magnitude <= levels[last][run]; magnitude++, index++)
+                    {
+                        int length = codes[2 * index + 1];
+                        int first = codes[2 * index] << (LookupBits - length);
+                        for (int i = 0; i < 1 << (LookupBits - length); i++)
+                        {
+                            lookup[first + i] = length | magnitude << 4 | run << 10 | last << 16;
+                        }
+                    }
+                }
+            }
+            return lookup;
         }
 
         static int Sum(int[] values, int count)

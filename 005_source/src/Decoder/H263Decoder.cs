@@ -85,7 +85,7 @@ namespace H263Codec
                         mbIndex = mbRow * mbPerRow;
                         FillBytes2((byte)127, VideoSeq.GOBboundary, gobIndex * rowsPerGob, (picture.GobNumber - gobIndex) * rowsPerGob);
                         gobIndex = picture.GobNumber;
-                        VideoSeq.GOBboundary[gobIndex * rowsPerGob] = 1;
+                        VideoSeq.GOBboundary[gobIndex * rowsPerGob] = picture.oppmodes.ISD;
                     }
                 }
                 this.CapReferenceToLimit(ref rowsPerGob, mbPerCol - gobIndex * rowsPerGob);
@@ -137,7 +137,7 @@ namespace H263Codec
                         {
                             if (picture.oppmodes.modQuant != 0)
                             {
-                                chromaQuant = this.ReadModifiedQuantizer();
+                                chromaQuant = this.ReadDquant();
                             }
                             else
                             {

@@ -258,6 +258,7 @@ namespace H263Codec
             {
                 this.streamInfo = streamParams;
                 streamParams.m_pData = new PictureData();
+                VideoSeq = new VideoSequence(streamParams.Width, streamParams.Height);
                 if (streamParams.framerate <= 0)
                 {
                     int interval;
@@ -273,7 +274,6 @@ namespace H263Codec
                     streamInfo.framerate = (long)VideoSeq.picture_time_increment_resolution / (long)interval;
                 }
 
-                VideoSeq = new VideoSequence(streamParams.Width, streamParams.Height);
                 VideoSeq.VideoPicture.width = streamParams.Width;
                 VideoSeq.VideoPicture.Height = streamParams.Height;
 
@@ -315,7 +315,7 @@ namespace H263Codec
             }
             if (BitStream.GetBytesLeft() != 0)
             {
-                BitStream.SkipBits(8);
+                BitStream.SetBitsLeft(8);
             }
             if (sequenceStarted == false)
             {
@@ -815,7 +815,7 @@ namespace H263Codec
             if (BitStream.GetBitsInByte() != 8)
             {
                 BitStream.Seek(BitStream.GetPosition() + 1);
-                BitStream.SkipBits(8);
+                BitStream.SetBitsLeft(8);
             }
             if (this.ParsePictureStart() != 0)
             {

@@ -138,7 +138,7 @@ namespace H263Codec
                         int notCoded;
                         do
                         {
-                            notCoded = (int)BitStream.ႠႳ();
+                            notCoded = (int)BitStream.GetBit();
                             if (notCoded != 0)
                             {
                                 break;
@@ -192,11 +192,11 @@ namespace H263Codec
                             {
                                 if (pic.oppmodes.modQuant != 0)
                                 {
-                                    QUANT = Ⴍ();
+                                    QUANT = ReadDquant();
                                 }
                                 else
                                 {
-                                    Ⴓ(ref pic.PicQuant);
+                                    ReadQuantizerDelta(ref pic.PicQuant);
                                     QUANT = pic.PicQuant;
                                 }
                                 GQUANT = pic.PicQuant;
@@ -226,7 +226,7 @@ namespace H263Codec
                                 }
                                 if (status != SuccessCode)
                                 {
-                                    Ⴃ(App.Metadata.Names.TextDecoder.DecodeText(289419370));
+                                    ReportError(App.Metadata.Names.TextDecoder.DecodeText(289419370));
                                     return ErrorCode;
                                 }
                             }

@@ -12,5 +12,11 @@ namespace MediaCodec.MotionCore
         {
             dx = dy = 0;
         }
+
+        public void Set(int x, int y)
+        {
+            dx = (short)x;
+            dy = (short)y;
+        }
     }
 }

@@ -34,5 +34,50 @@ namespace MediaCodec.MotionCore
 
         public int ModuloBaseTimer;
         public int pic_time_increment;
+
+        /// <summary>The decoder's view of the header: the optional modes of OPPTYPE (oppmodes) and MPPTYPE/PTYPE
+        /// (Modes), the source format, the size and its macroblocks and GOBs, and the other fields of the picture and
+        /// GOB layers as read (5.1, 5.2).</summary>
+        public H263Codec2.H263Options oppmodes = new H263Codec2.H263Options();
+        public H263Codec2.H263ModeFlags Modes = new H263Codec2.H263ModeFlags();
+        public H263Codec2.PictureParams Format = new H263Codec2.PictureParams();
+        public int width;
+        public int Height;
+        public int MacroBlockPerRow;
+        public int MacroBlockPerCol;
+        public int RowsPerGOB;
+        public int plusptype;
+        public int ufep;
+        public int rtype;
+        public uint sorenson_format;
+        public int CPM;
+        public int PSBI;
+        public int GSBI;
+        public int GFID;
+        public int DbQuant;
+        public int prev_temporal_reference;
+        public int temporal_reference_B;
+        public int prev_PCF;
+        public int ClockConversionCode;
+        public int ClockDivisor;
+        public int prev_clock_conversion_code;
+        public int prev_clock_divisor;
+        public int split_screen_indicator;
+        public int DocumentCameraIndicator;
+        public int FullPictureFreezeRelease;
+        public int unlimited_UMV;
+        public int sliceSubmodes;
+        public int RPSflags;
+        public int pred_temp_ref;
+        public int EnhancementLayerNumber;
+        public int ref_layer_num;
+
+        /// <summary>Reference picture resampling (Annex P): warping parameters, their accuracy (wda), the fill mode
+        /// and colour, and whether the reference is resampled for a change of size alone.</summary>
+        public MotionVector[] warpParams = { new MotionVector(), new MotionVector(), new MotionVector(), new MotionVector() };
+        public int wda;
+        public int FillMode;
+        public int[] FillColor = new int[3];
+        public int ImplicitResample;
     }
 }

@@ -35,5 +35,18 @@ namespace Model
         public int calcPSNR;
         public int bsBuffSize;
         public byte[] bsBuffer;
+
+        /// <summary>What the decoder (H263Codec.H263Decoder) learns of the stream: the picture it was handed last,
+        /// flags (4: pictures come out one late, as B pictures need), the kind of stream (9: Sorenson/FLV), aspect
+        /// ratio, duration and the rest of the stream description.</summary>
+        public H263Codec2.PictureData m_pData;
+        public int lFlags;
+        public int stream_type;
+        public int stream_subtype;
+        public int streamPID;
+        public int aspect_ratio_width;
+        public int aspect_ratio_height;
+        public int interlace_type;
+        public long duration;
     }
 }

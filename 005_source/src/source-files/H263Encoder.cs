@@ -192,7 +192,7 @@ namespace H263Codec
                 rightVectors = vectors;
                 rightShift = 1;
             }
-            else if ((macroblocks[index + 1].type & Model.MacroBlockType.ModeMask) == Model.MacroBlockType.IntraMode)
+            else if (macroblocks[index + 1].type == Model.MacroBlockType.Intra || macroblocks[index + 1].type == Model.MacroBlockType.IntraQ)
             {
                 rightVectors = vectors;
                 rightShift = 1;
@@ -208,7 +208,7 @@ namespace H263Codec
                 leftVectors = vectors;
                 leftShift = -1;
             }
-            else if ((macroblocks[index - 1].type & Model.MacroBlockType.ModeMask) == Model.MacroBlockType.IntraMode)
+            else if (macroblocks[index - 1].type == Model.MacroBlockType.Intra || macroblocks[index - 1].type == Model.MacroBlockType.IntraQ)
             {
                 leftVectors = vectors;
                 leftShift = -1;
@@ -224,7 +224,7 @@ namespace H263Codec
                 aboveVectors = vectors;
                 aboveShift = -2;
             }
-            else if ((macroblocks[index - perRow].type & Model.MacroBlockType.ModeMask) == Model.MacroBlockType.IntraMode)
+            else if (macroblocks[index - perRow].type == Model.MacroBlockType.Intra || macroblocks[index - perRow].type == Model.MacroBlockType.IntraQ)
             {
                 aboveVectors = vectors;
                 aboveShift = -2;

@@ -101,7 +101,7 @@ namespace H263Codec2 {
     /// <summary>
     /// Base video frame.
     /// </summary>
-    internal sealed class Picture {
+    internal sealed partial class Picture {
         
         public long Time;
         

@@ -521,5 +521,27 @@ namespace H263Codec
 			}
 			return value;
 		}
+		/// <summary>Table J.2: strength of the deblocking filter (Annex J) by QUANT.</summary>
+		protected static int[] DeblockStrength = { 0, 1, 1, 2, 2, 3, 3, 4, 4, 4, 5, 5, 6, 6, 7, 7, 7, 8, 8, 8, 9, 9, 9, 10, 10, 10, 11, 11, 11, 12, 12, 12 };
+		/// <summary>
+		/// The Annex J filter on the 8 sample positions of one block edge: A B | C D across the edge, C at offset.
+		/// </summary>
+		protected void FilterEdge(byte[] plane, int offset, int across, int along, int strength)
+		{
+			for (int i = 0; i < 8; i++, offset += along)
+			{
+				int a = plane[offset - 2 * across];
+				int b = plane[offset - across];
+				int c = plane[offset];
+				int d = plane[offset + across];
+				int delta = (a - 4 * b + 4 * c - d) / 8;
+				int d1 = Absolute(delta) >= 2 * strength ? 0 : Absolute(delta) >= strength ? (delta > 0 ? 2 * strength - delta : -2 * strength - delta) : delta;
+				int d2 = ClampIntoRange((a - d) / 4, -(Absolute(d1) >> 1), Absolute(d1) >> 1);
+				plane[offset - 2 * across] = (byte)(a - d2);
+				plane[offset - across] = (byte)ClipToByte(b + d1);
+				plane[offset] = (byte)ClipToByte(c - d1);
+				plane[offset + across] = (byte)(d + d2);
+			}
+		}
 	}
 }

@@ -279,7 +279,7 @@ namespace H263Codec
                     {
                         layer.l_Frame = baseReference;
                     }
-                    status = DecodeEnhancementPicture(layer);
+                    status = DecodeInterFrame(layer);
                     ExtendBorders(layer.c_Frame);
                     layer.c_Frame.Type = header.picture_coding_type;
                     layer.c_Frame.Time = time;
@@ -368,7 +368,7 @@ namespace H263Codec
             else
             {
                 BitStream.SkipBits(9);
-                code = BitStream.ReadBits(4);
+                code = BitStream.PeekBits(4);
                 if (code < 8u)
                 {
                     ReportError(StringTable.GetString(289419373));
