@@ -100,6 +100,12 @@ namespace H263Codec
 
         private byte[] ConvertToYv12()
         {
+            if (h263_out.GetErrorFlag() == 1)
+            {
+                this.Swap<Picture>(ref VideoSeq.cFrame, ref VideoSeq.rFrame);
+                return null;
+            }
+
             Picture frame = VideoSeq.vFrame;
             int width = frame.Width;
             int height = frame.Height;

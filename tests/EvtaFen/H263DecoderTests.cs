@@ -1,0 +1,124 @@
+using System;
+using System.Reflection;
+using App.Compression.Motion;
+using Xunit;
+
+namespace Tests.EvtaFen
+{
+    public class H263DecoderTests
+    {
+        const int Width = 176;
+        const int Height = 144;
+        const int Luma = Width * Height;
+
+        // QCIF in YV12, V 180, U 100; luma flat 100 left of x = 80 and a gradient right of it, or a texture with a
+        // bright square at `shift`
+        static byte[] Frame(int shift, bool flat = false)
+        {
+            byte[] frame = new byte[Luma * 3 / 2];
+            for (int y = 0; y < Height; y++)
+                for (int x = 0; x < Width; x++)
+                    frame[y * Width + x] = (byte)(flat ? (x < 80 ? 100 : 30 + (x + y) / 2)
+                        : x >= 60 + shift && x < 100 + shift && y >= 40 && y < 80 ? 220 : 30 + (x * 3 + y * 2) % 97);
+            Array.Fill(frame, (byte)180, Luma, Luma / 4);
+            Array.Fill(frame, (byte)100, Luma * 5 / 4, Luma / 4);
+            return frame;
+        }
+
+        // The default encoder: quantiser 7, GOB headers, deblocking filter (PLUSPTYPE)
+        static H263Encoder Encoder()
+        {
+            H263Encoder encoder = new H263Encoder();
+            encoder.Minimum(Width, Height);
+            encoder.HalveKeepingLowBit(64000);
+            encoder.SetFrameRate(15);
+            encoder.SetIPicDistance(10);
+            Assert.True(encoder.Configure());
+            return encoder;
+        }
+
+        // What the encoder keeps as the reference (its reconstruction of the last picture), in YV12
+        static byte[] Reconstruction(H263Encoder encoder)
+        {
+            H263Codec2.Picture picture = ((H263Codec2.Picture[])typeof(H263Encoder)
+                .GetField("blockBuffers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(encoder))[1];
+            int stride = (picture.MbPerRow + 2) * 16; // a macroblock of border each side
+            byte[] frame = new byte[Luma * 3 / 2];
+            for (int y = 0; y < Height; y++)
+                Array.Copy(picture.PlaneY, picture.PredOffsetY + y * stride, frame, y * Width, Width);
+            for (int y = 0; y < Height / 2; y++)
+            {
+                Array.Copy(picture.PlaneCr, picture.PredOffsetCr + y * stride / 2, frame, Luma + y * Width / 2, Width / 2);
+                Array.Copy(picture.PlaneCb, picture.PredOffsetCb + y * stride / 2, frame, Luma * 5 / 4 + y * Width / 2, Width / 2);
+            }
+            return frame;
+        }
+
+        [Fact]
+        public void IPictureGivesBackTheFrameWithinTheQuantiserError()
+        {
+            byte[] frame = Frame(0, true);
+            byte[] decoded = new H263Codec.H263Decoder().Decode(Encoder().EncodePicture(frame));
+
+            Assert.Equal(Luma * 3 / 2, decoded.Length);
+            // the flat blocks away from the edge of the gradient come back as they were, V then U
+            for (int y = 0; y < Height; y++)
+                for (int x = 0; x < 64; x++)
+                    Assert.Equal(100, decoded[y * Width + x]);
+            Assert.All(decoded[Luma..(Luma * 5 / 4)], v => Assert.Equal(180, v));
+            Assert.All(decoded[(Luma * 5 / 4)..], u => Assert.Equal(100, u));
+
+            double error = 0;
+            for (int i = 0; i < Luma; i++)
+                error += (decoded[i] - frame[i]) * (decoded[i] - frame[i]);
+            Assert.True(10 * Math.Log10(255.0 * 255.0 * Luma / error) > 35, "Y PSNR");
+        }
+
+        [Fact]
+        public void PPicturesDecodeToTheEncodersReconstruction()
+        {
+            H263Encoder encoder = Encoder();
+            H263Codec.H263Decoder decoder = new H263Codec.H263Decoder();
+            for (int i = 0; i < 4; i++)
+            {
+                byte[] decoded = decoder.Decode(encoder.EncodePicture(Frame(3 * i)));
+                Assert.Equal(i == 0 ? Model.PictureType.IPicture : Model.PictureType.PPicture, decoder.VideoSeq.VideoPicture.picture_coding_type);
+                Assert.Equal(Reconstruction(encoder), decoded);
+            }
+            Assert.Contains(decoder.VideoSeq.MBinfo, mb => mb.mv[0].dx != 0); // the square was followed
+        }
+
+        [Fact]
+        public void Rgb24OutputIsBgrOfEachSample()
+        {
+            H263Codec.H263Decoder decoder = new H263Codec.H263Decoder();
+            decoder.outputFormat = global::EvtaFen.Video.OutputProviderFormat.RGB24;
+            byte[] rgb = decoder.Decode(Encoder().EncodePicture(Frame(0, true)));
+
+            Assert.Equal(Luma * 3, rgb.Length);
+            // Y 100, Cb 100, Cr 180 (ITU-R BT.601) in the flat part, first and last row
+            Assert.Equal(new byte[] { 37, 76, 190 }, rgb[0..3]);
+            Assert.Equal(new byte[] { 37, 76, 190 }, rgb[((Height - 1) * Width * 3 + 60)..((Height - 1) * Width * 3 + 63)]);
+        }
+
+        [Fact]
+        public void TruncatedOrCorruptPictureIsReportedAndTheStreamGoesOn()
+        {
+            H263Encoder encoder = Encoder();
+            byte[] first = encoder.EncodePicture(Frame(0));
+            byte[] second = encoder.EncodePicture(Frame(3));
+            H263Codec.H263Decoder decoder = new H263Codec.H263Decoder();
+
+            Assert.Null(decoder.Decode(first[..(first.Length / 2)]));
+            Assert.Equal(1, decoder.h263_out.GetErrorFlag());
+            Assert.Null(decoder.Decode(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 })); // no picture start code
+            Assert.Equal(1, decoder.h263_out.GetErrorFlag());
+
+            Assert.NotNull(decoder.Decode(first));
+            byte[] corrupt = (byte[])second.Clone();
+            Array.Fill(corrupt, (byte)0xff, 8, corrupt.Length - 8);
+            Assert.Null(decoder.Decode(corrupt));
+            Assert.Equal(Reconstruction(encoder), decoder.Decode(second)); // predicted from the first picture still
+        }
+    }
+}
