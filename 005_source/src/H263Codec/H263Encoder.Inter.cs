@@ -126,7 +126,7 @@ namespace H263Codec
 
         /// <summary>Predicts the vector of a macroblock with one vector (the median of those of the blocks left,
         /// above and above right; 6.1.1) and adds the motion vector data read.</summary>
-        private int PredictMotionVector(Macroblock[] macroblocks, int index, int firstRow, int row, int column)
+        private int PredictMacroblockVector(Macroblock[] macroblocks, int index, int firstRow, int row, int column)
         {
             PictureHeader picture = VideoSeq.VideoPicture;
             int perRow = picture.MacroBlockPerRow;
@@ -436,7 +436,7 @@ namespace H263Codec
                             }
                             else
                             {
-                                result = PredictMotionVector(macroblocks, mbIndex, firstRow, mbRow, mbColumn);
+                                result = PredictMacroblockVector(macroblocks, mbIndex, firstRow, mbRow, mbColumn);
                             }
                             if (result == SuccessCode && EncodeInterBlock(residuals[mbColumn] = residuals[mbColumn] ?? new short[384], 0, quant, chromaQuant, patterns[mbColumn]) != SuccessCode)
                             {
