@@ -316,7 +316,7 @@ namespace App.Compression.Motion
 		static int[] SecondaryStepX = { 0, -1, 0, 1, 0 };
 		static int[] SecondaryStepY = { 0, 0, -1, 0, 1 };
 
-		static Mp4.Boxes.DctTransform encoder = new Mp4.Boxes.DctTransform();
+		Mp4.Boxes.DctTransform encoder = new Mp4.Boxes.DctTransform();
 		static App.Boxes.QuantTables coder = new App.Boxes.QuantTables();
 
 		static int[,] intraScanTable = {
