@@ -88,7 +88,7 @@ namespace Host
             }
             else if (verb == "click")
             {
-                UIElement e = Find(words[1]);
+                UIElement e = (UIElement)Find(words[1]);
                 if (e is Button) HostHooks.Click((Button)e);
                 else
                 {
@@ -98,12 +98,18 @@ namespace Host
             }
             else if (MouseCommands.ContainsKey(verb))
             {
-                UIElement e = Find(words[1]);
+                UIElement e = (UIElement)Find(words[1]);
                 double[] n = words.Skip(2).Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
                 Point p = n.Length >= 2 ? new Point(n[0], n[1]) : new Point();
                 HostHooks.Mouse(e, MouseCommands[verb], p, verb == "wheel" ? (int)n[n.Length - 1] : 0);
             }
-            else if (verb == "show") HostHooks.Print(Show(words[1]));
+            else if (verb == "show")
+            {
+                object e = Find(words[1]);
+                if (words.Count > 3) e = HostHooks.HitTest((UIElement)e, new Point(double.Parse(words[2], CultureInfo.InvariantCulture), double.Parse(words[3], CultureInfo.InvariantCulture)));
+                HostHooks.Print(Show(e, string.Join(" ", words.Skip(1))));
+            }
+            else if (verb == "type") ((TextBox)Find(words[1])).Text = words[2];
             else if (verb == "message")
             {
                 if (!HostHooks.SendMessage(words[1], words[2])) HostHooks.Print("Error: no receiver " + words[1]);
@@ -114,33 +120,47 @@ namespace Host
             return result;
         }
 
-        // "name" or "name[row,column]" (the topmost child in that cell of a Grid)
-        UIElement Find(string reference)
+        // "name" or "name[row,column]" (the topmost child in that cell of a Grid); the plug-in's own, else those of the
+        // child windows shown, the last first
+        object Find(string reference)
         {
             int bracket = reference.IndexOf('[');
             string name = bracket < 0 ? reference : reference.Substring(0, bracket);
             FrameworkElement root = (FrameworkElement)_app.RootVisual;
-            UIElement e = (UIElement)(root.Name == name ? root : root.FindName(name));
+            object e = root.Name == name ? root : root.FindName(name);
+            for (int i = HostHooks.Windows.Count - 1; e == null && i >= 0; i--) e = HostHooks.Windows[i].FindName(name);
             if (e == null) throw new ArgumentException("no element " + name);
             if (bracket < 0) return e;
             int[] cell = reference.Substring(bracket + 1).TrimEnd(']').Split(',').Select(int.Parse).ToArray();
             return ((Grid)e).Children.Last(c => Grid.GetRow(c) == cell[0] && Grid.GetColumn(c) == cell[1]);
         }
 
-        string Show(string reference)
+        static string Show(object e, string reference)
         {
-            UIElement e = Find(reference);
             StringBuilder sb = new StringBuilder(e.GetType().Name + " " + reference + ":");
-            foreach (string name in new[] { "Visibility", "Opacity", "Width", "Height", "IsEnabled", "Text", "Content", "Fill", "Stroke", "Tag", "Cursor", "Source", "Volume" })
+            sb.Append(Properties(e));
+            DependencyObject d = e as DependencyObject;
+            if (d != null && d.ReadLocalValue(Canvas.LeftProperty) != DependencyProperty.UnsetValue)
+                sb.Append(" Left=" + Canvas.GetLeft((UIElement)d).ToString(CultureInfo.InvariantCulture) + " Top=" + Canvas.GetTop((UIElement)d).ToString(CultureInfo.InvariantCulture));
+            if (e is System.Windows.Media.TransformGroup)
+                sb.Append(" Children=" + string.Join("|", ((System.Windows.Media.TransformGroup)e).Children.Select(t => t.GetType().Name + Properties(t))));
+            if (e is Panel) sb.Append(" Children=" + ((Panel)e).Children.Count);
+            MediaElement m = e as MediaElement;
+            if (m != null) sb.Append(" VideoSamples=" + m.SampleCount(System.Windows.Media.MediaStreamType.Video) + " AudioSamples=" + m.SampleCount(System.Windows.Media.MediaStreamType.Audio));
+            if (e is ItemsControl) sb.Append(" Items=" + string.Join("|", ((ItemsControl)e).Items.Select(i => i is ContentControl ? ((ContentControl)i).Content : i)));
+            return sb.ToString();
+        }
+
+        static string Properties(object e)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (string name in new[] { "Visibility", "Opacity", "Width", "Height", "IsEnabled", "IsChecked", "Text", "Content", "Fill", "Stroke", "Tag", "Cursor", "Source", "Volume",
+                "X", "Y", "ScaleX", "ScaleY", "CenterX", "CenterY" })
             {
                 PropertyInfo p = e.GetType().GetProperty(name);
                 object v = p == null ? null : p.GetValue(e);
                 if (v != null && !(v is double && double.IsNaN((double)v))) sb.Append(" " + name + "=" + System.Convert.ToString(v, CultureInfo.InvariantCulture));
             }
-            if (e is Panel) sb.Append(" Children=" + ((Panel)e).Children.Count);
-            MediaElement m = e as MediaElement;
-            if (m != null) sb.Append(" VideoSamples=" + m.SampleCount(System.Windows.Media.MediaStreamType.Video) + " AudioSamples=" + m.SampleCount(System.Windows.Media.MediaStreamType.Audio));
-            if (e is ItemsControl) sb.Append(" Items=" + string.Join("|", ((ItemsControl)e).Items.Select(i => i is ContentControl ? ((ContentControl)i).Content : i)));
             return sb.ToString();
         }
 

@@ -87,16 +87,33 @@ namespace System.Windows.Controls
 
     public class ComboBox : Selector { }
 
+    // shown over the plug-in (the host finds its named elements) until it is closed; setting DialogResult closes it
     public class ChildWindow : ContentControl
     {
+        bool? _dialogResult;
+
         public string Title { get; set; }
-        public bool? DialogResult { get; set; }
+        public bool? DialogResult
+        {
+            get { return _dialogResult; }
+            set
+            {
+                _dialogResult = value;
+                Close();
+            }
+        }
         public event EventHandler Closed;
 
-        public void Show() { Silverlight.HostHooks.Print("ChildWindow: " + GetType().Name + " shown"); }
+        public void Show()
+        {
+            Silverlight.HostHooks.Windows.Add(this);
+            Silverlight.HostHooks.Print("ChildWindow: " + GetType().Name + " shown");
+        }
 
         public void Close()
         {
+            if (!Silverlight.HostHooks.Windows.Remove(this)) return;
+            Silverlight.HostHooks.Print("ChildWindow: " + GetType().Name + " closed");
             if (Closed != null) Closed(this, EventArgs.Empty);
         }
     }

@@ -25,6 +25,8 @@ namespace Silverlight
         public static readonly Dictionary<string, HtmlElement> PageElements = new Dictionary<string, HtmlElement>();
         // the page's script functions the plug-in may call (HtmlPage.Window.Invoke)
         public static readonly Dictionary<string, Func<object[], object>> PageFunctions = new Dictionary<string, Func<object[], object>>();
+        // the child windows shown over the plug-in and not closed yet, the last on top
+        public static readonly List<ChildWindow> Windows = new List<ChildWindow>();
 
         public static void Print(string line)
         {
@@ -44,6 +46,7 @@ namespace Silverlight
             ScriptableObjects.Clear();
             PageElements.Clear();
             PageFunctions.Clear();
+            Windows.Clear();
             lock (System.Windows.Messaging.LocalMessageReceiver.Listening) System.Windows.Messaging.LocalMessageReceiver.Listening.Clear();
             lock (System.Windows.Media.CaptureSource.Started) System.Windows.Media.CaptureSource.Started.Clear();
             DocumentUri = documentUri;
@@ -85,13 +88,68 @@ namespace Silverlight
                 foreach (object d in Tree(c)) yield return d;
         }
 
-        // Mouse input as the browser delivered it: the event is raised on the element and bubbles to its holders.
+        // Mouse input as the browser delivered it: the event is raised on the element the position (relative to the
+        // given element) lands on and bubbles to its holders.
         public static void Mouse(UIElement element, string eventName, Point position, int wheelDelta = 0)
         {
             MouseEventArgs e = eventName == "MouseWheel" ? new MouseWheelEventArgs(position, wheelDelta)
                 : eventName.Contains("Button") ? new MouseButtonEventArgs(position) : new MouseEventArgs(position);
-            e.OriginalSource = element;
-            element.RaiseMouse(eventName, e);
+            e.Origin = element;
+            UIElement hit = HitTest(element, position);
+            e.OriginalSource = hit;
+            hit.RaiseMouse(eventName, e);
+        }
+
+        // The element a position relative to the given one lands on: on a canvas, the topmost child that is shown and
+        // whose bounds hold it (a shape only where it is filled), else the element itself.
+        public static UIElement HitTest(UIElement element, Point position)
+        {
+            Canvas canvas = element as Canvas;
+            if (canvas == null) return element;
+            for (int i = canvas.Children.Count - 1; i >= 0; i--)
+            {
+                FrameworkElement c = canvas.Children[i] as FrameworkElement;
+                if (c == null || c.Visibility != Visibility.Visible || !c.IsHitTestVisible) continue;
+                if (c is System.Windows.Shapes.Shape && ((System.Windows.Shapes.Shape)c).Fill == null) continue;
+                Rect? bounds = Bounds(c);
+                if (bounds != null && bounds.Value.Contains(position)) return c;
+            }
+            return element;
+        }
+
+        static Rect? Bounds(FrameworkElement e)
+        {
+            double left = Canvas.GetLeft(e), top = Canvas.GetTop(e);
+            System.Windows.Shapes.Path path = e as System.Windows.Shapes.Path;
+            if (path != null)
+            {
+                List<Point> points = new List<Point>();
+                GeometryPoints(path.Data, points);
+                if (points.Count == 0) return null;
+                double minX = points.Min(p => p.X), minY = points.Min(p => p.Y);
+                return new Rect(left + minX, top + minY, points.Max(p => p.X) - minX, points.Max(p => p.Y) - minY);
+            }
+            if (double.IsNaN(e.Width) || double.IsNaN(e.Height)) return null;
+            return new Rect(left, top, e.Width, e.Height);
+        }
+
+        static void GeometryPoints(System.Windows.Media.Geometry g, List<Point> points)
+        {
+            System.Windows.Media.PathGeometry pg = g as System.Windows.Media.PathGeometry;
+            if (pg != null)
+                foreach (System.Windows.Media.PathFigure f in pg.Figures)
+                {
+                    points.Add(f.StartPoint);
+                    foreach (System.Windows.Media.PathSegment s in f.Segments)
+                    {
+                        if (s is System.Windows.Media.LineSegment) points.Add(((System.Windows.Media.LineSegment)s).Point);
+                        if (s is System.Windows.Media.PolyLineSegment) points.AddRange(((System.Windows.Media.PolyLineSegment)s).Points);
+                    }
+                }
+            System.Windows.Media.GeometryGroup gg = g as System.Windows.Media.GeometryGroup;
+            if (gg != null) foreach (System.Windows.Media.Geometry c in gg.Children) GeometryPoints(c, points);
+            System.Windows.Media.LineGeometry lg = g as System.Windows.Media.LineGeometry;
+            if (lg != null) points.AddRange(new[] { lg.StartPoint, lg.EndPoint });
         }
 
         public static void Click(Button button) { button.RaiseClick(); }

@@ -6,10 +6,27 @@ namespace System.Windows.Input
         public MouseEventArgs() { }
         public MouseEventArgs(Point position) { Position = position; }
 
-        // where the host put the mouse, relative to the element it pressed, moved or released on
+        // where the host put the mouse, relative to the element it pressed, moved or released on (Origin)
         internal Point Position { get; set; }
+        internal UIElement Origin { get; set; }
 
-        public Point GetPosition(UIElement relativeTo) { return Position; }
+        // the position relative to another element: elements on a canvas stand at their Canvas.Left and Top
+        public Point GetPosition(UIElement relativeTo)
+        {
+            Point from = Offset(Origin), to = Offset(relativeTo);
+            return new Point(Position.X + from.X - to.X, Position.Y + from.Y - to.Y);
+        }
+
+        static Point Offset(UIElement element)
+        {
+            Point offset = new Point();
+            for (UIElement e = element; e != null; e = e.ParentElement as UIElement)
+            {
+                offset.X += (double)e.GetValue(System.Windows.Controls.Canvas.LeftProperty);
+                offset.Y += (double)e.GetValue(System.Windows.Controls.Canvas.TopProperty);
+            }
+            return offset;
+        }
     }
 
     public class MouseButtonEventArgs : MouseEventArgs

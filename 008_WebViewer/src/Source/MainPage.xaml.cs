@@ -133,7 +133,7 @@ namespace WebViewer
                 maxcount = Convert.ToInt32(reader.GetAttribute("count"));
                 if (maxcount == 0)
                     return;
-                reader.ReadToFollowing("LineObject");
+                reader.ReadToFollowing("AreaObject");
                 do
                 {
                     areaIndex = Convert.ToInt32(reader.GetAttribute("index"));
@@ -196,7 +196,7 @@ namespace WebViewer
                     _defAreaCount++;
                     _areaCount++;
                 }
-                while (reader.ReadToFollowing("LineObject"));
+                while (reader.ReadToFollowing("AreaObject"));
             }
             _isDrawingPolygon = false;
             ReDoDefArea(false, false, false);
@@ -689,7 +689,7 @@ namespace WebViewer
                 reader.ReadToFollowing("PrivacyMask");
                 do
                 {
-                    index = Convert.ToInt32(reader.GetAttribute("index"));
+                    index = _rectcount;
                     _privacyRect[index] = new Rectangle();
                     reader.ReadToFollowing("AreaLeft");
                     Canvas.SetLeft(_privacyRect[index], (reader.ReadElementContentAsInt()) / widthRatio);

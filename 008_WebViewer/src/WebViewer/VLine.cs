@@ -1,4 +1,4 @@
-// A virtual line of the IV rules: for now only the members its callers name (issue 8 gives it its behaviour).
+// A virtual line of the IV rules: two points, drawn as a path, with up to two direction arrows.
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Shapes;
@@ -20,5 +20,18 @@ namespace WebViewer
         public bool _vl_lt;
         public Path[] _ObjectArrow;
         public int _ArrowCount;
+
+        public VLine()
+        {
+            _polygonPath2 = new Path();
+            _pg2 = new PathGeometry();
+            _pf2 = new PathFigure();
+            _polyline2 = new LineSegment[2];
+            _tempLine2 = new Line();
+            _polylineCount2 = 0;
+            _tempPt2 = new Point();
+            _ObjectArrow = new Path[2];
+            _ArrowCount = 0;
+        }
     }
 }

@@ -125,6 +125,7 @@ namespace WebViewer
                            _maskPolygon[_maskPolygonCount]._polygonPath.Opacity = 0.4;
                            _maskPolygon[_maskPolygonCount]._isValid = true;
                            _maskPolygon[_maskPolygonCount]._polygonPath.Tag = _maskPolygon[_maskPolygonCount].id;
+                           _maskPolygon[_maskPolygonCount]._polygonPath.MouseRightButtonUp += MaskPolygon_MouseRightButtonUp;
                             _maskPolygonCount++;
                         }
                         else if(point+1 == 2)
@@ -132,6 +133,7 @@ namespace WebViewer
                             Debug.WriteLine("@@@linecount {0}",point+1);
                             _privacyRect[_rectcount] = new Rectangle();
                             _privacyRect[_rectcount].Tag = token;
+                            _privacyRect[_rectcount].MouseRightButtonUp += VAMask_MouseRightButtonUp;
                             reader.ReadToFollowing("Point0");
                             reader.ReadToFollowing("X");
                             _privacyRect[_rectcount].SetValue(Canvas.LeftProperty, reader.ReadElementContentAsInt() / longzoom);
@@ -246,6 +248,7 @@ namespace WebViewer
                        _maskPolygon[areaindex]._polygonPath.Opacity = 0.4;
                        _maskPolygon[areaindex]._isValid = true;
                        _maskPolygon[areaindex]._polygonPath.Tag = _maskPolygon[areaindex].id;
+                       _maskPolygon[areaindex]._polygonPath.MouseRightButtonUp += MaskPolygon_MouseRightButtonUp;
                         _maskPolygonCount++;
 
                         areaindex++;
@@ -295,6 +298,7 @@ namespace WebViewer
                     {
                         _privacyRect[areaindex] = new Rectangle();
                         _privacyRect[areaindex].Tag = token;
+                        _privacyRect[areaindex].MouseRightButtonUp += VAMask_MouseRightButtonUp;
                         reader.ReadToFollowing("Point0");
                         reader.ReadToFollowing("X");
                         _privacyRect[areaindex].SetValue(Canvas.LeftProperty, ((double)reader.ReadElementContentAsInt() / longzoom));

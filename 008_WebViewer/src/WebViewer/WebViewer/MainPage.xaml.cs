@@ -161,6 +161,9 @@ namespace WebViewer
                         _defArea[_currentArea]._pf.IsFilled = true;
                         _defArea[_currentArea]._polygonPath.Fill = new SolidColorBrush(Color.FromArgb(100, 200, 200, 200));
                         _isDrawingPolygon = false;
+                        _defArea[_currentArea]._isValid = true;
+                        _defAreaCount++;
+                        _areaCount++;
                         // Set unique id for each polygonPath
                         _defArea[_currentArea]._polygonPath.Tag = _defArea[_currentArea].id;
                         _defArea[_currentArea]._polygonPath.MouseRightButtonUp += _polygonPath_MouseRightButtonUp;
@@ -231,6 +234,9 @@ namespace WebViewer
                         _vLine[_currentVLine]._pf2.IsClosed = false;
                         _vLine[_currentVLine]._pf2.IsFilled = false;
                         _isDrawingVLine = false;
+                        _vLine[_currentVLine]._isValid = true;
+                        _vlineCount++;
+                        _areaCount++;
                         _vLine[_currentVLine]._polygonPath2.Fill = new SolidColorBrush(Color.FromArgb(100, 200, 200, 200));
                         // Set unique id for each polygonPath
                         _vLine[_currentVLine]._polygonPath2.Tag = _vLine[_currentVLine].id;
@@ -459,6 +465,8 @@ namespace WebViewer
                 TransformCanvas.Children.Remove(_defArea[id]._polygonPath);
                 _defArea[id]._polylineCount = 0;
                 _defArea[id]._isValid = false;
+                _defAreaCount--;
+                _areaCount--;
                 ReDoDefArea(defAreaWin._entering, defAreaWin._exiting,defAreaWin._appearing);
                 HtmlPage.Window.Invoke("DisableIVSelect", new object[] { "0" });
                 return;
@@ -497,7 +505,12 @@ namespace WebViewer
             privacyPolygonWin.Show();
             privacyPolygonWin.Closed += (ss, ee) =>
             {
-
+                if (privacyPolygonWin.DialogResult != true)
+                    return;
+                if (isModifying)
+                    SetCGIRemoveMaskPolygon(_maskPolygon[id].token);
+                else
+                    SetCGIAddMaskPolygon(_maskPolygon[id], privacyPolygonWin._name);
             };
         }
         #endregion
@@ -510,7 +523,12 @@ namespace WebViewer
             vaMaskWin.Show();
             vaMaskWin.Closed += (ss, ee) =>
             {
-
+                if (vaMaskWin.DialogResult != true)
+                    return;
+                if (isModifying)
+                    SetCGIRemoveVAMask(id);
+                else
+                    SetCGIAddVAMask(_tempVARect, vaMaskWin._name);
             };
         }
         #endregion

@@ -66,7 +66,7 @@ namespace WebViewer
                 reader.ReadToFollowing("SmartCodecArea");
                 do
                 {
-                    index = Convert.ToInt32(reader.GetAttribute("index"));
+                    index = _rectcount;
                     _privacyRect[index] = new Rectangle();
 
                     // AreaLeft
