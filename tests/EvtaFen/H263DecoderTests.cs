@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Tests.EvtaFen
 {
+    [Collection("H263")]
     public class H263DecoderTests
     {
         const int Width = 176;

@@ -4,6 +4,8 @@ using Xunit;
 
 namespace Tests.EvtaFen
 {
+    // The encoder fills its static VLC tables the first time one is set up: H.263 tests run one at a time.
+    [Collection("H263")]
     public class H263EncoderTests
     {
         const int Width = 176;
