@@ -16,43 +16,18 @@ using System.Xml.Linq;
 
 namespace Camera
 {
-    class HttpSide
+    class HttpSide : TcpSide
     {
         const int StxHeaderSize = 232;
         const int AviHeaderSize = 2048;
         const int FrameSize = 4096;
 
-        readonly TcpListener _listener;
-        readonly CameraOptions _options;
-        readonly Action<string> _log;
-
-        public HttpSide(int port, CameraOptions options, Action<string> log)
+        public HttpSide(int port, CameraOptions options, Action<string> log) : base(port, options, log, "HTTP")
         {
-            _options = options;
-            _log = log;
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            new Thread(Accept) { IsBackground = true, Name = "camera HTTP" }.Start();
-        }
-
-        public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
-
-        public void Stop() { _listener.Stop(); }
-
-        void Accept()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = _listener.AcceptTcpClient(); }
-                catch (SocketException) { return; }
-                catch (ObjectDisposedException) { return; }
-                ThreadPool.QueueUserWorkItem(_ => Serve(client));
-            }
         }
 
         // One request a connection: request line, headers, body (Content-Length), then the answer.
-        void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
             using (client)
             using (NetworkStream stream = client.GetStream())

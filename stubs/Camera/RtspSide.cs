@@ -5,7 +5,7 @@
 // with RTP-Info), GET_PARAMETER and TEARDOWN, checking the Session it handed out. A playing track gets media the
 // camera builds, 10 ticks a second: video one access unit a tick (every tenth an IDR: SPS and PPS as single NAL units
 // and a 3000-byte IDR slice in FU-A fragments; else a 400-byte P slice as one NAL unit; marker on the last packet),
-// audio five 20 ms PCMU packets of a 1 kHz tone, and an RTCP sender report per track every second. With
+// audio five 20 ms PCMU packets of a 440 Hz tone (VnpFrames), and an RTCP sender report per track every second. With
 // --rtsp-auth USER:PASSWORD a request without valid Digest credentials is answered 401. It logs every request and the
 // RTCP the client sends.
 using System;
@@ -20,41 +20,17 @@ using System.Threading;
 
 namespace Camera
 {
-    class RtspSide
+    class RtspSide : TcpSide
     {
         public const string Resource = "/live";
         static readonly byte[] Sps = Convert.FromBase64String("Z0IAHvQWJyA=");   // baseline, level 3.0, 176x144
         static readonly byte[] Pps = Convert.FromBase64String("aM48gA==");
 
-        readonly TcpListener _listener;
-        readonly CameraOptions _options;
-        readonly Action<string> _log;
-
-        public RtspSide(int port, CameraOptions options, Action<string> log)
+        public RtspSide(int port, CameraOptions options, Action<string> log) : base(port, options, log, "RTSP")
         {
-            _options = options;
-            _log = log;
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            new Thread(Accept) { IsBackground = true, Name = "camera RTSP" }.Start();
         }
 
-        public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
-
-        public void Stop() { _listener.Stop(); }
-
-        void Accept()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = _listener.AcceptTcpClient(); }
-                catch (SocketException) { return; }
-                catch (ObjectDisposedException) { return; }
-                Connection c = new Connection(this, client);
-                new Thread(c.Serve) { IsBackground = true, Name = "camera RTSP connection" }.Start();
-            }
-        }
+        protected override void Serve(TcpClient client) { new Connection(this, client).Serve(); }
 
         class Track
         {
@@ -79,7 +55,7 @@ namespace Camera
             string _session;
             Thread _sender;
             int _tick;
-            double _tone;
+            int _toneSample;
 
             public Connection(RtspSide side, TcpClient client)
             {
@@ -298,7 +274,7 @@ namespace Camera
                                     SendVideo(t);
                                 else
                                     for (int i = 0; i < 5; i++)
-                                        Rtp(t, Tone(160), true, 160);
+                                        Rtp(t, VnpFrames.Tone(ref _toneSample, 160), true, 160);
                                 if (_tick % 10 == 0)
                                     SenderReport(t);
                             }
@@ -346,23 +322,6 @@ namespace Camera
                 b[0] = header;
                 for (int i = 1; i < size; i++)
                     b[i] = (byte)(_tick + i | 1);
-                return b;
-            }
-
-            // µ-law samples of a 1 kHz tone (G.711).
-            byte[] Tone(int count)
-            {
-                byte[] b = new byte[count];
-                for (int i = 0; i < count; i++, _tone += 2 * Math.PI * 1000 / 8000)
-                {
-                    int sample = (int)(8000 * Math.Sin(_tone));
-                    int sign = sample < 0 ? 0x80 : 0;
-                    int magnitude = Math.Min(Math.Abs(sample), 32635) + 0x84;
-                    int exponent = 7;
-                    while (exponent > 0 && (magnitude & (0x4000 >> (7 - exponent))) == 0)
-                        exponent--;
-                    b[i] = (byte)~(sign | exponent << 4 | (magnitude >> (exponent + 3)) & 0x0f);
-                }
                 return b;
             }
 

@@ -18,7 +18,7 @@ using System.Threading;
 
 namespace Camera
 {
-    class VnpSide
+    class VnpSide : TcpSide
     {
         const int HeaderSize = 40, MediaHeaderSize = 12;
         const int Login = 1, MediaRequest = 8, SearchControl = 10, DeviceEvent = 11, Ptz = 13, Preset = 15,
@@ -32,9 +32,6 @@ namespace Camera
         static readonly string[] PresetNames = { "0", "MOVE", "ADD", "DELETE", "DELETE_ALL", "GETLIST" };
         static readonly Dictionary<int, string> Tours = new Dictionary<int, string> { { 16, "AUTOPAN" }, { 17, "SCAN" }, { 18, "PATTERN" } };
 
-        readonly TcpListener _listener;
-        readonly CameraOptions _options;
-        readonly Action<string> _log;
         readonly byte[] _objectID = Encoding.ASCII.GetBytes("VNPCAMERA1");
         readonly List<TcpClient> _clients = new List<TcpClient>();
         readonly List<Session> _sessions = new List<Session>();
@@ -59,21 +56,14 @@ namespace Camera
             public Thread Thread;
         }
 
-        public VnpSide(int port, CameraOptions options, Action<string> log)
+        public VnpSide(int port, CameraOptions options, Action<string> log) : base(port, options, log, "VNP")
         {
-            _options = options;
-            _log = log;
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            new Thread(Accept) { IsBackground = true, Name = "camera VNP" }.Start();
         }
 
-        public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
-
         // The camera goes away: every socket closes.
-        public void Stop()
+        public override void Stop()
         {
-            _listener.Stop();
+            base.Stop();
             lock (_clients)
             {
                 foreach (TcpClient client in _clients)
@@ -103,23 +93,10 @@ namespace Camera
             }
         }
 
-        void Accept()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = _listener.AcceptTcpClient(); }
-                catch (SocketException) { return; }
-                catch (ObjectDisposedException) { return; }
-                catch (InvalidOperationException) { return; }
-                lock (_clients) _clients.Add(client);
-                new Thread(() => Serve(client)) { IsBackground = true, Name = "camera VNP socket" }.Start();
-            }
-        }
-
         // The first message tells a device socket (LOGIN) from a paired one (PAIR_CONNS).
-        void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
+            lock (_clients) _clients.Add(client);
             Session session = null;
             try
             {
