@@ -5,9 +5,10 @@
 // themselves with that session id; the answers go on the device socket. There it answers media requests (a new
 // media session each; live frames start half a second after the answer, playback frames on SEARCH PLAY from the time
 // given, until the end time), heartbeats, PTZ / preset / tour / area-zoom commands (it keeps its presets, each with
-// the area-zoom position it was added at, and that position), temperature requests, and sends device events on
-// request. Media: 10 video frames a second in the codec of the profile asked for, 50 ms of G.711 µ-law a packet
-// (VnpFrames). It counts talk packets and acknowledges a firmware file as its bytes come in. It logs every command.
+// the area-zoom position it was added at, and that position), temperature requests (colder than HeaterTemperature, it
+// answers a live media request with its temperature instead of streaming), and sends device events on request. Media:
+// 10 video frames a second in the codec of the profile asked for, 50 ms of G.711 µ-law a packet (VnpFrames). It counts
+// talk packets and acknowledges a firmware file as its bytes come in. It logs every command.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -249,12 +250,8 @@ namespace Camera
             }
             else if (command == ProprietaryMsg && payload.Length > 0 && payload[0] == 9)
             {
-                byte[] answer = new byte[10];                         // CAMERA_TEMPERATURE, current, base
-                answer[0] = 9;
-                BitConverter.GetBytes(20000 + _options.Temperature * 100).CopyTo(answer, 2);
-                BitConverter.GetBytes(20000 + HeaterTemperature * 100).CopyTo(answer, 6);
                 _log("VNP PROPRIETARY_MSG temperature " + _options.Temperature + " C");
-                Answer(s, ProprietaryMsg, sub, 0, answer);
+                Answer(s, ProprietaryMsg, sub, 0, Temperature());
             }
             else if (command == AreaZoom && (sub == 1 || sub == 2 || sub == 5))
                 AreaZoomCommand(s, sub, payload);
@@ -263,6 +260,15 @@ namespace Camera
                 _log("VNP command " + command + "/" + sub + ": not supported");
                 Answer(s, command, sub, ResInvalidCommand, Empty);
             }
+        }
+
+        byte[] Temperature()
+        {
+            byte[] message = new byte[10];                            // CAMERA_TEMPERATURE, current, base
+            message[0] = 9;
+            BitConverter.GetBytes(20000 + _options.Temperature * 100).CopyTo(message, 2);
+            BitConverter.GetBytes(20000 + HeaterTemperature * 100).CopyTo(message, 6);
+            return message;
         }
 
         // VNPMediaRequest: [1] mode, [2] pair, [3] profile, [14..49] start, [50..85] end, [96..99] media session id
@@ -294,6 +300,12 @@ namespace Camera
                     : search && (st.From == null || st.To == null) ? ResInvalidRange : 0;
                 what = (search ? "playback " + Text(st.From) + " - " + Text(st.To) : "live") + " profile " + profile + " codec " + codec
                     + (st.Video ? " video" : "") + (st.Audio ? " audio" : "");
+                if (code == 0 && !search && _options.Temperature < HeaterTemperature)
+                {
+                    _log("VNP MEDIA_REQUEST mode " + mode + " " + what + ": too cold, PROPRIETARY_MSG temperature " + _options.Temperature + " C");
+                    Answer(s, ProprietaryMsg, 0, 0, Temperature());
+                    return;
+                }
                 if (code == 0)
                     s.Stream = st;
                 if (code == 0 && !search)

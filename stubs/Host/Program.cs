@@ -35,6 +35,8 @@ namespace Host
             {
             }
             host.Stop();
+            // the page is closed: the plug-in's own threads end with it, as in the browser
+            Environment.Exit(0);
             return 0;
         }
     }

@@ -1,9 +1,9 @@
 // Stand-in of the Silverlight runtime (System.Windows.Controls.MediaElement): plays a MediaStreamSource the way the
-// plug-in's media pipeline did. SetSource opens the source (OpenMediaAsync) on a thread of its own; once it is open
-// and Play was called, a thread per stream it reported asks for a sample (GetSampleAsync) and asks again when that
-// sample has been reported (a video sample after one frame of the display at least), until Stop or the end of the
-// stream (a sample without a stream). It counts the samples of each stream type and keeps the bytes of the last one;
-// it draws, decodes and plays nothing. A source that SetSource replaces is closed (CloseMedia) first.
+// plug-in's media pipeline did. SetSource closes the source it replaces (CloseMedia) and opens the new one
+// (OpenMediaAsync) before it returns, as the plug-in's code counts on; once it is open and Play was called, a thread
+// per stream it reported asks for a sample (GetSampleAsync) and asks again when that sample has been reported (a video
+// sample after one frame of the display at least), until Stop or the end of the stream (a sample without a stream). It
+// counts the samples of each stream type and keeps the bytes of the last one; it draws, decodes and plays nothing.
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -40,17 +40,14 @@ namespace System.Windows.Controls
                 Monitor.PulseAll(_lock);
             }
             source.Element = this;
-            new Thread(() =>
+            if (old != null && old != source) old.CloseMedia();
+            source.OpenMediaAsync();
+            lock (_lock)
             {
-                if (old != null && old != source) old.CloseMedia();
-                source.OpenMediaAsync();
-                lock (_lock)
-                {
-                    if (_source != source) return;
-                    _open = true;
-                    Pull();
-                }
-            }) { IsBackground = true, Name = "MediaElement open" }.Start();
+                if (_source != source) return;
+                _open = true;
+                Pull();
+            }
         }
 
         public void Play()

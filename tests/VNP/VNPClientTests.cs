@@ -176,9 +176,11 @@ namespace Tests.VNP
         {
             using (CameraAndClient c = new CameraAndClient(-15))
             {
-                c.Started();
+                c.Live();
+                Assert.Equal("temperature 18500", c.ClientSays("temperature"));    // the answer to live play
                 c.Client.SendProprietaryMsgRequest();
-                Assert.Equal("temperature 18500", c.ClientSays("temperature"));
+                c.ClientCountIs("temperature 18500", 2);
+                Assert.False(c.ClientSaid("video"));
             }
         }
 

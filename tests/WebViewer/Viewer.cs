@@ -13,11 +13,13 @@ namespace Tests.WebViewer
     {
         public readonly HostSession Host;
         public readonly CameraStandIn Camera;
+        public readonly CameraOptions Options;
 
-        public Viewer(string profiles = "h264", string model = "SNP-3120")
+        public Viewer(string profiles = "h264", string model = "SNP-3120", int temperature = 25)
         {
             Host = new HostSession("WebViewer", "http://127.0.0.1/", "model=" + model, "currentUserLevel=0", "userRightCtrl=0");
-            Camera = new CameraStandIn(CameraOptions.Parse(new[] { "--vnp", "0", "--profiles", profiles }), HostHooks.Print);
+            Options = CameraOptions.Parse(new[] { "--vnp", "0", "--profiles", profiles, "--temperature", temperature.ToString() });
+            Camera = new CameraStandIn(Options, HostHooks.Print);
             Camera.Start();
             Host.Run("call ViewerControl.SetMode Monitoring", "call ViewerControl.SetResolution 320 240");
         }

@@ -36,6 +36,28 @@ namespace Tests.WebViewer
         }
 
         [Fact]
+        public void ACameraTooColdShowsItsTemperatureAndTheViewerTriesAgainTenSecondsLater()
+        {
+            using (Viewer v = new Viewer(temperature: -20))
+            {
+                v.Live();
+                System.Diagnostics.Stopwatch cold = System.Diagnostics.Stopwatch.StartNew();
+                v.Wait("VNP MEDIA_REQUEST mode 3 live profile 1 codec 7 video audio: too cold, PROPRIETARY_MSG temperature -20 C");
+                v.Shows("TemperatureDisplay", "Visibility=Visible Opacity=1 Text=Current Sensor : -20.0°C");
+                v.Options.Temperature = 25;
+                // the viewer's own try, 10 s after the temperature came (its media monitor's come at 6 and 8 s),
+                // stops the play before and streams
+                System.Threading.Thread.Sleep(Math.Max(0, 9000 - (int)cold.ElapsedMilliseconds));
+                int start = v.Host.Lines.Count;
+                v.Wait("VNP session ", start);
+                v.Wait("VNP LOGIN admin: session", start);
+                v.Wait("VNP MEDIA_REQUEST mode 3 live profile 1 codec 7 video audio: media session", start);
+                v.Shows("TemperatureDisplay", "Visibility=Collapsed");
+                v.Samples("VNPViewer", "Video");
+            }
+        }
+
+        [Fact]
         public void StopAndCloseEndTheSession()
         {
             using (Viewer v = new Viewer())

@@ -763,6 +763,7 @@ namespace WebViewer
 
             this.Dispatcher.BeginInvoke(() => {
                 this.TemperatureDisplay.Text = String.Format("Current Sensor : {0:0.0}°C", (double)(temperature - 20000) / 100);
+                this.TemperatureDisplay.Visibility = Visibility.Visible;
             });
 
             _lowTemp = new Thread(LowTempReconnect);
@@ -775,6 +776,7 @@ namespace WebViewer
             Thread.Sleep(10000);
             this.Dispatcher.BeginInvoke(() =>
             {
+                StopPlay();
                 StartLivePlay();
             });
         }
