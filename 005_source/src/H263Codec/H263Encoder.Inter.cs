@@ -391,7 +391,7 @@ namespace H263Codec
                         {
                             return RecoverRow(reference, mbRow, mbColumn, residuals, patterns);
                         }
-                        if (!intra)
+                        if (!intra && (picture.oppmodes.altInterVLC == 0 || cbpc != 3))
                         {
                             cbpy = 15 - cbpy;
                         }
