@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using App.Compression.Motion;
 using Xunit;
@@ -120,6 +121,28 @@ namespace Tests.EvtaFen
             Array.Fill(corrupt, (byte)0xff, 8, corrupt.Length - 8);
             Assert.Null(decoder.Decode(corrupt));
             Assert.Equal(Reconstruction(encoder), decoder.Decode(second)); // predicted from the first picture still
+        }
+
+        // Made once by ffmpeg's h263p encoder with the alternative INTER VLC (Annex S; -threads 1 -aiv 1 -qscale:v 8)
+        // from a flat grey QCIF frame and one with noise in six luminance blocks (coded with the INTRA TCOEF table)
+        // and a chrominance patch (macroblocks of CBPC 3, whose CBPY is not inverted); the P picture starts at 667
+        [Fact]
+        public void AlternativeInterVlcPicturesOfFfmpegDecode()
+        {
+            byte[] stream = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "EvtaFen", "AnnexS.h263"));
+            H263Codec.H263Decoder decoder = new H263Codec.H263Decoder();
+            Assert.NotNull(decoder.Decode(stream[..667]));
+            byte[] decoded = decoder.Decode(stream[667..]);
+
+            Assert.Equal(0, decoder.h263_out.GetErrorFlag());
+            // as ffmpeg decodes it: the patch V 169, U 97, the noise blocks' luminance to the transform's rounding
+            Assert.Equal(169, decoded[Luma + 30 * Width / 2 + 30]);
+            Assert.Equal(97, decoded[Luma * 5 / 4 + 30 * Width / 2 + 30]);
+            int sum = 0;
+            foreach ((int x, int y) in new[] { (6, 6), (7, 6), (8, 7), (9, 6), (9, 7), (7, 8) })
+                for (int i = 0; i < 64; i++)
+                    sum += decoded[(y * 8 + i / 8) * Width + x * 8 + i % 8];
+            Assert.InRange(sum, 49974 - 3, 49974 + 3);
         }
     }
 }
