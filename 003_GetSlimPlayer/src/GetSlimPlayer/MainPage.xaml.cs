@@ -124,10 +124,27 @@ namespace GetSlimPlayer
         private void BeginResponseCallback(IAsyncResult asyncResult)
         {
             HttpWebRequest request = (HttpWebRequest)asyncResult.AsyncState;
-            WebResponse response = request.EndGetResponse(asyncResult);
-            Stream recvStream = response.GetResponseStream();
-            byte[] recvByte = new byte[response.ContentLength];
-            recvStream.ReadExactly(recvByte, 0, (int)response.ContentLength);
+            WebResponse response;
+            Stream recvStream;
+            byte[] recvByte;
+            try
+            {
+                response = request.EndGetResponse(asyncResult);
+                recvStream = response.GetResponseStream();
+                recvByte = new byte[response.ContentLength];
+                recvStream.ReadExactly(recvByte, 0, (int)response.ContentLength);
+            }
+            catch
+            {
+                this.Dispatcher.BeginInvoke(() =>
+                {
+                    MessageBox.Show(Strings.MESSAGEBOX_SAVEFAIL);
+                    btn_slim_dim.Visibility = Visibility.Collapsed;
+                    btn_slim_nor.Visibility = Visibility.Visible;
+                    btn_slim_cli.Visibility = Visibility.Visible;
+                });
+                return;
+            }
             
             this.Dispatcher.BeginInvoke(() =>
             {
