@@ -163,28 +163,60 @@ namespace SDBackup
         {
             HttpWebRequest request = (HttpWebRequest)asyncResult.AsyncState;
 
-            Stream outStream = request.EndGetRequestStream(asyncResult);
+            try
+            {
+                Stream outStream = request.EndGetRequestStream(asyncResult);
 
-            _sendrequest = _timedata;
+                _sendrequest = _timedata;
 
-            byte[] sendbyte = Encoding.UTF8.GetBytes(_sendrequest);
+                byte[] sendbyte = Encoding.UTF8.GetBytes(_sendrequest);
 
-            outStream.Write(sendbyte, 0, sendbyte.Length);
-            outStream.Close();
+                outStream.Write(sendbyte, 0, sendbyte.Length);
+                outStream.Close();
 
-            request.BeginGetResponse(new AsyncCallback(BeginResponseCallback), request);
+                request.BeginGetResponse(new AsyncCallback(BeginResponseCallback), request);
+            }
+            catch (Exception)
+            {
+                ShowSaveFail();
+            }
+        }
+
+        private void ShowSaveFail()
+        {
+            Dispatcher.BeginInvoke(delegate
+            {
+                _issaving = false;
+                HtmlPage.Window.Alert(Strings.MESSAGEBOX_SAVEFAIL);
+                SDBackupNormal.Opacity = 1;
+                SDBackupClick.Opacity = 0;
+                SDBackupNormal.Visibility = Visibility.Visible;
+                SDBackupClick.Visibility = Visibility.Visible;
+                SDBackupDim.Visibility = Visibility.Collapsed;
+            });
         }
 
         void BeginResponseCallback(IAsyncResult asyncResult)
         {
             HttpWebRequest request = (HttpWebRequest)asyncResult.AsyncState;
 
-            WebResponse response = request.EndGetResponse(asyncResult);
+            WebResponse response;
+            Stream receiveStream;
+            byte[] recvByte;
+            try
+            {
+                response = request.EndGetResponse(asyncResult);
 
-            Stream receiveStream = response.GetResponseStream();
+                receiveStream = response.GetResponseStream();
 
-            byte[] recvByte = new byte[response.ContentLength];
-            receiveStream.ReadExactly(recvByte, 0, recvByte.Length);            
+                recvByte = new byte[response.ContentLength];
+                receiveStream.ReadExactly(recvByte, 0, recvByte.Length);
+            }
+            catch (Exception)
+            {
+                ShowSaveFail();
+                return;
+            }
 
             if (_megamode == false)
             {
