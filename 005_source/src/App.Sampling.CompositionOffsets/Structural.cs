@@ -169,7 +169,7 @@ namespace App.Sampling.CompositionOffsets
                 }
                 if (strong)
                 {
-                    if (this.absoluteTable[((values[0] - values[1]) + 0xff)] > (quantizer + 2))
+                    if ((this.absoluteTable[((values[0] - values[1]) + 0xff)] & 0xff) > (quantizer + 2))
                     {
                         this.edgeFlags[0] = 1;
                     }
@@ -177,7 +177,7 @@ namespace App.Sampling.CompositionOffsets
                     {
                         this.edgeFlags[0] = 0;
                     }
-                    if (this.absoluteTable[((values[1] - values[2]) + 0xff)] > (quantizer + 2))
+                    if ((this.absoluteTable[((values[1] - values[2]) + 0xff)] & 0xff) > (quantizer + 2))
                     {
                         this.edgeFlags[1] = 1;
                     }
@@ -185,7 +185,7 @@ namespace App.Sampling.CompositionOffsets
                     {
                         this.edgeFlags[1] = 0;
                     }
-                    if (this.absoluteTable[((values[2] - values[3]) + 0xff)] > (quantizer + 2))
+                    if ((this.absoluteTable[((values[2] - values[3]) + 0xff)] & 0xff) > (quantizer + 2))
                     {
                         this.edgeFlags[2] = 1;
                     }
@@ -193,7 +193,7 @@ namespace App.Sampling.CompositionOffsets
                     {
                         this.edgeFlags[2] = 0;
                     }
-                    if (this.absoluteTable[((values[3] - values[4]) + 0xff)] > (quantizer + 2))
+                    if ((this.absoluteTable[((values[3] - values[4]) + 0xff)] & 0xff) > (quantizer + 2))
                     {
                         this.edgeFlags[3] = 1;
                     }
@@ -201,7 +201,7 @@ namespace App.Sampling.CompositionOffsets
                     {
                         this.edgeFlags[3] = 0;
                     }
-                    if (this.absoluteTable[((values[4] - values[5]) + 0xff)] > (quantizer + 2))
+                    if ((this.absoluteTable[((values[4] - values[5]) + 0xff)] & 0xff) > (quantizer + 2))
                     {
                         this.edgeFlags[4] = 1;
                     }
@@ -209,7 +209,7 @@ namespace App.Sampling.CompositionOffsets
                     {
                         this.edgeFlags[4] = 0;
                     }
-                    if (this.absoluteTable[((values[5] - values[6]) + 0xff)] > (quantizer + 2))
+                    if ((this.absoluteTable[((values[5] - values[6]) + 0xff)] & 0xff) > (quantizer + 2))
                     {
                         this.edgeFlags[5] = 1;
                     }
@@ -217,7 +217,7 @@ namespace App.Sampling.CompositionOffsets
                     {
                         this.edgeFlags[5] = 0;
                     }
-                    if (this.absoluteTable[((values[6] - values[7]) + 0xff)] > (quantizer + 2))
+                    if ((this.absoluteTable[((values[6] - values[7]) + 0xff)] & 0xff) > (quantizer + 2))
                     {
                         this.edgeFlags[6] = 1;
                     }
@@ -225,7 +225,7 @@ namespace App.Sampling.CompositionOffsets
                     {
                         this.edgeFlags[6] = 0;
                     }
-                    if (this.absoluteTable[((values[7] - values[8]) + 0xff)] > (quantizer + 2))
+                    if ((this.absoluteTable[((values[7] - values[8]) + 0xff)] & 0xff) > (quantizer + 2))
                     {
                         this.edgeFlags[7] = 1;
                     }
@@ -233,7 +233,7 @@ namespace App.Sampling.CompositionOffsets
                     {
                         this.edgeFlags[7] = 0;
                     }
-                    if (this.absoluteTable[((values[8] - values[9]) + 0xff)] > (quantizer + 2))
+                    if ((this.absoluteTable[((values[8] - values[9]) + 0xff)] & 0xff) > (quantizer + 2))
                     {
                         this.edgeFlags[8] = 1;
                     }
@@ -250,14 +250,14 @@ namespace App.Sampling.CompositionOffsets
                     this.edgeFlags[7] |= this.edgeFlags[6];
                     this.edgeFlags[8] |= this.edgeFlags[7];
                     this.edgeFlags[9] |= this.edgeFlags[8];
-                    indices[1] = (this.edgeFlags[1] == 0) ? ((this.edgeFlags[0] == 0) ? ((this.edgeFlags[2] == 0) ? (((values[0] + (values[1] << 1)) + values[2]) >> 2) : ((values[0] + values[1]) >> 1)) : ((values[1] + values[2]) >> 1)) : values[1];
-                    indices[2] = (this.edgeFlags[2] == 0) ? ((this.edgeFlags[1] == 0) ? ((this.edgeFlags[3] == 0) ? (((values[1] + (values[2] << 1)) + values[3]) >> 2) : ((values[1] + values[2]) >> 1)) : ((values[2] + values[3]) >> 1)) : values[2];
-                    indices[3] = (this.edgeFlags[3] == 0) ? ((this.edgeFlags[2] == 0) ? ((this.edgeFlags[4] == 0) ? (((values[2] + (values[3] << 1)) + values[4]) >> 2) : ((values[2] + values[3]) >> 1)) : ((values[3] + values[4]) >> 1)) : values[3];
-                    indices[4] = (this.edgeFlags[4] == 0) ? ((this.edgeFlags[3] == 0) ? ((this.edgeFlags[5] == 0) ? (((values[3] + (values[4] << 1)) + values[5]) >> 2) : ((values[3] + values[4]) >> 1)) : ((values[4] + values[5]) >> 1)) : values[4];
-                    indices[5] = (this.edgeFlags[5] == 0) ? ((this.edgeFlags[4] == 0) ? ((this.edgeFlags[6] == 0) ? (((values[4] + (values[5] << 1)) + values[6]) >> 2) : ((values[4] + values[5]) >> 1)) : ((values[5] + values[6]) >> 1)) : values[5];
-                    indices[6] = (this.edgeFlags[6] == 0) ? ((this.edgeFlags[5] == 0) ? ((this.edgeFlags[7] == 0) ? (((values[5] + (values[6] << 1)) + values[7]) >> 2) : ((values[5] + values[6]) >> 1)) : ((values[6] + values[7]) >> 1)) : values[6];
-                    indices[7] = (this.edgeFlags[7] == 0) ? ((this.edgeFlags[6] == 0) ? ((this.edgeFlags[8] == 0) ? (((values[6] + (values[7] << 1)) + values[8]) >> 2) : ((values[6] + values[7]) >> 1)) : ((values[7] + values[8]) >> 1)) : values[7];
-                    indices[8] = (this.edgeFlags[8] == 0) ? ((this.edgeFlags[7] == 0) ? ((this.edgeFlags[9] == 0) ? (((values[7] + (values[8] << 1)) + values[9]) >> 2) : ((values[7] + values[8]) >> 1)) : ((values[8] + values[9]) >> 1)) : values[8];
+                    plane[indices[1]] = (sbyte) ((this.edgeFlags[1] == 0) ? ((this.edgeFlags[0] == 0) ? ((this.edgeFlags[2] == 0) ? (((values[0] + (values[1] << 1)) + values[2]) >> 2) : ((values[0] + values[1]) >> 1)) : ((values[1] + values[2]) >> 1)) : values[1]);
+                    plane[indices[2]] = (sbyte) ((this.edgeFlags[2] == 0) ? ((this.edgeFlags[1] == 0) ? ((this.edgeFlags[3] == 0) ? (((values[1] + (values[2] << 1)) + values[3]) >> 2) : ((values[1] + values[2]) >> 1)) : ((values[2] + values[3]) >> 1)) : values[2]);
+                    plane[indices[3]] = (sbyte) ((this.edgeFlags[3] == 0) ? ((this.edgeFlags[2] == 0) ? ((this.edgeFlags[4] == 0) ? (((values[2] + (values[3] << 1)) + values[4]) >> 2) : ((values[2] + values[3]) >> 1)) : ((values[3] + values[4]) >> 1)) : values[3]);
+                    plane[indices[4]] = (sbyte) ((this.edgeFlags[4] == 0) ? ((this.edgeFlags[3] == 0) ? ((this.edgeFlags[5] == 0) ? (((values[3] + (values[4] << 1)) + values[5]) >> 2) : ((values[3] + values[4]) >> 1)) : ((values[4] + values[5]) >> 1)) : values[4]);
+                    plane[indices[5]] = (sbyte) ((this.edgeFlags[5] == 0) ? ((this.edgeFlags[4] == 0) ? ((this.edgeFlags[6] == 0) ? (((values[4] + (values[5] << 1)) + values[6]) >> 2) : ((values[4] + values[5]) >> 1)) : ((values[5] + values[6]) >> 1)) : values[5]);
+                    plane[indices[6]] = (sbyte) ((this.edgeFlags[6] == 0) ? ((this.edgeFlags[5] == 0) ? ((this.edgeFlags[7] == 0) ? (((values[5] + (values[6] << 1)) + values[7]) >> 2) : ((values[5] + values[6]) >> 1)) : ((values[6] + values[7]) >> 1)) : values[6]);
+                    plane[indices[7]] = (sbyte) ((this.edgeFlags[7] == 0) ? ((this.edgeFlags[6] == 0) ? ((this.edgeFlags[8] == 0) ? (((values[6] + (values[7] << 1)) + values[8]) >> 2) : ((values[6] + values[7]) >> 1)) : ((values[7] + values[8]) >> 1)) : values[7]);
+                    plane[indices[8]] = (sbyte) ((this.edgeFlags[8] == 0) ? ((this.edgeFlags[7] == 0) ? ((this.edgeFlags[9] == 0) ? (((values[7] + (values[8] << 1)) + values[9]) >> 2) : ((values[7] + values[8]) >> 1)) : ((values[8] + values[9]) >> 1)) : values[8]);
                 }
             }
             else
@@ -346,7 +346,7 @@ namespace App.Sampling.CompositionOffsets
             {
                 for (int j = 0; j < width; j++)
                 {
-                    plane[(i * stride) + j + offset] = (sbyte) (((plane[(i * stride) + j + offset] + amount) < 0) ? 0 : (((plane[(i * stride) + j + offset] + amount) > 0xff) ? 0xff : (plane[(i * stride) + j + offset] + amount)));
+                    plane[(i * stride) + j + offset] = (sbyte) ((((plane[(i * stride) + j + offset] & 0xff) + amount) < 0) ? 0 : ((((plane[(i * stride) + j + offset] & 0xff) + amount) > 0xff) ? 0xff : ((plane[(i * stride) + j + offset] & 0xff) + amount)));
                 }
             }
         }
