@@ -137,7 +137,7 @@ namespace EvtaFen.Audio
                 int tptr = 0;
                 while (Inptr < InputBuffer.Length)
                 {
-                    if (buffer >= 1)
+                    if (buffer >= 1 && tptr < tempBuffer.Length)
                     {
                         tempBuffer[tptr++] = InputBuffer[Inptr];
                         buffer--;
