@@ -142,7 +142,7 @@ namespace EvtaFen.Video
 
             // Get sbyte[] pointer
             sbyte[] pByte = ToSbyteArray(buffer, dataLength);
-            int byteLeft = 0, cBytesLeft = pByte.Length;
+            int byteLeft = 0, cBytesLeft = dataLength;
             // Bytes consumed by the last decode call
             int pByteWidth = 0;
 
@@ -156,7 +156,7 @@ namespace EvtaFen.Video
                     byteLeft += pByteWidth;
                     cBytesLeft -= pByteWidth;
                 }
-                if (videoClass.GetRowPitch() > 0)
+                if (pByteWidth <= 0 || videoClass.GetRowPitch() > 0)
                     break;
             }
             while (cBytesLeft > 3);
