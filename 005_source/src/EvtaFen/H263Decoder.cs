@@ -491,6 +491,7 @@ namespace H263Codec
                             }
                         }
                     }
+                    break;
                 }
             }
             catch (Exception)
@@ -1772,7 +1773,10 @@ namespace H263Codec
             }
 
             int layerIndex = VideoSeq.VideoPicture.EnhancementLayerNumber - 2;
-            VideoSeq.enhLayers[layerIndex] = new FrameSet();
+            if (VideoSeq.enhLayers[layerIndex] == null)
+            {
+                VideoSeq.enhLayers[layerIndex] = new FrameSet();
+            }
             layer = VideoSeq.enhLayers[layerIndex];
 
             if ((flags & 16) != 0)
@@ -1813,27 +1817,35 @@ namespace H263Codec
             layer = VideoSeq.enhLayers[layerNumber - 2];
             if ((flags & 4) == 0)
             {
-                this.AllocateFramePlanes(layer.c_Frame);
+                this.EnsureFramePlanes(layer.c_Frame);
             }
             if ((flags & 1) == 0)
             {
-                this.AllocateFramePlanes(layer.r_Frame);
+                this.EnsureFramePlanes(layer.r_Frame);
             }
             if ((flags & 2) == 0)
             {
-                this.AllocateFramePlanes(layer.n_Frame);
+                this.EnsureFramePlanes(layer.n_Frame);
             }
             if ((flags & 8) == 0)
             {
-                this.AllocateFramePlanes(layer.a_Frame);
+                this.EnsureFramePlanes(layer.a_Frame);
             }
             if (referenceLayer > 1)
             {
                 layer = VideoSeq.enhLayers[referenceLayer - 2];
-                this.AllocateFramePlanes(layer.c_Frame);
-                this.AllocateFramePlanes(layer.r_Frame);
-                this.AllocateFramePlanes(layer.n_Frame);
-                this.AllocateFramePlanes(layer.a_Frame);
+                this.EnsureFramePlanes(layer.c_Frame);
+                this.EnsureFramePlanes(layer.r_Frame);
+                this.EnsureFramePlanes(layer.n_Frame);
+                this.EnsureFramePlanes(layer.a_Frame);
+            }
+        }
+
+        private void EnsureFramePlanes(Picture frame)
+        {
+            if (frame.AnchorY == null)
+            {
+                this.AllocateFramePlanes(frame);
             }
         }
 
