@@ -77,7 +77,7 @@ namespace EvtaFen.Network
                 MulticastTransportCompletionParameters params1 = new MulticastTransportCompletionParameters();
                 params1.Buffer = Buffer;
                 params1.Method = MulticastTransportMethod.SendAll;
-                IAsyncResult ar = client.BeginSendToGroup(Buffer.Array, Buffer.Offset, Buffer.Count, new AsyncCallback(Handle), params1);
+                IAsyncResult ar = client.BeginSendToGroup(Buffer.Array, Buffer.Offset, Buffer.Count, new AsyncCallback(r => { if (!r.CompletedSynchronously) Handle(r); }), params1);
                 if (ar.CompletedSynchronously)
                     Handle(ar);
             }
@@ -99,7 +99,7 @@ namespace EvtaFen.Network
                 params1.Buffer = Buffer;
                 params1.Method = MulticastTransportMethod.SendTo;
                 params1.RemoteEndPoint = remoteEndPoint;
-                IAsyncResult ar = client.BeginSendTo(Buffer.Array, Buffer.Offset, Buffer.Count, remoteEndPoint, new AsyncCallback(Handle), params1);
+                IAsyncResult ar = client.BeginSendTo(Buffer.Array, Buffer.Offset, Buffer.Count, remoteEndPoint, new AsyncCallback(r => { if (!r.CompletedSynchronously) Handle(r); }), params1);
                 if (ar.CompletedSynchronously)
                     Handle(ar);
             }
@@ -120,7 +120,7 @@ namespace EvtaFen.Network
                 MulticastTransportCompletionParameters params1 = new MulticastTransportCompletionParameters();
                 params1.Method = MulticastTransportMethod.Receive;
                 params1.Buffer = new ArraySegment<byte>(new byte[ReceiveBufferSize]);
-                IAsyncResult ar = client.BeginReceiveFromGroup(params1.Buffer.Array, params1.Buffer.Offset, params1.Buffer.Count, new AsyncCallback(Handle), params1);
+                IAsyncResult ar = client.BeginReceiveFromGroup(params1.Buffer.Array, params1.Buffer.Offset, params1.Buffer.Count, new AsyncCallback(r => { if (!r.CompletedSynchronously) Handle(r); }), params1);
                 if (ar.CompletedSynchronously)
                     Handle(ar);
             }
@@ -158,7 +158,16 @@ namespace EvtaFen.Network
                 {
                     int tmp;
                     IPEndPoint remote;
-                    tmp = client.EndReceiveFromGroup(result, out remote);
+                    try
+                    {
+                        tmp = client.EndReceiveFromGroup(result, out remote);
+                    }
+                    catch (Exception)
+                    {
+                        if (isClosed)
+                            break;
+                        throw;
+                    }
                         
                     tp.RemoteEndPoint = remote;
                     ArraySegment<byte> t = new ArraySegment<byte>(tp.Buffer.Array, 0, tmp);
