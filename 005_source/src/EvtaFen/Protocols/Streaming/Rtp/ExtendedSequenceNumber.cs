@@ -45,6 +45,11 @@ namespace EvtaFen.Protocols.Streaming.Rtp
             else if (delta > (65535 - maxMisorder))
             {
                 state = SequenceState.SEQUENCE_MISORDERED;
+                if (seq > maxSequence && wrapArounds > 0)
+                {
+                    lastSequence = (uint)(seq + 65536 * (wrapArounds - 1));
+                    return lastSequence;
+                }
             }
             else
             {
