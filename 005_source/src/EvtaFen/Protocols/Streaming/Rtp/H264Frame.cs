@@ -35,7 +35,7 @@ namespace EvtaFen.Protocols.Streaming.Rtp
                         uint j = 1;
                         byte[] data;
 
-                        data = new byte[p.DataSize + GetCustomHeader().Length + 2];
+                        data = new byte[p.DataSize + (p.DataSize / 2 + 1) * GetCustomHeader().Length];
                         uint offset = 0;
                         uint off;
                         off = 0;
@@ -61,6 +61,7 @@ namespace EvtaFen.Protocols.Streaming.Rtp
                         if (off == 0)
                             break;
 
+                        Array.Resize(ref data, (int)off);
                         p.DataPointer = data;
                         base.AddPacket(p);
                         break;
