@@ -22,6 +22,7 @@ namespace EvtaFen.Protocols.Streaming.Rtp
     {
         public RTCPType PacketType;
         public byte[] Data = new byte[0];
+        private int headerCount;
 
         public RTCPPacket(RTCPType type)
         {
@@ -30,13 +31,14 @@ namespace EvtaFen.Protocols.Streaming.Rtp
 
         internal virtual void ReadBody(byte[] b, int offset, int count, int end)
         {
+            headerCount = count;
             Data = new byte[end - offset];
             Array.Copy(b, offset, Data, 0, Data.Length);
         }
 
         internal virtual byte[] WriteBody(out int count)
         {
-            count = 0;
+            count = headerCount;
             return Data;
         }
 
