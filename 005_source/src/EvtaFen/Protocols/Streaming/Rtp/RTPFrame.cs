@@ -19,7 +19,7 @@ namespace EvtaFen.Protocols.Streaming.Rtp
         public DateTime PresentationTime;
         public TimeSpan RelativePresentationTime;
 
-        readonly SortedList<uint, RTPPacket> packets = new SortedList<uint, RTPPacket>();
+        readonly SortedList<uint, RTPPacket> packets = new SortedList<uint, RTPPacket>(Comparer<uint>.Create(CompareSequence));
         readonly DateTime created = DateTime.Now;
         DateTime expiry = DateTime.MaxValue;
         byte[] customHeader;
@@ -29,6 +29,11 @@ namespace EvtaFen.Protocols.Streaming.Rtp
 
         public RTPFrame()
         {
+        }
+
+        private static int CompareSequence(uint a, uint b)
+        {
+            return unchecked((short)(a - b));
         }
 
         public virtual void AddPacket(RTPPacket p)
@@ -43,7 +48,7 @@ namespace EvtaFen.Protocols.Streaming.Rtp
             }
 
             packets.Add(p.SequenceNumber, p);
-            if (p.SequenceNumber < LowestSequenceNumber)
+            if (CompareSequence(p.SequenceNumber, LowestSequenceNumber) < 0)
                 LowestSequenceNumber = p.SequenceNumber;
 
             if (p.Marker)
@@ -52,7 +57,7 @@ namespace EvtaFen.Protocols.Streaming.Rtp
                 markerSequence = p.SequenceNumber;
             }
 
-            if (hasMarker && packets.IndexOfKey(markerSequence) == markerSequence - LowestSequenceNumber)
+            if (hasMarker && packets.IndexOfKey(markerSequence) == unchecked((ushort)(markerSequence - LowestSequenceNumber)))
             {
                 complete = true;
                 if (OnFrameComplete != null)
