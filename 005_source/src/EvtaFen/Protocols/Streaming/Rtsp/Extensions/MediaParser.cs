@@ -44,7 +44,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp.Extensions
                         {
                             MediaCapability mc = new MediaCapability();
                             mc.PayloadType = int.Parse(f);
-                            mc.TrackId = trackIDAtt.KeyValue.Value;
+                            mc.TrackId = trackIDAtt != null ? trackIDAtt.KeyValue.Value : null;
                             AttributeKeyValue kv = rtpMapAtt.KeyValueList[0];
                             string encodingName = kv.Key.ToUpper();
                             if (encodingName.IndexOf("MP4A-LATM") != -1 )
@@ -83,7 +83,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp.Extensions
                     {
                         MediaCapability mc = new MediaCapability();
                         mc.PayloadType = int.Parse(f);
-                        mc.TrackId = trackIDAtt.KeyValue.Value;
+                        mc.TrackId = trackIDAtt != null ? trackIDAtt.KeyValue.Value : null;
                         AttributeKeyValue kv = rtpMapAtt.KeyValueList[0];
                         string encodingName = kv.Key.ToUpper();
                         if (encodingName.IndexOf("H264") != -1)
