@@ -44,7 +44,7 @@ namespace H263Codec
         {
             PictureHeader picture = VideoSeq.VideoPicture;
             int mbPerRow = picture.MacroBlockPerRow;
-            MotionVector left = vectors[column - 1];
+            MotionVector left = column > 0 ? vectors[column - 1] : null;
             MotionVector above = vectors[column];
             MotionVector aboveRight = vectors[column + 1];
             int result = 0;
@@ -60,7 +60,8 @@ namespace H263Codec
             }
             else if (row == startRow)
             {
-                predictor = left;
+                predictor.dx = left.dx;
+                predictor.dy = left.dy;
             }
             else if (column == mbPerRow - 1)
             {
