@@ -229,6 +229,10 @@ namespace App.Sampling.CompositionOffsets
             int stride = yStride;
             int chromaStride = stride / 2;
             int lumaBase = yOffset + (macroblockY << 4) * stride + (macroblockX << 4);
+            if (interlaced)
+            {
+                stride *= 2;
+            }
             switch (blockIndex)
             {
             case 0:
@@ -240,7 +244,7 @@ namespace App.Sampling.CompositionOffsets
             case 2:
                 if (interlaced)
                 {
-                    AddColumns(block, yPlane, lumaBase + stride, stride);
+                    AddColumns(block, yPlane, lumaBase + yStride, stride);
                 }
                 else
                 {
@@ -250,7 +254,7 @@ namespace App.Sampling.CompositionOffsets
             case 3:
                 if (interlaced)
                 {
-                    AddColumns(block, yPlane, lumaBase + stride + 8, stride);
+                    AddColumns(block, yPlane, lumaBase + yStride + 8, stride);
                 }
                 else
                 {
