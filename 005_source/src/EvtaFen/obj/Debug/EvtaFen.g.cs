@@ -468,7 +468,7 @@ namespace NalUnits {
                         this.position = (this.position + 3);
                     }
                     start = (start + 3);
-                    int size = ((this.position - start) 
+                    int size = ((System.Math.Min(this.position, (this.length - 1)) - start) 
                                 + 1);
                     frame.sps = new byte[size];
                     System.Array.Copy(package.Buffer, start, frame.sps, 0, size);
@@ -482,7 +482,7 @@ namespace NalUnits {
                         this.position = (this.position + 3);
                     }
                     start = (start + 3);
-                    int size = ((this.position - start) 
+                    int size = ((System.Math.Min(this.position, (this.length - 1)) - start) 
                                 + 1);
                     frame.pps = new byte[size];
                     System.Array.Copy(package.Buffer, start, frame.pps, 0, size);
