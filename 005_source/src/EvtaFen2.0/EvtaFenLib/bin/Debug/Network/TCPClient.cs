@@ -135,7 +135,7 @@ namespace EvtaFen.Network
                             bool asyncPending = m_Socket.ReceiveAsync(args);
                             if (!asyncPending)
                             {
-                                SocketCompletionHandler(this, args);
+                                ThreadPool.QueueUserWorkItem(_ => SocketCompletionHandler(this, args));
                             }
                         }
                         catch (Exception)
@@ -179,6 +179,7 @@ namespace EvtaFen.Network
                     }
                     else
                     {
+                        SocketCompletionHandler(this, args);
                         return AsyncResult.IoReturned;
                     }
                 }
