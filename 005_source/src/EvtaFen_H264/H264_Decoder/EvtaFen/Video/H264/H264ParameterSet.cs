@@ -51,7 +51,17 @@ namespace EvtaFen.Video.H264
         public H264Metrics GetMetrics()
         {
             MemoryStream r = new MemoryStream();
-            r.Write(ParameterSetByte, 0, ParameterSetByte.Length);
+            int zeroCount = 0;
+            foreach (byte b in ParameterSetByte)
+            {
+                if (zeroCount >= 2 && b == 0x03)
+                {
+                    zeroCount = 0;	// emulation_prevention_three_byte
+                    continue;
+                }
+                r.WriteByte(b);
+                zeroCount = (b == 0x00) ? zeroCount + 1 : 0;
+            }
             r.Position = 0;
 
             bsp = new BitReader2(r);
@@ -75,7 +85,17 @@ namespace EvtaFen.Video.H264
             if (Profile == 100 ||
                 Profile == 110 ||
                 Profile == 122 ||
-                Profile == 144)
+                Profile == 144 ||
+                Profile == 244 ||
+                Profile == 44 ||
+                Profile == 83 ||
+                Profile == 86 ||
+                Profile == 118 ||
+                Profile == 128 ||
+                Profile == 138 ||
+                Profile == 139 ||
+                Profile == 134 ||
+                Profile == 135)
             {
                 // chroma_format_idc
                 chroma_format_idc = ParseGolomb();
@@ -97,7 +117,7 @@ namespace EvtaFen.Video.H264
                         if (bsp.ReadBit())	// seq_scaling_list_present_flag
                             ParseScalingList4x4();
 
-                    for (int i = 0; i < 2; i++)
+                    for (int i = 0; i < ((chroma_format_idc != 3) ? 2 : 6); i++)
                         if (bsp.ReadBit())	// seq_scaling_list_present_flag
                             ParseScalingList8x8();
                 }
