@@ -85,6 +85,8 @@ namespace H263Codec
                     if (gobHeaderFound != 0)
                     {
                         /* Conceal the macroblocks lost between the last decoded one and the new GOB. */
+                        row = GOB_count * rowsPerGob;
+                        col = 0;
                         int skipped = (pic.GobNumber * rowsPerGob - row) * macroBlockPerRow - col;
                         MotionCompensate(frames.l_Frame, frames.c_Frame, macroBlockPerRow, row, col, skipped);
                         row = rowsPerGob * pic.GobNumber;
