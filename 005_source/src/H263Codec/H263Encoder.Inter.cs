@@ -338,7 +338,7 @@ namespace H263Codec
                 }
                 for (int rowInGob = 0; rowInGob < rowsPerGob; rowInGob++)
                 {
-                    mbRow = gobIndex * rowsPerGob + rowInGob;
+                    mbRow = gobIndex * picture.RowsPerGOB + rowInGob;
                     offsets[0] = current.IpY + (strides[0] << 4) * mbRow;
                     offsets[1] = offsets[0] + 8;
                     offsets[2] = offsets[0] + 8 * strides[0];
