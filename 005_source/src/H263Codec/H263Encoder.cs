@@ -209,7 +209,7 @@ namespace H263Codec {
             PredictRegionByVector(overlapLuma, overlapOffset + x0 + y0 * overlapLumaStride, overlapLumaStride, region,
               output, outputOffset + x0 + y0 * 16, 16, overlapVectors[0]);
 
-            if (fourVectors == 0) {
+            if (fourVectors != 0) {
                 for (int quadrant = 1; quadrant < 4; quadrant++) {
                     left = ((-overlapVectors[quadrant].dx + 1) >> 1) - (quadrant & 1) * 8;
                     right = 16 - ((overlapVectors[quadrant].dx + 1) >> 1) - (quadrant & 1) * 8;
@@ -221,7 +221,7 @@ namespace H263Codec {
                     y0 = Maximum(top, 0);
                     y1 = Minimum(bottom, 8);
                     region.height = y1 - y0;
-                    overlapOffset += ChromaBlockIndex(overlapVectors[quadrant].dx, overlapVectors[quadrant].dy,
+                    overlapOffset = ChromaBlockIndex(overlapVectors[quadrant].dx, overlapVectors[quadrant].dy,
                       overlapLumaStride) + (quadrant & 1) * 8 + (quadrant & 2) * 4 * overlapLumaStride + x0
                       + y0 * overlapLumaStride;
                     PredictRegionByVector(overlapLuma, overlapOffset, overlapLumaStride, region, output,
