@@ -468,7 +468,7 @@ namespace H263Codec
                 }
             }
 
-            if (VideoSeq.VideoPicture.oppmodes.altInterVLC != 0)
+            else if (VideoSeq.VideoPicture.oppmodes.altInterVLC != 0)
             {
                 if (this.DecodeAltInterCoefficients(block, blockOffset + 64, ref a, b, VlcSelectorA) != OkResult
                     && DecodeAltInterCoefficientsEscape(block, blockOffset + 64, ref a, 1, b, VlcSelectorA) != OkResult)
