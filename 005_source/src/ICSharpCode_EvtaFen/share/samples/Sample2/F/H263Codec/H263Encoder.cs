@@ -177,7 +177,7 @@ namespace H263Codec
                     Picture warped;
                     VideoSeq.TRB = (int)(time - VideoSeq.rTime);
                     VideoSeq.TRD = (int)(VideoSeq.nTime - VideoSeq.rTime);
-                    layer = VideoSeq.enhLayers[header.EnhancementLayerNumber - 2];
+                    layer = header.EnhancementLayerNumber != 1 ? VideoSeq.enhLayers[header.EnhancementLayerNumber - 2] : null;
                     if (header.EnhancementLayerNumber != 1)
                     {
                         warped = layer.a_Frame;
