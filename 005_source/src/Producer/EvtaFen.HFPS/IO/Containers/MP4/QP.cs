@@ -103,13 +103,15 @@ namespace App.Sampling.CompositionOffsets
                     trackInfo.Audio.Duration = trackHeader.Duration.TotalSeconds;
                     Bitstream.BufferedMessageFilter aacDecoderInfo = aacEntry.GetChild<Mp4.SampleTables.EsdsBox>().ES.GetDescriptor<Mp4.Tables.DecoderConfigDescriptor>().GetDescriptor<Bitstream.BufferedMessageFilter>();
                     if (aacDecoderInfo != null)
+                    {
                         trackInfo.Audio.DecoderData = aacDecoderInfo.Buffer;
-                    ushort firstByte, secondByte, configWord;
-                    firstByte = trackInfo.Audio.DecoderData[0];
-                    secondByte = trackInfo.Audio.DecoderData[1];
-                    configWord = (ushort)((firstByte << 8) | secondByte);
-                    int channelConfig = (configWord >> 3) & 0x0F;
-                    trackInfo.Audio.Channels = channelConfig;
+                        ushort firstByte, secondByte, configWord;
+                        firstByte = trackInfo.Audio.DecoderData[0];
+                        secondByte = trackInfo.Audio.DecoderData[1];
+                        configWord = (ushort)((firstByte << 8) | secondByte);
+                        int channelConfig = (configWord >> 3) & 0x0F;
+                        trackInfo.Audio.Channels = channelConfig;
+                    }
                     break;
 
                 // h.263
