@@ -10,7 +10,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
         }
         public override string ToString()
         {
-            return (string.Format("Location: {0}{1}", this.Url.ToString(), ParserHelper.CarriageReturnLineFeed));
+            return (string.Format("Location: {0}{1}", this.Url == null ? string.Empty : this.Url.ToString(), ParserHelper.CarriageReturnLineFeed));
         }
 
         public override bool Parse(string line)
@@ -21,6 +21,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
             if (url.Parse(paramUrl) == false)
             {
                 this.Url = null;
+                return (false);
             }
             return (true);
         }
