@@ -377,6 +377,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
             if (this.spinThread != null)
             {
+                this.setupEvent.Set();
                 this.spinThread.Join();
             }
 
@@ -972,6 +973,14 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
                                 {
                                     this.audioCodec = AudioCodecs.AMRNB;
                                     this.audioChannelNumber = 1;
+
+                                    string[] amrParts = upper.Split('/');
+                                    int amrClockRate;
+
+                                    if (amrParts.Length >= 2 && int.TryParse(amrParts[1], out amrClockRate))
+                                    {
+                                        this.audioClock = amrClockRate;
+                                    }
                                 }
 
                                 if (upper.IndexOf("MPEG4-GENERIC/") != -1)
@@ -1146,6 +1155,12 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
                         this.SetupTracks(this.audioCodec != AudioCodecs.NONE, this.videoCodec != VideoCodecs.NONE);
 
+                        if (this.State == SimpleState.ERROR)
+                        {
+                            this.stateEvent.Set();
+                            break;
+                        }
+
                         this.State = SimpleState.SETUP_COMPLETE;
                         this.stateEvent.Set();
                         break;
@@ -1291,6 +1306,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
                         if (response == null)
                         {
+                            this.State = SimpleState.ERROR;
                             return;
                         }
 
@@ -1298,11 +1314,13 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
                         if (transport == null)
                         {
+                            this.State = SimpleState.ERROR;
                             return;
                         }
 
                         if (string.IsNullOrEmpty(transport.Interleaved))
                         {
+                            this.State = SimpleState.ERROR;
                             return;
                         }
 
@@ -1343,6 +1361,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
                         if (response == null)
                         {
+                            this.State = SimpleState.ERROR;
                             return;
                         }
 
@@ -1350,11 +1369,13 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
 
                         if (transport == null)
                         {
+                            this.State = SimpleState.ERROR;
                             return;
                         }
 
                         if (string.IsNullOrEmpty(transport.Interleaved))
                         {
+                            this.State = SimpleState.ERROR;
                             return;
                         }
 
