@@ -4,11 +4,12 @@ namespace Containers
     {
         public static int ClampToBits(int value, bool isSigned, int bits)
         {
-            int limit = 1 << bits + 4;
+            int limit = isSigned ? 1 << (bits - 1) : 1 << bits;
+            int lower = isSigned ? -limit : 0;
 
-            if (value < -limit)
+            if (value < lower)
             {
-                return -limit;
+                return lower;
             }
 
             if (value >= limit)
