@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Ink;
@@ -32,8 +33,8 @@ namespace H263Codec
             UFrameHeight = YFrameHeight / 2 + YFrameHeight % 2;
             UFrameWidth = YFrameWidth / 2 + YFrameWidth % 2;
 
-            YMult = 2 ^ UFrameHeight;
-            ZMult = 2 ^ UFrameWidth;
+            YMult = 1 << UFrameHeight;
+            ZMult = 1 << UFrameWidth;
 
             RefFrameYHeight = referenceSize.height;
             RefFrameYWidth = referenceSize.width;
@@ -61,8 +62,8 @@ namespace H263Codec
             uDXXmvdy = ((YFrameWidth - ZMult) * ((YFrameHeight - YMult) * v + YMult * w) + ZMult * ((YFrameHeight - YMult) * k + YMult * allK)) / (YFrameHeight * YFrameWidth);
 
             Dimensions bounds = new Dimensions();
-            bounds.width = refYStride * frameSize.width / 2 - 1;
-            bounds.height = refYStride * frameSize.height / 2 - 1;
+            bounds.width = frameSize.width - 1;
+            bounds.height = frameSize.height - 1;
 
             if (accuracy == 2)
                 precision = 2;
@@ -71,7 +72,7 @@ namespace H263Codec
             else
                 precision = 1;
 
-            span = 128 ^ UFrameHeight / precision;
+            span = (128 << UFrameHeight) / precision;
 
             for (int plane = 0; plane < 3; plane++)
             {
@@ -120,16 +121,16 @@ namespace H263Codec
                     int mvdw = span * precision + 2 * (xu - xk);
                     int mvdh = 2 * (yu - yk);
 
-                    int realAddr = xk * factor * 2 ^ UFrameHeight + (xu - xk) + span / 2;
-                    int uvAddr = column * span * precision + yk * factor * 2 ^ UFrameHeight + (yu - yk) + span / 2;
+                    int realAddr = (xk * factor << UFrameHeight) + (xu - xk) + span / 2;
+                    int uvAddr = column * span * precision + (yk * factor << UFrameHeight) + (yu - yk) + span / 2;
 
                     for (int line = 0; line < factor * YFrameHeight / 2; line++)
                     {
                         int realxk = realAddr >> UFrameHeight + 2;
                         int realyk = uvAddr >> UFrameHeight + 2;
 
-                        int hx = realxk >> 4;
-                        int hy = realyk >> 4;
+                        int hx = (int)Math.Floor((double)realxk / precision);
+                        int hy = (int)Math.Floor((double)realyk / precision);
 
                         int a_x_k = realxk - hx * precision;
                         int a_x_u = realyk - hy * precision;
@@ -154,7 +155,7 @@ namespace H263Codec
                 ClampIntByRef(ref row, 0, bounds.height);
                 ClampIntByRef(ref column, 0, bounds.width);
 
-                return frame[row * stride + column];
+                return frame[offset + row * stride + column];
             }
 
             if (row < 0 || row > bounds.height || column < 0 || column > bounds.width)
@@ -228,14 +229,16 @@ namespace H263Codec
                     }
 
                     outIndex++;
+                    belowIndex++;
                     inIndex++;
                     nextLine++;
+                    prevLine++;
                 }
 
-                inIndex += sourceStride;
-                nextLine += sourceStride;
-                prevLine += sourceStride;
-                targetOffset += targetStride;
+                inIndex += sourceStride - size.width;
+                nextLine += sourceStride - size.width;
+                prevLine += sourceStride - size.width;
+                targetOffset += 2 * targetStride;
                 outIndex = targetOffset;
                 belowIndex = outIndex + targetStride;
             }
@@ -361,17 +364,18 @@ namespace H263Codec
 
                         outIndex++;
                         inIndex++;
+                        nextLine++;
                     }
 
                     targetOffset += targetStride;
                     outIndex = targetOffset;
                     inIndex = sourceOffset;
+                    nextLine = sourceOffset + sourceStride;
                 }
 
                 sourceOffset += sourceStride;
                 inIndex = sourceOffset;
                 nextLine = sourceOffset + sourceStride;
-                targetOffset += targetStride;
                 outIndex = targetOffset;
             }
 
