@@ -59,7 +59,7 @@ namespace H263Codec
 
             width = picture.Width;
             height = picture.Height;
-            offset = width;
+            offset = picture.PredOffsetY + width;
             if ((width & H263e_ASPECT_RATIO_EXTPAR) != 0)
             {
                 //右边补齐亮度
@@ -78,15 +78,18 @@ namespace H263Codec
                         picture.PlaneY[offset + col + 2] = lumaFill[2];
                         picture.PlaneY[offset + col + 3] = lumaFill[3];
                     }
+                    offset += picture.StepY;
                 }
 
                 //右边补齐色度
                 width >>= 1;
                 height >>= 1;
+                offset = picture.PredOffsetCb + width;
+                offsetCr = picture.PredOffsetCr + width;
                 for (row = 0; row < height; row++)
                 {
-                    edgeCb = picture.PlaneCb[width - 1];
-                    edgeCr = picture.PlaneCr[width - 1];
+                    edgeCb = picture.PlaneCb[offset - 1];
+                    edgeCr = picture.PlaneCr[offsetCr - 1];
                     if (fillMode == 3)
                     {
                         for (i = 0; i < 2; i++)
@@ -98,14 +101,16 @@ namespace H263Codec
                     {
                         picture.PlaneCb[offset + col] = cbFill[0];
                         picture.PlaneCb[offset + col + 1] = cbFill[1];
-                        picture.PlaneCr[offset + col] = crFill[0];
-                        picture.PlaneCr[offset + col + 1] = crFill[1];
+                        picture.PlaneCr[offsetCr + col] = crFill[0];
+                        picture.PlaneCr[offsetCr + col + 1] = crFill[1];
                     }
+                    offset += picture.StepCb;
+                    offsetCr += picture.StepCr;
                 }
             }
 
             //下边补齐亮度
-            offset = height * picture.StepY;
+            offset = picture.PredOffsetY + picture.Height * picture.StepY;
             if ((picture.Height & H263e_ASPECT_RATIO_EXTPAR) == 0)
                 return;
 
@@ -123,8 +128,8 @@ namespace H263Codec
             //下边补齐色度
             width >>= 1;
             height >>= 1;
-            offset = height * picture.StepCb;
-            offsetCr = height * picture.StepCr;
+            offset = picture.PredOffsetCb + height * picture.StepCb;
+            offsetCr = picture.PredOffsetCr + height * picture.StepCr;
             for (row = 0; row < 8 - (height & 7); row++)
             {
                 if (fillMode == 3)
@@ -137,6 +142,8 @@ namespace H263Codec
                     this.FillBytes2(cbFill[0], picture.PlaneCb, offset, (width + 7) & -8);
                     this.FillBytes2(crFill[0], picture.PlaneCr, offsetCr, (width + 7) & -8);
                 }
+                offset += picture.StepCb;
+                offsetCr += picture.StepCr;
             }
         }
 
