@@ -148,7 +148,7 @@ namespace EvtaFen.Audio.Tones
 			ushort high;
 			ushort low;
 
-			while (position < data.Count)
+			while (position + 1 < data.Offset + data.Count)
 			{
 				high = data.Array[position];
 				low = data.Array[position + 1];
