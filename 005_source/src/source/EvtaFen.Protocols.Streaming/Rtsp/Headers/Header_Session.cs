@@ -24,7 +24,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
             return string.Format("Session: {0}", SessionID + ParserHelper.CarriageReturnLineFeed);
         }
 
-        public int SessionID_Int { get { return SessionID == null ? -1 :SessionID == "" ? -1 : int.Parse(SessionID); } set { SessionID = value.ToString(); } }
+        public int SessionID_Int { get { int id; return SessionID == null ? -1 :SessionID == "" ? -1 : int.TryParse(SessionID, out id) ? id : -1; } set { SessionID = value.ToString(); } }
 
         int _timeout;
 
