@@ -107,7 +107,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
             builder.AppendFormat("{0}", ParserHelper.CarriageReturnLineFeed);
 
             if (hasContent && this.Sdp != null)
-                builder.AppendFormat("{0}{1}", ParserHelper.CarriageReturnLineFeed, this.Sdp.ToString());
+                builder.AppendFormat("{0}", this.Sdp.ToString());
 
             return builder.ToString();
         }
