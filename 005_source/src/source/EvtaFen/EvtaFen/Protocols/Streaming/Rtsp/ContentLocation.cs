@@ -28,7 +28,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
                 return true;
             else
                 Url = null;
-            return true;
+            return false;
         }
 
         public URL Url
