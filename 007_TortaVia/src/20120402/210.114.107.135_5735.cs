@@ -307,6 +307,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
         {
             Debug.WriteLine("********STOP PLAY***********");
             _isRunning = false;
+            _heartBeatEvent.Set();
 
             #region close(disconnect)sockets
             if (vnpDeviceSession != null)
@@ -460,7 +461,12 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
             }
             try
             {
-                _heartBeatEvent.WaitOne();
+                Thread heartBeatThread = Interlocked.Exchange(ref _heartBeatThread, null);
+                if (heartBeatThread == null)
+                    return;
+                _heartBeatEvent.Set();
+                heartBeatThread.Join();
+                _heartBeatEvent.Reset();
             }
             catch (Exception ex)
             {
