@@ -83,7 +83,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
 
 		public void Clear()
 		{
-			_frameQueue.Clear();
+			lock (_frameQueue) { _frameQueue.Clear(); }
 		}
 
 		public FrameInfo PeekFrame()
@@ -98,17 +98,17 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
 				System.Threading.Thread.Sleep(10);
 			}
 
-			return _frameQueue.Peek();
+			lock (_frameQueue) { return _frameQueue.Peek(); }
 		}
 
 		public void PutFrame(FrameInfo frame)
 		{
-			_frameQueue.Enqueue(frame);
+			lock (_frameQueue) { _frameQueue.Enqueue(frame); }
 		}
 
 		public FrameInfo GetFrame()
 		{
-			return _frameQueue.Dequeue();
+			lock (_frameQueue) { return _frameQueue.Dequeue(); }
 		}
 	}
 
@@ -155,7 +155,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
 
 		public void Clear()
 		{
-			_frameQueue.Clear();
+			lock (_frameQueue) { _frameQueue.Clear(); }
 		}
 
 		public FrameInfo PeekFrame()
@@ -170,18 +170,18 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
 				System.Threading.Thread.Sleep(10);
 			}
 
-			return _frameQueue.Peek();
+			lock (_frameQueue) { return _frameQueue.Peek(); }
 		}
 
 		public void PutFrame(FrameInfo frame)
 		{
-			_frameQueue.Enqueue(frame);
+			lock (_frameQueue) { _frameQueue.Enqueue(frame); }
 			
 		}
 
 		public FrameInfo GetFrame()
 		{
-			return _frameQueue.Dequeue();
+			lock (_frameQueue) { return _frameQueue.Dequeue(); }
 		}
 	}
 
@@ -227,7 +227,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
 
 		public void Clear()
 		{
-			_frameQueue.Clear();
+			lock (_frameQueue) { _frameQueue.Clear(); }
 		}
 
 		public FrameInfo PeekFrame()
@@ -242,18 +242,18 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
 				System.Threading.Thread.Sleep(10);
 			}
 
-			return _frameQueue.Peek();
+			lock (_frameQueue) { return _frameQueue.Peek(); }
 		}
 
 		public void PutFrame(FrameInfo frame)
 		{
-			_frameQueue.Enqueue(frame);
+			lock (_frameQueue) { _frameQueue.Enqueue(frame); }
 			
 		}
 
 		public FrameInfo GetFrame()
 		{
-			return _frameQueue.Dequeue();
+			lock (_frameQueue) { return _frameQueue.Dequeue(); }
 		}
 	}
 
