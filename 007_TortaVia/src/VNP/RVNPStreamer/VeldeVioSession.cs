@@ -116,6 +116,11 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
                         {
                             System.Diagnostics.Debug.WriteLine("Send Error at " + _sendOffset + ", # of bytes : " + filePart.Length);
                             _fs.Seek(-(filePart.Length), SeekOrigin.Current);
+                            if(!_tcpClient.IsConnected)
+                            {
+                                return;
+                            }
+                            Thread.Sleep(50);
                             continue;
                         }
                         else
