@@ -224,7 +224,7 @@ namespace WebViewer
 
                     // Height
                     reader.ReadToFollowing("Height");
-                    _imageAreaRect[index].Height = ((reader.ReadElementContentAsInt() - offsetY) / ratioY);
+                    _imageAreaRect[index].Height = (reader.ReadElementContentAsInt() / ratioY);
 
                     _imageAreaRect[index].Fill = new SolidColorBrush(Colors.Cyan);
                     _imageAreaRect[index].Stroke = new SolidColorBrush(Colors.Blue);
@@ -276,7 +276,7 @@ namespace WebViewer
                 xmlBuffer.AppendLine("</Width>");
 
                 xmlBuffer.Append("<Height>");
-                val = (_imageAreaRect[i].Height * ratioY) + offsetY;
+                val = (_imageAreaRect[i].Height * ratioY);
                 xmlBuffer.Append((int)val);
                 xmlBuffer.AppendLine("</Height>");
                 xmlBuffer.AppendLine("</UserArea" + (i + 1) + ">");
@@ -352,7 +352,7 @@ namespace WebViewer
 
                     // Height
                     reader.ReadToFollowing("Height");
-                    _privacyRect[index].Height = ((reader.ReadElementContentAsInt()) - offsetY) / ratioY;
+                    _privacyRect[index].Height = (reader.ReadElementContentAsInt()) / ratioY;
 
                     _privacyRect[index].Fill = new SolidColorBrush(Colors.Cyan);
                     _privacyRect[index].Stroke = new SolidColorBrush(Colors.Cyan);
