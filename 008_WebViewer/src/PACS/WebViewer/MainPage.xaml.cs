@@ -441,6 +441,12 @@ namespace WebViewer
                 }
                 else if (_pageMode == PageMode.IVandMDRule)
                 {
+                    if (top + _rect.Height <= 8 || top >= 248)
+                    {
+                        TransformCanvas.Children.Remove(_rect);
+                        return;
+                    }
+
                     if (top < 8) { _rect.Height -= (8 - top); top = 8; }
 
                     if (top + _rect.Height > 248)
