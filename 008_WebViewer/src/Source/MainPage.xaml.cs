@@ -121,6 +121,7 @@ namespace WebViewer
 
             }
 
+            _areaCount -= _defAreaCount;
             _defAreaCount = 0;
 
             using (XmlReader reader = XmlReader.Create(new StringReader(_xmldata)))
@@ -306,10 +307,11 @@ namespace WebViewer
                 }
                 data.Append("</AreaObject" + index + ">");
             }
-            int remain = 3 - _areaCount;
+            int written = i;
+            int remain = 3 - written;
             for (i = 0; i < remain; i++)
             {
-                data.Append("<AreaObject" + (i + _areaCount) + ">");
+                data.Append("<AreaObject" + (i + written) + ">");
                 data.Append("<Type>0</Type>");
                 data.Append("<PointCount>" + (0) + "</PointCount>");
                 data.Append("<AreaEnter>" + (0) + "</AreaEnter>");
@@ -331,7 +333,7 @@ namespace WebViewer
                     data.Append("</Point" + (k) + ">");
 
                 }
-                data.Append("</AreaObject" + (i + _areaCount) + ">");
+                data.Append("</AreaObject" + (i + written) + ">");
             }
             _xmldata = data.ToString();
         }
@@ -401,6 +403,7 @@ namespace WebViewer
 
             }
 
+            _areaCount -= _vlineCount;
             _vlineCount = 0;
 
             using (XmlReader reader = XmlReader.Create(new StringReader(_xmldata)))
