@@ -170,8 +170,9 @@ namespace WebViewer
                 {
                     if (((PageMode)_pageMode) != PageMode.Monitoring) return;
 
-                    double tempX1, tempX2, tempY;
+                    double tempX1, tempX2, tempY, tempY2;
                     tempY = CameraSetup.Height * _tempPt.Y / _imageFrameHeight;
+                    tempY2 = CameraSetup.Height * relativeY / _imageFrameHeight;
 
                     if (_ismirror)
                     {
@@ -197,7 +198,7 @@ namespace WebViewer
                             CreateDefAreaWindow();
 					}
 
-                    SetCGIAddDefArea(_defArea[_currentArea]._polylineCount, _currentArea, tempX1, tempY, tempX2, tempY);
+                    SetCGIAddDefArea(_defArea[_currentArea]._polylineCount, _currentArea, tempX1, tempY, tempX2, tempY2);
 
                     if (_defArea[_currentArea]._polylineCount == 4)
                     {
@@ -320,6 +321,9 @@ namespace WebViewer
                 _vLine[_currentVLine]._tempLine2.Stroke = new SolidColorBrush(Colors.Purple);
                 _vLine[_currentVLine]._tempLine2.StrokeThickness = 3;
                 _vLine[_currentVLine]._tempLine2.StrokeDashArray = new DoubleCollection() { 2, 4 };
+
+                _tempPt.X = relativeX;
+                _tempPt.Y = relativeY;
             }
 
             if (_vLine[_currentVLine]._pf2.Segments.Count < _vLine[_currentVLine]._polylineCount2)
@@ -937,7 +941,7 @@ namespace WebViewer
                 // 2015-09-25 Add codes
                 // tempY값이 마지막 Polygon에 의해 실시간으로 변경되어 Polygon Stop 되는 문제 수정
                 // _currentMaskPolygon번째 Polygon의 y값만 갱신됨을 확인
-                uint ty0 = (uint)Math.Round((_maskPolygon[_currentMaskPolygon]._tempPt.Y * Imagesize.Height / _imageFrameHeight));
+                uint ty0 = (uint)Math.Max(0.0, Math.Round((_maskPolygon[_currentMaskPolygon]._tempPt.Y * Imagesize.Height / _imageFrameHeight)));
                 // 2015-10-09 PTZ 상황에서 Mask Polygon을 그릴 때 CGI 명령의 y좌표가 간혹 음수로 생성되는 문제 수정 
                 if (ty0 < 0)
                     ty0 = 0;
