@@ -44,6 +44,13 @@ namespace System.Windows.Media.Imaging
             _pixels = new int[pixelWidth * pixelHeight];
         }
 
+        public WriteableBitmap(BitmapSource source)
+        {
+            PixelWidth = source.PixelWidth;
+            PixelHeight = source.PixelHeight;
+            _pixels = (int[])source._pixels.Clone();
+        }
+
         public int[] Pixels { get { return _pixels; } }
 
         public void Render(UIElement element, Transform transform)

@@ -71,20 +71,26 @@ namespace WebViewer
                 _VNPClient.OnAudioFrameCompleted -= new VNPClient.OnAudioFrameCompletedHandler(_VNPMediaAudioSource.OnAudio);
             if (mode == 3)
             {
-                StopPlay();
-                MessageBox.Show(Strings.PROFILE_NOT_AVAILABLE);
+                Dispatcher.BeginInvoke(() =>
+                {
+                    StopPlay();
+                    MessageBox.Show(Strings.PROFILE_NOT_AVAILABLE);
+                });
             }
             else
             {
                 Thread.Sleep(1000);
-                Dispatcher.BeginInvoke(() =>
-                {
-                    StopPlay();
-                    StartLivePlay();
-                });
                 if (_pageMode == PageMode.Live || _pageMode == PageMode.IVRule || _pageMode == PageMode.IVandMDRule || _pageMode == PageMode.PrivacyZone || _pageMode == PageMode.MaskPolygon || _pageMode == PageMode.VAMaskRect || _pageMode == PageMode.PTZ || _pageMode == PageMode.BackLightCompensation || _pageMode == PageMode.ROIArea || _pageMode == PageMode.Privacy7000)
                 {
                     new Thread(new ThreadStart(ReconnectHandler)) { IsBackground = true, Name = "Reconnect Thread" }.Start();
+                }
+                else
+                {
+                    Dispatcher.BeginInvoke(() =>
+                    {
+                        StopPlay();
+                        StartLivePlay();
+                    });
                 }
             }
         }
@@ -213,7 +219,7 @@ namespace WebViewer
                         else
                         {
                             BitmapImage src = PictureDecoder.DecodeJpeg(aa, _width, _height);
-                            WriteableBitmap dest = new WriteableBitmap(src.PixelWidth, src.PixelHeight);
+                            WriteableBitmap dest = new WriteableBitmap(src);
                             byte[] test = MakeBitmap(dest);
                             MemoryStream gg = new MemoryStream(test);
                             dest.SetSource(gg);
@@ -376,7 +382,7 @@ namespace WebViewer
                         catch (Exception g)
                         {
                             Debug.WriteLine("Capture Stop was failed!");
-                            continue;
+                            break;
                         }
                         break;
                     }
