@@ -85,6 +85,7 @@ namespace WebViewer
         private Rectangle _tempVARect;
         private Rectangle _os_rect1;
         private Rectangle _os_rect2;
+        private Rectangle[] _mdBands = new Rectangle[0];   // IVandMDRule's bands and their lines (SetMode)
         private Rectangle _blcRect;
 
         private Rectangle[] _privacyRect = new Rectangle[16];

@@ -85,6 +85,9 @@ namespace WebViewer
                 _pageMode = PageMode.IVandMDRule;
                 SetMouseControlMode("Overlay");
 
+                foreach (Rectangle band in _mdBands)
+                    this.TransformCanvas.Children.Remove(band);
+
                 Rectangle os_rect1 = new Rectangle();
                 Rectangle os_rect2 = new Rectangle();
                 Rectangle os_rect1_opa = new Rectangle();
@@ -127,6 +130,7 @@ namespace WebViewer
                 this.TransformCanvas.Children.Add(os_rect1);
                 this.TransformCanvas.Children.Add(os_rect1_opa);
                 this.TransformCanvas.Children.Add(os_rect2_opa);
+                _mdBands = new Rectangle[] { os_rect1, os_rect2, os_rect1_opa, os_rect2_opa };
 
             } else if (mode.Equals("PrivacyPolygon")) {
                 _maxMaskPolygon = 12;
@@ -198,7 +202,7 @@ namespace WebViewer
 
                 for (int i=0;i<4;i++)
                 {
-                    _imageAreaRect[i] = new Rectangle();
+                    if (_imageAreaRect[i] == null) _imageAreaRect[i] = new Rectangle();
                 }
                 _pageMode = PageMode.ImageArea;
                 SetMouseControlMode("Overlay");
@@ -352,6 +356,8 @@ namespace WebViewer
             EntireRuleRect.Visibility = Visibility.Collapsed;
             this.TransformCanvas.Children.Remove(_os_rect1);
             this.TransformCanvas.Children.Remove(_os_rect2);
+            foreach (Rectangle band in _mdBands)
+                this.TransformCanvas.Children.Remove(band);
 
             _areaCount = 0;
 
