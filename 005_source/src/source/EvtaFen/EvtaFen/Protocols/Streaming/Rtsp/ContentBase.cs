@@ -28,7 +28,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
             if (!bRes)
                 Url = null;
 
-            return true;
+            return bRes;
 
         }
 
