@@ -79,8 +79,8 @@ namespace H263Codec
                     }
                     if (resync != 0)
                     {
-                        skipped = (picture.GobNumber * rowsPerGob - mbRow) * mbPerRow - mbColumn;
-                        MotionCompensate(VideoSeq.rFrame, VideoSeq.cFrame, mbPerRow, mbRow, mbColumn, skipped);
+                        skipped = (picture.GobNumber - gobIndex) * rowsPerGob * mbPerRow;
+                        MotionCompensate(VideoSeq.rFrame, VideoSeq.cFrame, mbPerRow, gobIndex * rowsPerGob, 0, skipped);
                         mbRow = rowsPerGob * picture.GobNumber;
                         mbIndex = mbRow * mbPerRow;
                         FillBytes2((byte)127, VideoSeq.GOBboundary, gobIndex * rowsPerGob, (picture.GobNumber - gobIndex) * rowsPerGob);
@@ -108,7 +108,7 @@ namespace H263Codec
                 }
                 for (rowInGob = 0; rowInGob < rowsPerGob; rowInGob++)
                 {
-                    mbRow = gobIndex * rowsPerGob + rowInGob;
+                    mbRow = gobIndex * picture.RowsPerGOB + rowInGob;
                     offsets[0] = VideoSeq.cFrame.IpY + (strideY << 4) * mbRow;
                     offsets[1] = offsets[0] + 8;
                     offsets[2] = offsets[0] + 8 * strideY;
