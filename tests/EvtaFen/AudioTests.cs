@@ -68,6 +68,14 @@ namespace Tests.EvtaFen
         }
 
         [Fact]
+        public void DtmfTakesAnOddNumberOfBytes()
+        {
+            Dtmf dtmf = new Dtmf();
+            Assert.True(dtmf.Init());
+            Assert.Equal("5", dtmf.Detect(dtmf.Generate('5', 200, 0).Concat(new byte[3201]).ToArray()));
+        }
+
+        [Fact]
         public void DtmfFindsNoKeyInSilence()
         {
             Dtmf dtmf = new Dtmf();

@@ -91,6 +91,20 @@ namespace Tests.EvtaFen
         }
 
         [Fact]
+        public void H264ParameterSetsAtTheEndOfAFrameGoIntoAvcCWhole()
+        {
+            TrackInfo info = new TrackInfo { TrackNumber = 1, TrackCategory = TrackCategories.VIDEO, TrackType = TrackTypes.H264,
+                Video = new VideoTrack { Width = 320, Height = 240, Framerate = 25 } };
+            Mp4TrackReader writerTrack = new Mp4TrackReader(1, 0, 0);
+            TrakBox trak = writerTrack.CreateTrackBox(info);
+            Containers.BoxWriter mdat = new Containers.BoxWriter(new MemoryStream());
+            writerTrack.WriteSample(mdat, Package(Bytes("000001 6742001E 000001 68CE"), 0, 0.04));
+            Assert.True(writerTrack.WriteSample(mdat, Package(Bytes("000001 658884 21A0"), 0.04, 0.08)));
+
+            Assert.Equal(H("00000019 61766343 01 42 E0 1E FF E1 0004 6742001E 01 0002 68CE"), Hex(trak.FindBox<AvcConfigBox>().Write(null)));
+        }
+
+        [Fact]
         public void AacTrackFedAdtsFramesTakesItsConfigFromTheFirstAndReadsBackTheRest()
         {
             TrackInfo info = new TrackInfo { TrackNumber = 2, TrackCategory = TrackCategories.AUDIO, TrackType = TrackTypes.AAC,

@@ -123,6 +123,42 @@ namespace Tests.EvtaFen
             Assert.Equal(Reconstruction(encoder), decoder.Decode(second)); // predicted from the first picture still
         }
 
+        [Fact]
+        public void PictureFollowedByZeroBytesIsDecoded()
+        {
+            byte[] picture = Encoder().EncodePicture(Frame(0));
+            byte[] padded = new byte[picture.Length + 4]; // e.g. a buffer of the frame's size plus stuffing
+            picture.CopyTo(padded, 0);
+            H263Codec.H263Decoder decoder = new H263Codec.H263Decoder();
+
+            Assert.Equal(new H263Codec.H263Decoder().Decode(picture), decoder.Decode(padded));
+            Assert.Equal(0, decoder.h263_out.GetErrorFlag());
+        }
+
+        // Made once by ffmpeg's h263p encoder (-threads 1 -q:v 2) from two 176x432 frames, luma 60 but the last 16 lines,
+        // 200 then 120: 27 macroblock rows in GOBs of two rows, the last GOB one row; the P picture starts at 1982
+        [Fact]
+        public void LastGobOfACustomSizeWithTwoRowsPerGobDecodesInPlace()
+        {
+            const int height = 432;
+            byte[] stream = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "EvtaFen", "Custom432.h263"));
+            H263Codec.H263Decoder decoder = new H263Codec.H263Decoder();
+            Model.EncoderParams parameters = new Model.EncoderParams();
+            decoder.InitStreamInfo(parameters, 0);
+            parameters.Width = Width;
+            parameters.Height = height;
+            decoder.OpenStream(parameters);
+
+            foreach ((byte[] picture, int bottom) in new[] { (stream[..1982], 200), (stream[1982..], 120) })
+            {
+                byte[] decoded = decoder.Decode(picture);
+                Assert.Equal(0, decoder.h263_out.GetErrorFlag());
+                // as ffmpeg decodes it: row 13 (the first of GOB 6) stays 60, the last row is the bottom's
+                Assert.All(decoded[(216 * Width)..(217 * Width)], v => Assert.InRange(v, 59, 61));
+                Assert.All(decoded[(424 * Width)..(425 * Width)], v => Assert.InRange(v, bottom - 1, bottom + 1));
+            }
+        }
+
         // Made once by ffmpeg's h263p encoder with the alternative INTER VLC (Annex S; -threads 1 -aiv 1 -qscale:v 8)
         // from a flat grey QCIF frame and one with noise in six luminance blocks (coded with the INTRA TCOEF table)
         // and a chrominance patch (macroblocks of CBPC 3, whose CBPY is not inverted); the P picture starts at 667

@@ -21,6 +21,15 @@ namespace Tests.EvtaFen
             Assert.Equal((1920, 1080, H264Profile.High, 4), (hd.PixelWidth, hd.PixelHeight, hd.Profile, hd.Crop_Bottom));
         }
 
+        [Fact]
+        public void HighFourFourFourParameterSetGivesItsSize()
+        {
+            // High 4:4:4 Predictive (244), chroma_format_idc 3, all 12 scaling lists sent (default), 80x45 macroblocks
+            string sps = Convert.ToBase64String(Convert.FromHexString("67f4001f91b08c2308c2308c2308c2308c2308c23b280a00b720"));
+            H264Metrics m = new H264ParameterSet(sps + ",aO48sA==").GetMetrics();
+            Assert.Equal((1280, 720, 244), (m.PixelWidth, m.PixelHeight, (int)m.Profile));
+        }
+
         static FrameBuffer Picture(Func<int, int, int> luma)
         {
             FrameBuffer frame = new FrameBuffer(16, 16);

@@ -10,6 +10,7 @@ using TrackCodec = EvtaFen.Protocols.Streaming.Codec;
 using EvtaFen.Protocols.Streaming.Rtp;
 using EvtaFen.Protocols.Streaming.Rtsp;
 using EvtaFen.Protocols.Streaming.Rtsp.Extensions;
+using EvtaFen.Protocols.Streaming.Sdp;
 using Xunit;
 
 namespace Tests.EvtaFen
@@ -131,6 +132,42 @@ namespace Tests.EvtaFen
             }
         }
 
+        [Theory]
+        [InlineData("RTSP/1.0 461 Unsupported Transport")]
+        [InlineData(null)]
+        public void SimpleRtspOpenFailsAndCloseReturnsWhenSetupIsRefusedOrUnanswered(string setupAnswer)
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            string sdp = "v=0\r\ns=Camera\r\nm=audio 0 RTP/AVP 0\r\na=control:trackID=2\r\n";
+            new Thread(() =>
+            {
+                using (Socket s = server.AcceptSocket())
+                try
+                {
+                    byte[] buffer = new byte[4096];
+                    for (int n; (n = s.Receive(buffer)) > 0; )
+                    {
+                        string request = System.Text.Encoding.ASCII.GetString(buffer, 0, n);
+                        string cseq = "CSeq: " + System.Text.RegularExpressions.Regex.Match(request, @"CSeq: *(\d+)").Groups[1].Value + "\r\n";
+                        string answer = request.StartsWith("DESCRIBE") ? "RTSP/1.0 200 OK\r\n" + cseq + "Content-Type: application/sdp\r\nContent-Length: " + sdp.Length + "\r\n\r\n" + sdp
+                            : request.StartsWith("SETUP") ? (setupAnswer == null ? null : setupAnswer + "\r\n" + cseq + "\r\n")
+                            : "RTSP/1.0 200 OK\r\n" + cseq + "\r\n";
+                        if (answer != null)
+                            s.Send(System.Text.Encoding.ASCII.GetBytes(answer));
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+
+            SimpleRTSP rtsp = new SimpleRTSP();
+            Assert.False(rtsp.Open(new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)server.LocalEndpoint).Port), "/live"));
+            Assert.True(System.Threading.Tasks.Task.Run(() => rtsp.Close()).Wait(5000));
+            server.Stop();
+        }
+
         static RTPPacket Packet(uint sequence, bool marker, params byte[] payload)
         {
             return new RTPPacket(new RTPPacket { SequenceNumber = sequence, Timestamp = 9000, Marker = marker, PayloadType = 96, DataPointer = payload }.ToByteArray());
@@ -168,6 +205,16 @@ namespace Tests.EvtaFen
             }
             Assert.Equal(new[] { Sps, Pps, sei, idr }, nals);
             Assert.Equal(new byte[] { 0, 0, 1 }, b.Take(3));
+        }
+
+        [Fact]
+        public void MediaParserReadsATrackWithoutATrackIdAttribute()
+        {
+            SDPMessage sdp = new SDPMessage();
+            Assert.True(sdp.Parse("v=0\r\ns=Camera\r\nm=video 0 RTP/AVP 96\r\na=rtpmap:96 H264/90000\r\na=control:trackID=1\r\n"));
+            RtspTrackInfo track = new RtspTrackInfo { mediaAttribute = sdp.FindMedia("video") };
+            MediaParser.ParseMedia(track);
+            Assert.Equal((TrackCodec.H264, 90000.0), (track.MediaCapability.Codec, track.MediaCapability.ClockResolution));
         }
 
         [Fact]

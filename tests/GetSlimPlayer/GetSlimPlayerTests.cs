@@ -55,5 +55,23 @@ namespace Tests.GetSlimPlayer
             }
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void AnErrorAnswerOfTheCameraFailsAndRestoresTheButton()
+        {
+            HostHooks.SaveFolder = Directory.CreateTempSubdirectory().FullName;
+            using (CameraStandIn camera = new CameraStandIn(new CameraOptions { HttpPort = 0 }, line => { }))   // no zip: 404
+            {
+                camera.Start();
+                using (HostSession s = new HostSession("GetSlimPlayer", "http://127.0.0.1:" + camera.HttpPort + "/", "culture=en-US"))
+                {
+                    s.Run("click btn_slim_nor");
+                    Assert.Equal("MessageBox: Failed to save the file", s.WaitFor("MessageBox:"));
+                    Assert.Contains("Visibility=Visible", s.Run("show btn_slim_nor")[0]);
+                    Assert.Contains("Visibility=Collapsed", s.Run("show btn_slim_dim")[0]);
+                }
+            }
+            Directory.Delete(HostHooks.SaveFolder, true);
+        }
     }
 }

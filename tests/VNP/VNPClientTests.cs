@@ -238,5 +238,37 @@ namespace Tests.VNP
                 Assert.Equal("disconnected 1", c.ClientSays("disconnected"));
             }
         }
+
+        [Fact]
+        public void TheCameraGoingAwayBeforeTheMediaIsPairedRaisesOnDisconnected()
+        {
+            using (CameraAndClient c = new CameraAndClient())
+            {
+                c.Live(1, "wrong");
+                c.ClientSays("response CMD_LOGIN");
+                c.Camera.Stop();
+                Assert.Equal("disconnected 1", c.ClientSays("disconnected"));
+            }
+        }
+
+        [Fact]
+        public void TheCameraGoingAwayEndsAFirmwareUpload()
+        {
+            using (CameraAndClient c = new CameraAndClient())
+            {
+                c.Client.Start(8, "127.0.0.1", c.Port, "admin", "admin");
+                c.CameraSays("firmware: media session");
+                while (!c.Client.IsFirmwareUpgradeSessionReady())
+                    System.Threading.Thread.Sleep(20);
+                string path = Path.GetTempFileName();
+                File.WriteAllBytes(path, new byte[8192 * 400]);
+                FileStream fs = File.OpenRead(path);
+                Task upload = Task.Run(() => { using (fs) c.Client.SendFirmwareFile(fs); });
+                c.ClientSays("progress");
+                c.Camera.Stop();
+                Assert.True(upload.Wait(20000), "the upload still runs");
+                File.Delete(path);
+            }
+        }
     }
 }

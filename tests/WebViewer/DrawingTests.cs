@@ -344,6 +344,38 @@ namespace Tests.WebViewer
         }
 
         [Fact]
+        public void DefinedAreasGoBackAsThreeAreaObjectsBesideALine()
+        {
+            using (Page p = new Page("IVRules"))
+            {
+                p.Call("DoDefArea");
+                p.Clicks(40, 40, 200, 40, 200, 160, 40, 160);
+                p.Run("click OKButton");
+                p.Call("DoVLine");
+                p.Clicks(250, 20, 250, 200);
+                p.Run("click OKButton");
+                string xml = p.Xml("SetCGIDefinedArea false false");                // one area, two empty ones: the line is no area
+                Assert.StartsWith("<AreaObject0><Type>2</Type>", xml);
+                Assert.Contains("</AreaObject0><AreaObject1><Type>0</Type>", xml);
+                Assert.EndsWith("<AreaObject2><Type>0</Type><PointCount>0</PointCount><AreaEnter>0</AreaEnter><AreaExit>0</AreaExit><AreaAppear>0</AreaAppear>"
+                    + "<AreaDisappear>0</AreaDisappear><Point0><Valid>0</Valid><PosX>0</PosX><PosY>0</PosY></Point0><Point1><Valid>0</Valid><PosX>0</PosX><PosY>0</PosY></Point1>"
+                    + "<Point2><Valid>0</Valid><PosX>0</PosX><PosY>0</PosY></Point2><Point3><Valid>0</Valid><PosX>0</PosX><PosY>0</PosY></Point3></AreaObject2>", xml);
+            }
+        }
+
+        [Fact]
+        public void WideMotionAreaGoesBackWithItsHeight()
+        {
+            using (Page p = new Page("IVandMDRule"))
+            {
+                p.Call("SetWideResolution true");                                    // 720 rows of the 1024, from row 152
+                p.Load("GetCGIMDArea", "<GetMDArea count=\"1\"><ObjectArea index=\"0\"><X>40</X><Y>200</Y><Width>400</Width><Height>320</Height></ObjectArea></GetMDArea>");
+                Assert.Contains("<ObjectArea0><NumPoint>2</NumPoint><MDPoint0><PosX>40</PosX><PosY>200</PosY></MDPoint0><MDPoint1><PosX>440</PosX><PosY>520</PosY></MDPoint1>",
+                    p.Xml("SetCGIMDArea"));
+            }
+        }
+
+        [Fact]
         public void DigitalZoomFollowsTheWheelAndTheDrag()
         {
             using (Page p = new Page("Monitoring"))

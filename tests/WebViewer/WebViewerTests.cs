@@ -104,6 +104,8 @@ namespace Tests.WebViewer
                     v.Wait("VNP LOGIN admin: session 1", start);
                     v.Wait("VNP MEDIA_REQUEST mode 3 live", start);
                     v.Samples("VNPViewer", "Video");
+                    System.Threading.Thread.Sleep(4000);                            // and once: no second session after it
+                    Assert.Single(v.Host.Lines.Skip(start), l => l.StartsWith("VNP LOGIN"));
                 }
             }
         }
