@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using Containers;
-using ႣႭ;
+using Mp4.Types;
 
-namespace ႣႭ
+namespace Mp4.Types
 {
     /// <summary>
     /// Descriptor tags of ISO/IEC 14496-1 that the esds box writes.

@@ -1,4 +1,4 @@
-// The files name the one box-type enum plainly, as ႣႭ.BoxTypes / IsoMedia.BoxTypes and as Mp4.Types.BoxTypes;
+// The files name the one box-type enum plainly, as IsoMedia.BoxTypes and as Mp4.Types.BoxTypes;
 // the handler kind plainly and as Mp4.Types.HandlerKind. These aliases let every one of them reach the same type.
 global using BoxTypes = Mp4.Types.BoxTypes;
 global using HandlerKind = Mp4.Types.HandlerKind;

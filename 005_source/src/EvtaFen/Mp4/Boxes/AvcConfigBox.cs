@@ -5,7 +5,7 @@ using App.Metadata.Names;
 using App.Sampling.SampleSizes;
 using Containers;
 using Text.Tables;
-using ႣႭ;
+using Mp4.Types;
 using BoxWriter = Containers.BoxWriter;
 
 namespace Mp4.Boxes

@@ -3,7 +3,7 @@ using System;
 using App.Boxes;
 using App.Metadata.Names;
 using Containers;
-using ႣႭ;
+using Mp4.Types;
 
 namespace Mp4.Boxes
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using App.Boxes;
 using Containers;
 using Mp4.Boxes;
-using ႣႭ;
+using Mp4.Types;
 
 namespace Mp4.SampleTables
 {

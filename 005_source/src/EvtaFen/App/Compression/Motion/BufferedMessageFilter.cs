@@ -2,7 +2,7 @@ using Containers;
 
 using App.Boxes;
 
-using ႣႭ;
+using Mp4.Types;
 
 
 namespace App.Compression.Motion
