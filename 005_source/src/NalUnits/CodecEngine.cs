@@ -8,7 +8,7 @@ namespace NalUnits
         /// <summary>
         /// µ-law decode: one byte in, two PCM bytes out.
         /// </summary>
-        public byte[] Ⴀ(byte[] buffer, int offset, int count)
+        public byte[] MuLawDecode(byte[] buffer, int offset, int count)
         {
             byte[] pcm = new byte[count * 2];
             for (int i = 0; i < count; i++)
@@ -23,7 +23,7 @@ namespace NalUnits
         /// <summary>
         /// A-law decode: one byte in, two PCM bytes out.
         /// </summary>
-        public byte[] Ⴈ(byte[] buffer, int offset, int count)
+        public byte[] ALawDecode(byte[] buffer, int offset, int count)
         {
             byte[] pcm = new byte[count * 2];
             for (int i = 0; i < count; i++)
@@ -43,7 +43,7 @@ namespace NalUnits
         /// <summary>
         /// µ-law encode: two PCM bytes in, one byte out.
         /// </summary>
-        public byte[] Ⴃ(byte[] buffer, int offset, int count)
+        public byte[] MuLawEncode(byte[] buffer, int offset, int count)
         {
             byte[] law = new byte[count / 2];
             for (int i = 0; i < law.Length; i++)
@@ -70,7 +70,7 @@ namespace NalUnits
         /// <summary>
         /// A-law encode: two PCM bytes in, one byte out.
         /// </summary>
-        public byte[] Ⴓ(byte[] buffer, int offset, int count)
+        public byte[] ALawEncode(byte[] buffer, int offset, int count)
         {
             byte[] law = new byte[count / 2];
             for (int i = 0; i < law.Length; i++)

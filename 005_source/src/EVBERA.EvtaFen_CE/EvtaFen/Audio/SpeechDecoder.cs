@@ -42,8 +42,8 @@ namespace EvtaFen.Audio
         {
             switch (Codec)
             {
-                case SpeechCodec.G711U: return g711.Ⴀ(buffer, 0, buffer.Length);
-                case SpeechCodec.G711A: return g711.Ⴈ(buffer, 0, buffer.Length);
+                case SpeechCodec.G711U: return g711.MuLawDecode(buffer, 0, buffer.Length);
+                case SpeechCodec.G711A: return g711.ALawDecode(buffer, 0, buffer.Length);
                 default: return null;
             }
         }

@@ -64,8 +64,8 @@ namespace EvtaFen.Audio
         {
             switch (Codec)
             {
-                case SpeechCodec.G711U: return g711.Ⴃ(buffer.Array, buffer.Offset, buffer.Count);
-                case SpeechCodec.G711A: return g711.Ⴓ(buffer.Array, buffer.Offset, buffer.Count);
+                case SpeechCodec.G711U: return g711.MuLawEncode(buffer.Array, buffer.Offset, buffer.Count);
+                case SpeechCodec.G711A: return g711.ALawEncode(buffer.Array, buffer.Offset, buffer.Count);
                 default: return null;
             }
         }
