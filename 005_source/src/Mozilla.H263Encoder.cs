@@ -150,7 +150,7 @@ namespace App.Compression.Motion {
             }
             else {
                 rateLoopActive = 1;
-                status = Model.DecodeStatus.H263_STS_SKmyED_FRAME;
+                status = Model.DecodeStatus.H263_STS_SKIPPED_FRAME;
             }
             if ((frameLimit > maxMbIndex)) {
                 return Model.DecodeStatus.H263_STS_NOERR;

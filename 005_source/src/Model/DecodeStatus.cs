@@ -10,7 +10,7 @@ namespace Model
         H263_STS_ERR_NOTINIT = -2,
         H263_STS_NODATA = -3,
         H263_STS_ERR_BUFOVER = -4,
-        H263_STS_SKmyED_FRAME = 1,
+        H263_STS_SKIPPED_FRAME = 1,
         H263_STS_BUFFERED = 2
     }
 }

@@ -141,11 +141,11 @@ namespace App.Compression.Motion
 				else
 				{
 					status = DecodePicture(Model.PictureType.IPicture, 0);
-					if (status != Model.DecodeStatus.H263_STS_SKmyED_FRAME)
+					if (status != Model.DecodeStatus.H263_STS_SKIPPED_FRAME)
 						lastIntraFrame = frameCounter;
 				}
 
-				if (status != Model.DecodeStatus.H263_STS_SKmyED_FRAME && bFrameInterval != 1)
+				if (status != Model.DecodeStatus.H263_STS_SKIPPED_FRAME && bFrameInterval != 1)
 				{
 					PadPlanes(blockBuffers[currentRefIndex].PlaneY, blockBuffers[currentRefIndex].PlaneCb, blockBuffers[currentRefIndex].PlaneCr);
 					Swap<Picture>(ref blockBuffers[mbCols], ref blockBuffers[currentRefIndex]);
