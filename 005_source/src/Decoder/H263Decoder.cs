@@ -2,7 +2,7 @@ namespace H263Codec
 {
     internal partial class H263Encoder : MotionCompensator
     {
-        private int EncodePicture()
+        private int DecodeIntraPicture()
         {
             int quant;
             int chromaQuant;
@@ -121,7 +121,7 @@ namespace H263Codec
                         {
                             if (this.ReadCoefficient(ref mbType, ref cbpc) != SuccessCode)
                             {
-                                return this.EncodeWithRecovery(mbPerRow, mbPerCol, mbRow, mbColumn);
+                                return this.ResyncOrConceal(mbPerRow, mbPerCol, mbRow, mbColumn);
                             }
                         }
                         while (mbType == Model.MacroBlockType.Stuffing);
@@ -131,7 +131,7 @@ namespace H263Codec
                         }
                         if (this.ReadVlcValue(ref cbpy) != SuccessCode)
                         {
-                            return this.EncodeWithRecovery(mbPerRow, mbPerCol, mbRow, mbColumn);
+                            return this.ResyncOrConceal(mbPerRow, mbPerCol, mbRow, mbColumn);
                         }
                         if (mbType == Model.MacroBlockType.IntraQ)
                         {
@@ -148,7 +148,7 @@ namespace H263Codec
                         }
                         if (picture.oppmodes.advIntra != 0)
                         {
-                            result = this.EncodeMacroBlock(mbColumn, (cbpy << 2) + cbpc, quant, chromaQuant, intraMode, planes, offsets, strides);
+                            result = this.DecodeIntraMacroBlock(mbColumn, (cbpy << 2) + cbpc, quant, chromaQuant, intraMode, planes, offsets, strides);
                         }
                         else
                         {
@@ -157,7 +157,7 @@ namespace H263Codec
                         if (result != SuccessCode)
                         {
                             this.ReportError(Text.Tables.XorStringDecoderC.Decode(289419368));
-                            return this.EncodeWithRecovery(mbPerRow, mbPerCol, mbRow, mbColumn);
+                            return this.ResyncOrConceal(mbPerRow, mbPerCol, mbRow, mbColumn);
                         }
                         if (picture.oppmodes.deblockFilt != 0)
                         {
@@ -183,7 +183,7 @@ namespace H263Codec
             return SuccessCode;
         }
 
-        private int EncodeWithRecovery(int mbPerRow, int mbPerCol, int mbRow, int mbColumn)
+        private int ResyncOrConceal(int mbPerRow, int mbPerCol, int mbRow, int mbColumn)
         {
             int result;
             result = ErrorCode;

@@ -8,7 +8,7 @@ namespace H263Codec
 {
     internal partial class H263Encoder : MotionCompensator
     {
-        private int DecodeInterFrame(H263Codec2.FrameSet frames)
+        private int DecodeEiPicture(H263Codec2.FrameSet frames)
         {
             int status;
             int k;
@@ -220,7 +220,7 @@ namespace H263Codec
                                 @or[5] = Cr_start;
                                 if (pic.oppmodes.advIntra != 0)
                                 {
-                                    status = EncodeMacroBlock(col, (cbpy << 2) + cbpc, GQUANT, QUANT, predMode, @in, @or, LYT);
+                                    status = DecodeIntraMacroBlock(col, (cbpy << 2) + cbpc, GQUANT, QUANT, predMode, @in, @or, LYT);
                                 }
                                 else
                                 {

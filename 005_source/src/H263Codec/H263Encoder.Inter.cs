@@ -417,7 +417,7 @@ namespace H263Codec
                             }
                             if (picture.oppmodes.advIntra != 0)
                             {
-                                result = EncodeMacroBlock(mbColumn, patterns[mbColumn], quant, chromaQuant, intraMode, planes, offsets, strides);
+                                result = DecodeIntraMacroBlock(mbColumn, patterns[mbColumn], quant, chromaQuant, intraMode, planes, offsets, strides);
                             }
                             else
                             {
@@ -438,7 +438,7 @@ namespace H263Codec
                             {
                                 result = PredictMacroblockVector(macroblocks, mbIndex, firstRow, mbRow, mbColumn);
                             }
-                            if (result == SuccessCode && EncodeInterBlock(residuals[mbColumn] = residuals[mbColumn] ?? new short[384], 0, quant, chromaQuant, patterns[mbColumn]) != SuccessCode)
+                            if (result == SuccessCode && DecodeInterBlocks(residuals[mbColumn] = residuals[mbColumn] ?? new short[384], 0, quant, chromaQuant, patterns[mbColumn]) != SuccessCode)
                             {
                                 result = ErrorCode;
                             }
@@ -461,11 +461,11 @@ namespace H263Codec
         }
 
         /// <summary>After an error in a row: predicts the macroblocks of the row read so far, then conceals or goes
-        /// on as EncodeWithRecovery does.</summary>
+        /// on as ResyncOrConceal does.</summary>
         private int RecoverRow(Picture reference, int mbRow, int mbColumn, short[][] residuals, int[] patterns)
         {
             PredictRow(reference, mbRow, mbColumn, residuals, patterns);
-            return EncodeWithRecovery(VideoSeq.VideoPicture.MacroBlockPerRow, VideoSeq.VideoPicture.MacroBlockPerCol, mbRow, mbColumn);
+            return ResyncOrConceal(VideoSeq.VideoPicture.MacroBlockPerRow, VideoSeq.VideoPicture.MacroBlockPerCol, mbRow, mbColumn);
         }
 
         private void ResetIntraPredictors(DctBlock[] intraBlocks, int mbColumn)

@@ -8,7 +8,7 @@ namespace H263Codec {
         #region intra block functions
         /// Decode the six blocks of an intra macroblock, apply DC/AC
         /// prediction from the neighbouring blocks and write the pixels.
-        private int EncodeMacroBlock(int macroblockIndex, int cbp, int quant, int chromaQuant, int predictionMode,
+        private int DecodeIntraMacroBlock(int macroblockIndex, int cbp, int quant, int chromaQuant, int predictionMode,
           byte[][] planes, int[] offsets, int[] strides) {
             short[] block = new short[64];
             int blockIndex;
@@ -122,7 +122,7 @@ namespace H263Codec {
 
         /// Decode the coded residual blocks of an inter macroblock
         /// and apply the inverse transform to each of them.
-        private int EncodeInterBlock(short[] blocks, int offset, int quant, int chromaQuant, int cbp) {
+        private int DecodeInterBlocks(short[] blocks, int offset, int quant, int chromaQuant, int cbp) {
             int lastIndex = 0;
             int mask = 0x20;
             int blockOffset = offset;

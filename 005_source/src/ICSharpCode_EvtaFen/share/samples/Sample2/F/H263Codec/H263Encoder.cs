@@ -99,7 +99,7 @@ namespace H263Codec
                     {
                         VideoSeq.vFrame = null;
                     }
-                    status = EncodePicture();
+                    status = DecodeIntraPicture();
                     ExtendBorders(VideoSeq.cFrame);
                     VideoSeq.cFrame.Type = VideoSeq.VideoPicture.picture_coding_type;
                     VideoSeq.cFrame.Time = time;
@@ -279,7 +279,7 @@ namespace H263Codec
                     {
                         layer.l_Frame = baseReference;
                     }
-                    status = DecodeInterFrame(layer);
+                    status = DecodeEiPicture(layer);
                     ExtendBorders(layer.c_Frame);
                     layer.c_Frame.Type = header.picture_coding_type;
                     layer.c_Frame.Time = time;
