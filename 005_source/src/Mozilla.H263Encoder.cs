@@ -125,7 +125,7 @@ namespace App.Compression.Motion {
                         - 1) * 16) 
                         + 15), ((vector.dy + 31) >> 1));
         }
-        Model.DecodeStatus DecodePicture(Model.PictureType pictureType, int pictureIndex) {
+        Model.DecodeStatus EncodePictureOfType(Model.PictureType pictureType, int pictureIndex) {
             Model.DecodeStatus status;
             status = Model.DecodeStatus.H263_STS_NOERR;
             rateLoopActive = 0;
@@ -137,14 +137,14 @@ namespace App.Compression.Motion {
                 if ((QuantSettings.picture_coding_type == Model.PictureType.IPicture)) {
                     QuantSettings.PicQuant = dctCoefCount;
                     PreparePicture();
-                    DecodePicture();
+                    EncodeIntraPicture();
                     this.macroblockCounter = bFrameInterval;
                 }
                 else {
                     if ((QuantSettings.picture_coding_type == Model.PictureType.PPicture)) {
                         QuantSettings.PicQuant = alternateQuant;
                         PreparePicture();
-                        EncodePicture();
+                        EncodeInterPicture();
                     }
                 }
             }

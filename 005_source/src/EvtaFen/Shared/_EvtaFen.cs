@@ -6,7 +6,7 @@ namespace App.Compression.Motion
 {
     internal sealed partial class H263Encoder : MotionCompensator
     {
-        private int DecodeMacroblock(byte[] luma, int lumaOffset, byte[] cb, int cbOffset, byte[] cr, int crOffset, short[] coefficients, int[] blockCodes, int quantizer, byte[] prediction, int macroblockSad)
+        private int EncodeInterMacroblock(byte[] luma, int lumaOffset, byte[] cb, int cbOffset, byte[] cr, int crOffset, short[] coefficients, int[] blockCodes, int quantizer, byte[] prediction, int macroblockSad)
         {
             int mask = 0;
             int cbSad = 0, crSad = 0;

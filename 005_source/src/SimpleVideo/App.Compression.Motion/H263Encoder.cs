@@ -38,7 +38,7 @@ namespace App.Compression.Motion
         /// <summary>
         /// Encodes the current picture as an INTER picture.
         /// </summary>
-        private void EncodePicture()
+        private void EncodeInterPicture()
         {
             short[] coefficients = new short[640];
             byte[] prediction = new byte[384];
@@ -348,7 +348,7 @@ namespace App.Compression.Motion
 
                                 this.PredictBlock8ByVector(chromaBlocks[4], refCb, chromaStride, prediction, 256, 8, chromaVector, rounding);
                                 this.PredictBlock8ByVector(chromaBlocks[5], refCr, chromaStride, prediction, 320, 8, chromaVector, rounding);
-                                cbp = this.DecodeMacroblock(lumaBlocks[0], curLuma, lumaBlocks[4], curCb, lumaBlocks[5], curCr, coefficients, blockLevels, quant, prediction, macroblocks[mbIndex].lumaErr);
+                                cbp = this.EncodeInterMacroblock(lumaBlocks[0], curLuma, lumaBlocks[4], curCb, lumaBlocks[5], curCr, coefficients, blockLevels, quant, prediction, macroblocks[mbIndex].lumaErr);
 
                                 bool zeroVectors = vectors[0].dx == 0 && vectors[0].dy == 0 &&
                                     (cbpFlags == 0 ||
@@ -456,7 +456,7 @@ namespace App.Compression.Motion
                                     }
 
                                     this.SelectIntraPrediction(macroblocks[mbIndex], coefficients, ref scanTable);
-                                    cbp = DecodeMacroblock(blockOffsets, macroblocks[mbIndex], coefficients, blockLevels, quant, scanTable);
+                                    cbp = EncodeIntraMacroblock(blockOffsets, macroblocks[mbIndex], coefficients, blockLevels, quant, scanTable);
                                 }
                                 else
                                 {

@@ -7,7 +7,7 @@ namespace App.Compression.Motion
 {
 	internal sealed partial class H263Encoder : H263Codec.MotionCompensator
 	{
-		private int DecodeMacroblock(int[] blockOffsets, H263Codec2.Macroblock macroblock, short[] coefficients, int[] codedCounts, int quant, int predictionMode)
+		private int EncodeIntraMacroblock(int[] blockOffsets, H263Codec2.Macroblock macroblock, short[] coefficients, int[] codedCounts, int quant, int predictionMode)
 		{
 			short[] dequantised = new short[64];
 			int codedBlockPattern = 0;
@@ -171,7 +171,7 @@ namespace App.Compression.Motion
 			macroblocks[cmc].block[cb].validPredIntra = 0;
 		}
 
-		private void DecodePicture()
+		private void EncodeIntraPicture()
 		{
 			short[] coefficients = new short[384];
 			int[] blockOffsets = new int[6];
@@ -239,7 +239,7 @@ namespace App.Compression.Motion
 							}
 
 							this.SelectIntraPrediction(macroblocks[mb], coefficients, ref predictionMode);
-							cbp = DecodeMacroblock(blockOffsets, macroblocks[mb], coefficients, codedCounts, quant, predictionMode);
+							cbp = EncodeIntraMacroblock(blockOffsets, macroblocks[mb], coefficients, codedCounts, quant, predictionMode);
 						}
 						else
 						{

@@ -128,19 +128,19 @@ namespace App.Compression.Motion
 
 				if (!intervalDue)
 				{
-					status = DecodePicture(Model.PictureType.PPicture, 0);
+					status = EncodePictureOfType(Model.PictureType.PPicture, 0);
 					if (frameLimit > maxMbIndex)
 					{
 						QuantSettings.picture_coding_type = Model.PictureType.IPicture;
 						dctCoefCount = alternateQuant;
 						BitStream.Reset();
-						status = DecodePicture(Model.PictureType.IPicture, 0);
+						status = EncodePictureOfType(Model.PictureType.IPicture, 0);
 						lastIntraFrame = frameCounter;
 					}
 				}
 				else
 				{
-					status = DecodePicture(Model.PictureType.IPicture, 0);
+					status = EncodePictureOfType(Model.PictureType.IPicture, 0);
 					if (status != Model.DecodeStatus.H263_STS_SKIPPED_FRAME)
 						lastIntraFrame = frameCounter;
 				}
@@ -183,7 +183,7 @@ namespace App.Compression.Motion
 
 					currentRefIndex = refIndex;
 					pictureTime = (int)(currentTime - bFrameCount * motionField.fixed_pic_time_increment - encodedTimeHigh);
-					DecodePicture(Model.PictureType.PPicture, pictureTime);
+					EncodePictureOfType(Model.PictureType.PPicture, pictureTime);
 					lastPictureTime = pictureTime;
 					if (QuantSettings.ModuloBaseTimer != 0)
 						encodedTimeHigh = currentTime - QuantSettings.pic_time_increment;
@@ -222,7 +222,7 @@ namespace App.Compression.Motion
 					pictureTime = lastPictureTime - (bFrameCount - mbRowIndex) * motionField.fixed_pic_time_increment;
 					bRefDistance = bFrameCount + 1;
 					bRefOffset = mbRowIndex + 1;
-					DecodePicture(Model.PictureType.BPicture, pictureTime);
+					EncodePictureOfType(Model.PictureType.BPicture, pictureTime);
 				}
 
 				if (++gobIndex > 2 + bFrameCount)
@@ -243,7 +243,7 @@ namespace App.Compression.Motion
 			{
 				currentRefIndex = bRefIndex;
 				pictureTime = (int)(currentTime - encodedTimeHigh);
-				DecodePicture(Model.PictureType.PPicture, pictureTime);
+				EncodePictureOfType(Model.PictureType.PPicture, pictureTime);
 				lastPictureTime = pictureTime;
 				if (QuantSettings.ModuloBaseTimer != 0)
 					encodedTimeHigh = currentTime - QuantSettings.pic_time_increment;
