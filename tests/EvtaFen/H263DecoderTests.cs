@@ -31,8 +31,8 @@ namespace Tests.EvtaFen
         static H263Encoder Encoder()
         {
             H263Encoder encoder = new H263Encoder();
-            encoder.Minimum(Width, Height);
-            encoder.HalveKeepingLowBit(64000);
+            encoder.SetSize(Width, Height);
+            encoder.SetBitRate(64000);
             encoder.SetFrameRate(15);
             encoder.SetIPicDistance(10);
             Assert.True(encoder.Configure());

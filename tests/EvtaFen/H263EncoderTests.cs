@@ -26,8 +26,8 @@ namespace Tests.EvtaFen
         static H263Encoder Encoder(int width, int iPicDistance)
         {
             H263Encoder encoder = new H263Encoder();
-            encoder.Minimum(width, Height);
-            encoder.HalveKeepingLowBit(64000);
+            encoder.SetSize(width, Height);
+            encoder.SetBitRate(64000);
             encoder.SetFrameRate(15);
             encoder.SetIPicDistance(iPicDistance);
             Assert.True(encoder.Configure());
@@ -146,7 +146,7 @@ namespace Tests.EvtaFen
             Assert.Equal("IPicdist must be at least 1", noIPictures.Message);
 
             H263Encoder encoder = new H263Encoder();
-            encoder.Minimum(Width, Height);
+            encoder.SetSize(Width, Height);
             encoder.SetIPicDistance(10);
             Assert.Equal("BitRate must be positive", Assert.Throws<Exception>(() => encoder.Configure()).Message);
         }

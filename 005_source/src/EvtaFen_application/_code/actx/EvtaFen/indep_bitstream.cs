@@ -104,7 +104,7 @@ namespace App.Compression.Motion
 		 */
 
 		[System.Runtime.CompilerServices.SpecialName]
-		public void HalveKeepingLowBit(int value)
+		public void SetBitRate(int value)
 		{
 			bitRate = value;
 		}
@@ -127,7 +127,7 @@ namespace App.Compression.Motion
 			bFrameInterval = value;
 		}
 
-		public void Minimum(int width, int frameHeight)
+		public void SetSize(int width, int frameHeight)
 		{
 			lumaWidth = width;
 			height = frameHeight;
