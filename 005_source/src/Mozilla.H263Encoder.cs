@@ -12,9 +12,9 @@ namespace App.Compression.Motion {
                 paddedHeight = mbHeight * 16;
                 chromaWidth = lumaWidth >> 1;
                 chromaHeight = height >> 1;
-                this.MirrorSampleBands(lumaPlane, ((frameIndex * lumaStride) + frameIndex), paddedWidth, paddedHeight, frameIndex, lumaStride);
-                this.MirrorSampleBands(cbPlane, ((chromaBorder * chromaStride) + chromaBorder), chromaWidth, chromaHeight, chromaBorder, chromaStride);
-                this.MirrorSampleBands(crPlane, ((chromaBorder * chromaStride) + chromaBorder), chromaWidth, chromaHeight, chromaBorder, chromaStride);
+                this.PadBorders(lumaPlane, ((frameIndex * lumaStride) + frameIndex), paddedWidth, paddedHeight, frameIndex, lumaStride);
+                this.PadBorders(cbPlane, ((chromaBorder * chromaStride) + chromaBorder), chromaWidth, chromaHeight, chromaBorder, chromaStride);
+                this.PadBorders(crPlane, ((chromaBorder * chromaStride) + chromaBorder), chromaWidth, chromaHeight, chromaBorder, chromaStride);
             }
         }
         void PredictMacroblock(H263Codec2.Macroblock[] macroblocks, int mbIndex, MediaCodec.MotionCore.MotionVector[] vectors, int mbX, int mbY, Model.BlockBounds bounds, byte[] source, int sourceOffset, int sourceStride, byte[] target, int targetOffset, int targetStride) {

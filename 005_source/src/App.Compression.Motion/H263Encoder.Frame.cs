@@ -122,7 +122,7 @@ namespace App.Compression.Motion
             codeBits = lumaWidth * height * 12; /* a picture is not expected to take more than its samples */
 
             BitStream = new BitReader(parameters.bsBuffer);
-            dropFrame = true;
+            initialized = true;
             return Model.DecodeStatus.H263_STS_NOERR;
         }
 
@@ -282,12 +282,12 @@ namespace App.Compression.Motion
         /// </summary>
         private void LoadIntraBlocks(int lumaOffset, int cbOffset, int crOffset, short[] coefficients)
         {
-            WriteByteShortRun(lumaBlocks[0], lumaOffset, lumaStride, coefficients, 0);
-            WriteByteShortRun(lumaBlocks[1], lumaOffset + 8, lumaStride, coefficients, 64);
-            WriteByteShortRun(lumaBlocks[2], lumaOffset + 8 * lumaStride, lumaStride, coefficients, 128);
-            WriteByteShortRun(lumaBlocks[3], lumaOffset + 8 * lumaStride + 8, lumaStride, coefficients, 192);
-            WriteByteShortRun(lumaBlocks[4], cbOffset, chromaStride, coefficients, 256);
-            WriteByteShortRun(lumaBlocks[5], crOffset, chromaStride, coefficients, 320);
+            LoadBlock(lumaBlocks[0], lumaOffset, lumaStride, coefficients, 0);
+            LoadBlock(lumaBlocks[1], lumaOffset + 8, lumaStride, coefficients, 64);
+            LoadBlock(lumaBlocks[2], lumaOffset + 8 * lumaStride, lumaStride, coefficients, 128);
+            LoadBlock(lumaBlocks[3], lumaOffset + 8 * lumaStride + 8, lumaStride, coefficients, 192);
+            LoadBlock(lumaBlocks[4], cbOffset, chromaStride, coefficients, 256);
+            LoadBlock(lumaBlocks[5], crOffset, chromaStride, coefficients, 320);
         }
 
         /// <summary>

@@ -361,7 +361,7 @@ namespace App.Compression.Motion
             }
         }
 
-        void AddPredictionBlock(short[] residual, int residualOffset, int residualStride, byte[] picture, int pictureOffset, int pictureStride)
+        void AddResidualBlock(short[] residual, int residualOffset, int residualStride, byte[] picture, int pictureOffset, int pictureStride)
         {
             int source = residualOffset;
             int target = pictureOffset;
@@ -413,7 +413,7 @@ namespace App.Compression.Motion
             }
         }
 
-        int SearchMinimumError(byte[] current, int currentOffset, int currentStride, byte[] reference, int referenceOffset, int referenceStride, ref int error)
+        int SquaredError8(byte[] current, int currentOffset, int currentStride, byte[] reference, int referenceOffset, int referenceStride, ref int error)
         {
             error = 0;
             int currentIndex = currentOffset;

@@ -20,7 +20,7 @@ namespace App.Compression.Motion
                 this.ComputeSad(luma, lumaOffset + 8 * lumaStride + 8, lumaStride, prediction, 136, 16, coefficients, 192, 8, ref sad3);
                 if (sad0 >= threshold)
                 {
-                    WriteShortRun(coefficients, 0);
+                    ForwardDct(coefficients, 0);
                     this.QuantizeCoefficients(coefficients, 0, quantizer, ref blockCodes[0], QuantSettings.ModQuant);
                 }
                 else
@@ -30,7 +30,7 @@ namespace App.Compression.Motion
                 }
                 if (sad1 >= threshold)
                 {
-                    WriteShortRun(coefficients, 64);
+                    ForwardDct(coefficients, 64);
                     this.QuantizeCoefficients(coefficients, 64, quantizer, ref blockCodes[1], QuantSettings.ModQuant);
                 }
                 else
@@ -40,7 +40,7 @@ namespace App.Compression.Motion
                 }
                 if (sad2 >= threshold)
                 {
-                    WriteShortRun(coefficients, 128);
+                    ForwardDct(coefficients, 128);
                     this.QuantizeCoefficients(coefficients, 128, quantizer, ref blockCodes[2], QuantSettings.ModQuant);
                 }
                 else
@@ -50,7 +50,7 @@ namespace App.Compression.Motion
                 }
                 if (sad3 >= threshold)
                 {
-                    WriteShortRun(coefficients, 192);
+                    ForwardDct(coefficients, 192);
                     this.QuantizeCoefficients(coefficients, 192, quantizer, ref blockCodes[3], QuantSettings.ModQuant);
                 }
                 else
@@ -68,7 +68,7 @@ namespace App.Compression.Motion
             this.ComputeSad(cr, crOffset, chromaStride, prediction, 320, 8, coefficients, 320, 8, ref crSad);
             if (cbSad >= threshold)
             {
-                WriteShortRun(coefficients, 256);
+                ForwardDct(coefficients, 256);
                 this.QuantizeCoefficients(coefficients, 256, quantizer, ref blockCodes[4], QuantSettings.ModQuant);
             }
             else
@@ -78,7 +78,7 @@ namespace App.Compression.Motion
             }
             if (crSad >= threshold)
             {
-                WriteShortRun(coefficients, 320);
+                ForwardDct(coefficients, 320);
                 this.QuantizeCoefficients(coefficients, 320, quantizer, ref blockCodes[5], QuantSettings.ModQuant);
             }
             else
@@ -108,9 +108,9 @@ namespace App.Compression.Motion
         {
             if (SkipResidual != 0)
             {
-                LumaBitCount += this.CountEdgeRuns(blockBuffer, blockOffset, 16, luma, lumaOffset, lumaStride);
-                CbBitCount += this.TraceEdgeCount(blockBuffer, blockOffset + 4 * 64, 8, cb, cbOffset, chromaStride);
-                CrBitCount += this.TraceEdgeCount(blockBuffer, blockOffset + 5 * 64, 8, cr, crOffset, chromaStride);
+                LumaBitCount += this.MacroblockSquaredError(blockBuffer, blockOffset, 16, luma, lumaOffset, lumaStride);
+                CbBitCount += this.BlockSquaredError(blockBuffer, blockOffset + 4 * 64, 8, cb, cbOffset, chromaStride);
+                CrBitCount += this.BlockSquaredError(blockBuffer, blockOffset + 5 * 64, 8, cr, crOffset, chromaStride);
             }
             CopyRows16(blockBuffer, blockOffset, 16, luma, lumaOffset, lumaStride);
             this.CopyRows8(blockBuffer, blockOffset + 4 * 64, 8, cb, cbOffset, chromaStride);
@@ -219,7 +219,7 @@ namespace App.Compression.Motion
                 }
                 if (block[0] == 0 || nonZero != 0)
                 {
-                    this.WriteShortToBytes(block, 0, stride, destination, destinationOffset);
+                    this.StoreBlock(block, 0, stride, destination, destinationOffset);
                     for (int index = 0; index < 8; index++)
                     {
                         state.dct_acC[index] = block[index];

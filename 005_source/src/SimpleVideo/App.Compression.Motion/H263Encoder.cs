@@ -278,9 +278,9 @@ namespace App.Compression.Motion
                             {
                                 if (SkipResidual != 0)
                                 {
-                                    LumaBitCount += this.CountEdgeRuns(chromaBlocks[0], refLuma, lumaStride, lumaBlocks[0], curLuma, lumaStride);
-                                    CbBitCount += this.TraceEdgeCount(chromaBlocks[4], refCb, chromaStride, lumaBlocks[4], curCb, chromaStride);
-                                    CrBitCount += this.TraceEdgeCount(chromaBlocks[5], refCr, chromaStride, lumaBlocks[5], curCr, chromaStride);
+                                    LumaBitCount += this.MacroblockSquaredError(chromaBlocks[0], refLuma, lumaStride, lumaBlocks[0], curLuma, lumaStride);
+                                    CbBitCount += this.BlockSquaredError(chromaBlocks[4], refCb, chromaStride, lumaBlocks[4], curCb, chromaStride);
+                                    CrBitCount += this.BlockSquaredError(chromaBlocks[5], refCr, chromaStride, lumaBlocks[5], curCr, chromaStride);
                                 }
 
                                 CopyRows16(chromaBlocks[0], refLuma, lumaStride, lumaBlocks[0], curLuma, lumaStride);
@@ -289,9 +289,9 @@ namespace App.Compression.Motion
                             {
                                 CopyRows16(lumaBlocks[0], curLuma, lumaStride, prediction, 0, 16);
                                 PredictMacroblock(macroblocks, mbIndex, macroblocks[mbIndex].mv, mbColumn, mbRow, lumaBounds, chromaBlocks[0], refLuma, lumaStride, lumaBlocks[0], curLuma, lumaStride);
-                                LumaBitCount += this.CountEdgeRuns(prediction, 0, 16, lumaBlocks[0], curLuma, lumaStride);
-                                CbBitCount += this.TraceEdgeCount(chromaBlocks[4], refCb, chromaStride, lumaBlocks[4], curCb, chromaStride);
-                                CrBitCount += this.TraceEdgeCount(chromaBlocks[5], refCr, chromaStride, lumaBlocks[5], curCr, chromaStride);
+                                LumaBitCount += this.MacroblockSquaredError(prediction, 0, 16, lumaBlocks[0], curLuma, lumaStride);
+                                CbBitCount += this.BlockSquaredError(chromaBlocks[4], refCb, chromaStride, lumaBlocks[4], curCb, chromaStride);
+                                CrBitCount += this.BlockSquaredError(chromaBlocks[5], refCr, chromaStride, lumaBlocks[5], curCr, chromaStride);
                             }
                             else
                             {

@@ -139,13 +139,13 @@ namespace App.Compression.Motion
 
 			if (SkipResidual != 0)
 			{
-				LumaBitCount += this.TraceEdgeCount(lumaBlocks[0], blockOffsets[0], lumaStride, original, 0, 8);
-				LumaBitCount += this.TraceEdgeCount(lumaBlocks[1], blockOffsets[1], lumaStride, original, 64, 8);
-				LumaBitCount += this.TraceEdgeCount(lumaBlocks[2], blockOffsets[2], lumaStride, original, 128, 8);
-				LumaBitCount += this.TraceEdgeCount(lumaBlocks[3], blockOffsets[3], lumaStride, original, 192, 8);
+				LumaBitCount += this.BlockSquaredError(lumaBlocks[0], blockOffsets[0], lumaStride, original, 0, 8);
+				LumaBitCount += this.BlockSquaredError(lumaBlocks[1], blockOffsets[1], lumaStride, original, 64, 8);
+				LumaBitCount += this.BlockSquaredError(lumaBlocks[2], blockOffsets[2], lumaStride, original, 128, 8);
+				LumaBitCount += this.BlockSquaredError(lumaBlocks[3], blockOffsets[3], lumaStride, original, 192, 8);
 
-				CbBitCount += this.TraceEdgeCount(lumaBlocks[4], blockOffsets[4], chromaStride, original, 256, 8);
-				CrBitCount += this.TraceEdgeCount(lumaBlocks[5], blockOffsets[5], chromaStride, original, 320, 8);
+				CbBitCount += this.BlockSquaredError(lumaBlocks[4], blockOffsets[4], chromaStride, original, 256, 8);
+				CrBitCount += this.BlockSquaredError(lumaBlocks[5], blockOffsets[5], chromaStride, original, 320, 8);
 			}
 
 			return codedBlockPattern;
@@ -296,7 +296,7 @@ namespace App.Compression.Motion
 			if ((cbp & 0x20) != 0)
 			{
 				this.ReconstructResidual(coefficients, 0, codedCounts[0], quant, 0, this.QuantSettings.ModQuant);
-				this.WriteShortToBytes(coefficients, 0, lumaStride, lumaBlocks[0], lumaOffset);
+				this.StoreBlock(coefficients, 0, lumaStride, lumaBlocks[0], lumaOffset);
 			}
 			else
 			{
@@ -306,7 +306,7 @@ namespace App.Compression.Motion
 			if ((cbp & 0x10) != 0)
 			{
 				this.ReconstructResidual(coefficients, 64, codedCounts[1], quant, 0, this.QuantSettings.ModQuant);
-				this.WriteShortToBytes(coefficients, 64, lumaStride, lumaBlocks[0], lumaOffset + 8);
+				this.StoreBlock(coefficients, 64, lumaStride, lumaBlocks[0], lumaOffset + 8);
 			}
 			else
 			{
@@ -316,7 +316,7 @@ namespace App.Compression.Motion
 			if ((cbp & 0x8) != 0)
 			{
 				this.ReconstructResidual(coefficients, 128, codedCounts[2], quant, 0, this.QuantSettings.ModQuant);
-				this.WriteShortToBytes(coefficients, 128, lumaStride, lumaBlocks[0], lumaOffset + 8 * lumaStride);
+				this.StoreBlock(coefficients, 128, lumaStride, lumaBlocks[0], lumaOffset + 8 * lumaStride);
 			}
 			else
 			{
@@ -326,7 +326,7 @@ namespace App.Compression.Motion
 			if ((cbp & 0x4) != 0)
 			{
 				this.ReconstructResidual(coefficients, 192, codedCounts[3], quant, 0, this.QuantSettings.ModQuant);
-				this.WriteShortToBytes(coefficients, 192, lumaStride, lumaBlocks[0], lumaOffset + 8 * lumaStride + 8);
+				this.StoreBlock(coefficients, 192, lumaStride, lumaBlocks[0], lumaOffset + 8 * lumaStride + 8);
 			}
 			else
 			{
@@ -336,7 +336,7 @@ namespace App.Compression.Motion
 			if ((cbp & 0x2) != 0)
 			{
 				this.ReconstructResidual(coefficients, 256, codedCounts[4], quant, 0, this.QuantSettings.ModQuant);
-				this.WriteShortToBytes(coefficients, 256, chromaStride, lumaBlocks[4], cbOffset);
+				this.StoreBlock(coefficients, 256, chromaStride, lumaBlocks[4], cbOffset);
 			}
 			else
 			{
@@ -346,7 +346,7 @@ namespace App.Compression.Motion
 			if ((cbp & 0x1) != 0)
 			{
 				this.ReconstructResidual(coefficients, 320, codedCounts[5], quant, 0, this.QuantSettings.ModQuant);
-				this.WriteShortToBytes(coefficients, 320, chromaStride, lumaBlocks[5], crOffset);
+				this.StoreBlock(coefficients, 320, chromaStride, lumaBlocks[5], crOffset);
 			}
 			else
 			{
@@ -355,9 +355,9 @@ namespace App.Compression.Motion
 
 			if (SkipResidual != 0)
 			{
-				LumaBitCount += this.CountEdgeRuns(lumaBlocks[0], lumaOffset, lumaStride, original, 0, 16);
-				CbBitCount += this.TraceEdgeCount(lumaBlocks[4], cbOffset, chromaStride, original, 256, 8);
-				CrBitCount += this.TraceEdgeCount(lumaBlocks[5], crOffset, chromaStride, original, 320, 8);
+				LumaBitCount += this.MacroblockSquaredError(lumaBlocks[0], lumaOffset, lumaStride, original, 0, 16);
+				CbBitCount += this.BlockSquaredError(lumaBlocks[4], cbOffset, chromaStride, original, 256, 8);
+				CrBitCount += this.BlockSquaredError(lumaBlocks[5], crOffset, chromaStride, original, 320, 8);
 			}
 		}
 

@@ -12,7 +12,7 @@ namespace App.Compression.Motion
 
 		public EvtaFen.Interfaces.VideoEncoderInputFormat inputFormat;
 
-		private bool dropFrame;
+		private bool initialized;
 		private H263Codec2.Picture[] blockBuffers;
 		private byte[][] lumaBlocks;
 		private byte[][] chromaBlocks;

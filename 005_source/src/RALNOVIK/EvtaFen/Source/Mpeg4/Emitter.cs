@@ -9,13 +9,13 @@ namespace App.Compression.Motion
 	{
 		private void EncodeBlocks(byte[] lumaPlane, int lumaOffset, byte[] cbPlane, int cbOffset, byte[] crPlane, int crOffset, byte[] predicted, short[] coefficients, int quantizer, int codedBlockPattern, int[] blockValues)
 		{
-			if ((codedBlockPattern & 32) != 0) { DequantizeLevels(coefficients, 0, blockValues[0], quantizer, QuantSettings.ModQuant); WriteShortTail(coefficients, 0); EmitShortRun(predicted, 0, 16, coefficients, 0, 8); }
-			if ((codedBlockPattern & 16) != 0) { DequantizeLevels(coefficients, 64, blockValues[1], quantizer, QuantSettings.ModQuant); WriteShortTail(coefficients, 64); EmitShortRun(predicted, 8, 16, coefficients, 64, 8); }
-			if ((codedBlockPattern & 8) != 0) { DequantizeLevels(coefficients, 128, blockValues[2], quantizer, QuantSettings.ModQuant); WriteShortTail(coefficients, 128); EmitShortRun(predicted, 128, 16, coefficients, 128, 8); }
-			if ((codedBlockPattern & 4) != 0) { DequantizeLevels(coefficients, 192, blockValues[3], quantizer, QuantSettings.ModQuant); WriteShortTail(coefficients, 192); EmitShortRun(predicted, 136, 16, coefficients, 192, 8); }
-			if ((codedBlockPattern & 2) != 0) { DequantizeLevels(coefficients, 256, blockValues[4], quantizer, QuantSettings.ModQuant); WriteShortTail(coefficients, 256); EmitShortRun(predicted, 256, 8, coefficients, 256, 8); }
-			if ((codedBlockPattern & 1) != 0) { DequantizeLevels(coefficients, 320, blockValues[5], quantizer, QuantSettings.ModQuant); WriteShortTail(coefficients, 320); EmitShortRun(predicted, 320, 8, coefficients, 320, 8); }
-			if (SkipResidual != 0) { LumaBitCount += CountEdgeRuns(lumaPlane, lumaOffset, lumaStride, predicted, 0, 16); CbBitCount += TraceEdgeCount(cbPlane, cbOffset, chromaStride, predicted, 256, 8); CrBitCount += TraceEdgeCount(crPlane, crOffset, chromaStride, predicted, 320, 8); }
+			if ((codedBlockPattern & 32) != 0) { DequantizeLevels(coefficients, 0, blockValues[0], quantizer, QuantSettings.ModQuant); InverseDct(coefficients, 0); AddResidual(predicted, 0, 16, coefficients, 0, 8); }
+			if ((codedBlockPattern & 16) != 0) { DequantizeLevels(coefficients, 64, blockValues[1], quantizer, QuantSettings.ModQuant); InverseDct(coefficients, 64); AddResidual(predicted, 8, 16, coefficients, 64, 8); }
+			if ((codedBlockPattern & 8) != 0) { DequantizeLevels(coefficients, 128, blockValues[2], quantizer, QuantSettings.ModQuant); InverseDct(coefficients, 128); AddResidual(predicted, 128, 16, coefficients, 128, 8); }
+			if ((codedBlockPattern & 4) != 0) { DequantizeLevels(coefficients, 192, blockValues[3], quantizer, QuantSettings.ModQuant); InverseDct(coefficients, 192); AddResidual(predicted, 136, 16, coefficients, 192, 8); }
+			if ((codedBlockPattern & 2) != 0) { DequantizeLevels(coefficients, 256, blockValues[4], quantizer, QuantSettings.ModQuant); InverseDct(coefficients, 256); AddResidual(predicted, 256, 8, coefficients, 256, 8); }
+			if ((codedBlockPattern & 1) != 0) { DequantizeLevels(coefficients, 320, blockValues[5], quantizer, QuantSettings.ModQuant); InverseDct(coefficients, 320); AddResidual(predicted, 320, 8, coefficients, 320, 8); }
+			if (SkipResidual != 0) { LumaBitCount += MacroblockSquaredError(lumaPlane, lumaOffset, lumaStride, predicted, 0, 16); CbBitCount += BlockSquaredError(cbPlane, cbOffset, chromaStride, predicted, 256, 8); CrBitCount += BlockSquaredError(crPlane, crOffset, chromaStride, predicted, 320, 8); }
 			CopyRows16(predicted, 0, 16, lumaPlane, lumaOffset, lumaStride); CopyRows8(predicted, 256, 8, cbPlane, cbOffset, chromaStride); CopyRows8(predicted, 320, 8, crPlane, crOffset, chromaStride);
 		}
 
@@ -104,7 +104,7 @@ namespace App.Compression.Motion
 			bool bufferFull = false;
 			bool intervalDue = false, distanceDue = false, delayed = false;
 
-			if (!dropFrame)
+			if (!initialized)
 				return Model.DecodeStatus.H263_STS_ERR_NOTINIT;
 
 			if (resyncFlag == 0)

@@ -249,23 +249,23 @@ namespace App.Compression.Motion
                 vector.dy -= 64;
         }
 
-        private int TraceEdgeCount(byte[] current, int currentOffset, int currentStride, byte[] reference, int referenceOffset, int referenceStride)
+        private int BlockSquaredError(byte[] current, int currentOffset, int currentStride, byte[] reference, int referenceOffset, int referenceStride)
         {
             int result = 0;
-            this.SearchMinimumError(current, currentOffset, currentStride, reference, referenceOffset, referenceStride, ref result);
+            this.SquaredError8(current, currentOffset, currentStride, reference, referenceOffset, referenceStride, ref result);
             return result;
         }
-        private void EmitShortRun(byte[] target, int targetOffset, int targetStride, short[] block, int blockOffset, int blockStride)
+        private void AddResidual(byte[] target, int targetOffset, int targetStride, short[] block, int blockOffset, int blockStride)
         {
-            AddPredictionBlock(block, blockOffset, blockStride, target, targetOffset, targetStride);
+            AddResidualBlock(block, blockOffset, blockStride, target, targetOffset, targetStride);
         }
-        private int CountEdgeRuns(byte[] current, int currentOffset, int currentStride, byte[] reference, int referenceOffset, int referenceStride)
+        private int MacroblockSquaredError(byte[] current, int currentOffset, int currentStride, byte[] reference, int referenceOffset, int referenceStride)
         {
             int result = 0;
             this.ComputeSquaredError(current, currentOffset, currentStride, reference, referenceOffset, referenceStride, ref result);
             return result;
         }
-        private void MirrorSampleBands(byte[] plane, int offset, int width, int height, int border, int stride)
+        private void PadBorders(byte[] plane, int offset, int width, int height, int border, int stride)
         {
             int start, end, topSource, bottomSource, row, lineLength, step;
             byte leftValue, rightValue;
@@ -326,25 +326,25 @@ namespace App.Compression.Motion
             }
 
         }
-        private int WriteShortRun(short[] block, int offset)
+        private int ForwardDct(short[] block, int offset)
         {
             encoder.ForwardDctInPlace(block, offset);
             return 0;
         }
 
-        private int WriteByteShortRun(byte[] source, int sourceOffset, int stride, short[] block, int blockOffset)
+        private int LoadBlock(byte[] source, int sourceOffset, int stride, short[] block, int blockOffset)
         {
             encoder.LoadBlock(source, sourceOffset, stride, block, blockOffset);
             return 0;
         }
 
-        private int WriteShortTail(short[] block, int offset)
+        private int InverseDct(short[] block, int offset)
         {
             encoder.InverseDctInPlace(block, offset);
             return 0;
         }
 
-        private int WriteShortToBytes(short[] block, int blockOffset, int stride, byte[] target, int targetOffset)
+        private int StoreBlock(short[] block, int blockOffset, int stride, byte[] target, int targetOffset)
         {
             encoder.StoreBlock(block, blockOffset, stride, target, targetOffset);
             return 0;
