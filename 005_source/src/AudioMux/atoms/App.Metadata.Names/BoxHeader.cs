@@ -19,19 +19,19 @@ namespace App.Metadata.Names
     
     public byte[] Serialize()
     {
-      byte[] numArray = new byte[13];
-      uint num = 0U;
+      byte[] buffer = new byte[13];
+      uint offset = 0U;
       byte flags = (byte) 0;
       if (this.hasAudio)
         flags |= (byte) 4;
       if (this.hasVideo)
         flags |= (byte) 1;
-      NalUnits.ByteWriter.WriteChars(numArray, ref num, this.id);
-      NalUnits.ByteWriter.WriteByte(numArray, ref num, this.Version);
-      NalUnits.ByteWriter.WriteByte(numArray, ref num, flags);
-      NalUnits.ByteWriter.WriteInt32(numArray, ref num, this.DataOffset);
-      NalUnits.ByteWriter.WriteInt32(numArray, ref num, this.PreviousTag);
-      return numArray;
+      NalUnits.ByteWriter.WriteChars(buffer, ref offset, this.id);
+      NalUnits.ByteWriter.WriteByte(buffer, ref offset, this.Version);
+      NalUnits.ByteWriter.WriteByte(buffer, ref offset, flags);
+      NalUnits.ByteWriter.WriteInt32(buffer, ref offset, this.DataOffset);
+      NalUnits.ByteWriter.WriteInt32(buffer, ref offset, this.PreviousTag);
+      return buffer;
     }
   }
 }

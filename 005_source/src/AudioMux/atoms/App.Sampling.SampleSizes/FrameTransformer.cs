@@ -23,19 +23,19 @@ namespace App.Sampling.SampleSizes
     public void Transform(int quantizer, int band, short[] block, int multiplier, short[] deltas)
     {
       sbyte direction = (sbyte) this.Shifts[band];
-      short[] numArray = this.Coefficients[band];
+      short[] coefficients = this.Coefficients[band];
       block[0] += deltas[0];
-      numArray[0] = (short) ((int) block[0] * multiplier);
+      coefficients[0] = (short) ((int) block[0] * multiplier);
       if (quantizer == 0 || quantizer > 34)
-        numArray[0] = (short) Math.Min(Math.Max((int) numArray[0], -2048), 2047);
+        coefficients[0] = (short) Math.Min(Math.Max((int) coefficients[0], -2048), 2047);
       if ((int) direction == 1)
       {
         for (int i = 1; i < 8; ++i)
         {
           short value = (short) ((int) block[i] + (int) deltas[i]);
           block[i] = value;
-          numArray[i] = value;
-          numArray[i + 7] = block[i * 8];
+          coefficients[i] = value;
+          coefficients[i + 7] = block[i * 8];
         }
       }
       else if ((int) direction == 2)
@@ -44,16 +44,16 @@ namespace App.Sampling.SampleSizes
         {
           short value = (short) ((int) block[i * 8] + (int) deltas[i]);
           block[i * 8] = value;
-          numArray[i + 7] = value;
-          numArray[i] = block[i];
+          coefficients[i + 7] = value;
+          coefficients[i] = block[i];
         }
       }
       else
       {
         for (int i = 1; i < 8; ++i)
         {
-          numArray[i] = block[i];
-          numArray[i + 7] = block[i * 8];
+          coefficients[i] = block[i];
+          coefficients[i + 7] = block[i * 8];
         }
       }
     }

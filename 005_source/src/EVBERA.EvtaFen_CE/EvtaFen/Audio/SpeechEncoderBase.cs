@@ -24,22 +24,22 @@ namespace EvtaFen.Audio
         {
             if (Buffer.Count == 0)
                 return null;
-            var tosska = new List<RTPPacket>();
+            var packets = new List<RTPPacket>();
             var offset = Buffer.Offset;
-            var prep = Buffer.Count;
-            while (prep > 0)
+            var remaining = Buffer.Count;
+            while (remaining > 0)
             {
                 int size;
 
-                if (prep > MaxPacketSize)
+                if (remaining > MaxPacketSize)
                     size = MaxPacketSize;
                 else
-                    size = prep;
+                    size = remaining;
                 var temp = new byte[size];
 
                 System.Array.Copy(Buffer.Array, offset, temp, 0, size);
 
-                prep -= size;
+                remaining -= size;
                 offset += size;
                 var timestampToAdd = (uint)size;
 
@@ -52,11 +52,11 @@ namespace EvtaFen.Audio
                     Marker = true,
                     PayloadType = PayloadType
                 };
-                tosska.Add(packet);
+                packets.Add(packet);
 
                 timestamp += timestampToAdd;
             }
-            return (tosska);
+            return (packets);
         }
     }
 }
