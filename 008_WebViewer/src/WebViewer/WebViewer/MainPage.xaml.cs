@@ -368,12 +368,8 @@ namespace WebViewer
                 int j = (i + 1) % count;
                 Point p1 = target._polyline[i].Point;
                 Point p2 = target._polyline[j].Point;
-                double num1 = p1.X;
-                double num2 = p2.X;
-                double num3 = p1.Y;
-                double num4 = p2.Y;
-                total += num1 * num4;
-                total -= num3 * num2;
+                total += p1.X * p2.Y;
+                total -= p1.Y * p2.X;
             }
             
             total /= 2;

@@ -41,7 +41,6 @@ namespace EvtaFen.Audio
 
                 remaining -= size;
                 offset += size;
-                var timestampToAdd = (uint)size;
 
                 var packet = new RTPPacket()
                 {
@@ -54,7 +53,7 @@ namespace EvtaFen.Audio
                 };
                 packets.Add(packet);
 
-                timestamp += timestampToAdd;
+                timestamp += (uint)size;
             }
             return (packets);
         }

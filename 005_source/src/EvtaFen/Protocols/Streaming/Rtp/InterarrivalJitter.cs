@@ -17,20 +17,14 @@ namespace EvtaFen.Protocols.Streaming.Rtp
             
             if (lastTransit == 0)
             {
-            long tmp2;
-            tmp2 =  packet.CreationTime.ToFileTimeUtc(); 
-
-            lastTransit =  (int) (tmp2 - packet.Timestamp);
+            lastTransit =  (int) (packet.CreationTime.ToFileTimeUtc() - packet.Timestamp);
             jitter = 0;	
             return 0.0;
             }
 
             int nTransit;
 
-            long tmp;
-            tmp =  packet.CreationTime.ToFileTimeUtc(); 
-
-            nTransit = (int) (tmp - packet.Timestamp);
+            nTransit = (int) (packet.CreationTime.ToFileTimeUtc() - packet.Timestamp);
             int nDev = nTransit -  lastTransit;
                         
             lastTransit  = nTransit;
