@@ -12,9 +12,9 @@ namespace App.Compression.Motion {
                 paddedHeight = mbHeight * 16;
                 chromaWidth = lumaWidth >> 1;
                 chromaHeight = height >> 1;
-                this.MirrorSampleBands(lumaPlane, ((frameIndex * lumaStride) + frameIndex), paddedWidth, paddedHeight, frameIndex, lumaStride);
-                this.MirrorSampleBands(cbPlane, ((chromaBorder * chromaStride) + chromaBorder), chromaWidth, chromaHeight, chromaBorder, chromaStride);
-                this.MirrorSampleBands(crPlane, ((chromaBorder * chromaStride) + chromaBorder), chromaWidth, chromaHeight, chromaBorder, chromaStride);
+                this.PadBorders(lumaPlane, ((frameIndex * lumaStride) + frameIndex), paddedWidth, paddedHeight, frameIndex, lumaStride);
+                this.PadBorders(cbPlane, ((chromaBorder * chromaStride) + chromaBorder), chromaWidth, chromaHeight, chromaBorder, chromaStride);
+                this.PadBorders(crPlane, ((chromaBorder * chromaStride) + chromaBorder), chromaWidth, chromaHeight, chromaBorder, chromaStride);
             }
         }
         void PredictMacroblock(H263Codec2.Macroblock[] macroblocks, int mbIndex, MediaCodec.MotionCore.MotionVector[] vectors, int mbX, int mbY, Model.BlockBounds bounds, byte[] source, int sourceOffset, int sourceStride, byte[] target, int targetOffset, int targetStride) {
@@ -125,7 +125,7 @@ namespace App.Compression.Motion {
                         - 1) * 16) 
                         + 15), ((vector.dy + 31) >> 1));
         }
-        Model.DecodeStatus DecodePicture(Model.PictureType pictureType, int pictureIndex) {
+        Model.DecodeStatus EncodePictureOfType(Model.PictureType pictureType, int pictureIndex) {
             Model.DecodeStatus status;
             status = Model.DecodeStatus.H263_STS_NOERR;
             rateLoopActive = 0;
@@ -137,20 +137,20 @@ namespace App.Compression.Motion {
                 if ((QuantSettings.picture_coding_type == Model.PictureType.IPicture)) {
                     QuantSettings.PicQuant = dctCoefCount;
                     PreparePicture();
-                    DecodePicture();
+                    EncodeIntraPicture();
                     this.macroblockCounter = bFrameInterval;
                 }
                 else {
                     if ((QuantSettings.picture_coding_type == Model.PictureType.PPicture)) {
                         QuantSettings.PicQuant = alternateQuant;
                         PreparePicture();
-                        EncodePicture();
+                        EncodeInterPicture();
                     }
                 }
             }
             else {
                 rateLoopActive = 1;
-                status = Model.DecodeStatus.H263_STS_SKmyED_FRAME;
+                status = Model.DecodeStatus.H263_STS_SKIPPED_FRAME;
             }
             if ((frameLimit > maxMbIndex)) {
                 return Model.DecodeStatus.H263_STS_NOERR;
