@@ -141,7 +141,7 @@ namespace SELRELIA.DRAMEREL.VNPMedia
                     return;
                 }
 
-                _gopsize = (int)(BitConverter.ToInt32(mediaVideoHeader, 8) & 0xFF);
+                _gopsize = BitConverter.ToInt32(mediaVideoHeader, 8) & 0xFF;
                 _availableGOPSize = _gopsize;
 
                 Debug.WriteLine("VNPMediaVideoStreamSource : MPEG4Decoder is initialized successfully. MPEG4 GOP SIZE={0}", _availableGOPSize);
