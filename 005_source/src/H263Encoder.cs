@@ -218,9 +218,9 @@ namespace H263Codec
                 VlcEntry h = CoefTableA[(int)(a >> 2) - 1];
                 type = (MacroBlockType)h.code;
                 int b;
-                b = (int)(h.len & H263e_ASPECT_RATIO_EXTPAR);
-                cbpcLow = (int)(h.len & 16);
-                cbpcHigh = (int)(h.len & 32);
+                b = h.len & H263e_ASPECT_RATIO_EXTPAR;
+                cbpcLow = h.len & 16;
+                cbpcHigh = h.len & 32;
                 BitStream.SkipBits(b);
             }
             else
@@ -268,8 +268,8 @@ namespace H263Codec
             {
                 VlcEntry h = CoefTableD[(int)a - 1];
                 type = (MacroBlockType)h.code;
-                b = (int)(h.len & H263e_ASPECT_RATIO_EXTPAR);
-                cbpc = (int)(h.len >> 4);
+                b = h.len & H263e_ASPECT_RATIO_EXTPAR;
+                cbpc = h.len >> 4;
             }
 
             BitStream.SkipBits(b);
@@ -313,9 +313,9 @@ namespace H263Codec
             }
 
             type = (MacroBlockType)h.code;
-            b = (int)(h.len & H263e_ASPECT_RATIO_EXTPAR);
-            cbpcLow = (int)(h.len & 16);
-            cbpcHigh = (int)(h.len & 32);
+            b = h.len & H263e_ASPECT_RATIO_EXTPAR;
+            cbpcLow = h.len & 16;
+            cbpcHigh = h.len & 32;
             BitStream.SkipBits(b);
             return SuccessCode;
         }

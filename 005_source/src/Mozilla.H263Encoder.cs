@@ -199,8 +199,8 @@ namespace App.Compression.Motion {
             windowSize = (((MinOne * 2) + 1) * ((MinOne * 2) + 1));
             costTable = new int[(4 * windowSize)];
             predictor = new MediaCodec.MotionCore.MotionVector();
-            centerX[0] = this.DivideByTwo(((int)(vector.dx)));
-            centerY[0] = this.DivideByTwo(((int)(vector.dy)));
+            centerX[0] = this.DivideByTwo(vector.dx);
+            centerY[0] = this.DivideByTwo(vector.dy);
             minX = searchMinX;
             maxX = searchMaxX;
             minY = searchMinY;
@@ -234,8 +234,8 @@ namespace App.Compression.Motion {
                             predictor.dy = base.MedianShort(((short)((bestY[0] << 1))), ((short)((bestY[1] << 1))), ((short)((bestY[2] << 1))));
                         }
                     }
-                    centerX[block] = this.DivideByTwo(((int)(predictor.dx)));
-                    centerY[block] = this.DivideByTwo(((int)(predictor.dy)));
+                    centerX[block] = this.DivideByTwo(predictor.dx);
+                    centerY[block] = this.DivideByTwo(predictor.dy);
                     if ((QuantSettings.UMV == 1)) {
                         this.ComputeMvLimits(ref minX, ref maxX, ref minY, ref maxY, mbY, mbX, predictor, 0);
                     }
@@ -338,8 +338,8 @@ namespace App.Compression.Motion {
                 vector.Reset();
                 return;
             }
-            vectorX = this.DivideByTwo(((int)(vector.dx)));
-            vectorY = this.DivideByTwo(((int)(vector.dy)));
+            vectorX = this.DivideByTwo(vector.dx);
+            vectorY = this.DivideByTwo(vector.dy);
             if (((vectorX < minX) 
                         || ((vectorX > maxX) 
                         || ((vectorY < minY) 

@@ -179,9 +179,9 @@ namespace Containers
             }
 
             var buffer = other.stream as MemoryStream;
-            if (((Stream)buffer).Length != 0L)
+            if (buffer.Length != 0L)
             {
-                this.BytesWritten += (ulong)((Stream)buffer).Length;
+                this.BytesWritten += (ulong)buffer.Length;
                 buffer.WriteTo(stream);
             }
         }

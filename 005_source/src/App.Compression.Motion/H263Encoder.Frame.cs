@@ -100,7 +100,7 @@ namespace App.Compression.Motion
                default); the temporal reference steps by the ticks between two frames at the frame rate */
             int ticks = 1;
             if (parameters.framerate > 0)
-                ticks = Maximum(1, (int)((double)parameters.TimeResolution / ((double)parameters.TimeIncrement * parameters.framerate) + 0.5));
+                ticks = Maximum(1, (int)(parameters.TimeResolution / ((double)parameters.TimeIncrement * parameters.framerate) + 0.5));
             QuantSettings.temporal_reference_increment = ticks;
             motionField = new VolHeader();
             motionField.fixed_pic_time_increment = ticks * parameters.TimeIncrement;

@@ -8,7 +8,7 @@ namespace Codec.Dsp
     internal sealed class SampleDescriptionBox : FullBox
     {
         public SampleDescriptionBox()
-      : base(BoxTypes.stsd, (byte)0, 0U)
+      : base(BoxTypes.stsd, 0, 0U)
         {
         }
 

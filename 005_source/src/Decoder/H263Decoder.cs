@@ -83,7 +83,7 @@ namespace H263Codec
                         MotionCompensate(VideoSeq.rFrame, VideoSeq.cFrame, mbPerRow, gobIndex * rowsPerGob, 0, skipped);
                         mbRow = rowsPerGob * picture.GobNumber;
                         mbIndex = mbRow * mbPerRow;
-                        FillBytes2((byte)127, VideoSeq.GOBboundary, gobIndex * rowsPerGob, (picture.GobNumber - gobIndex) * rowsPerGob);
+                        FillBytes2(127, VideoSeq.GOBboundary, gobIndex * rowsPerGob, (picture.GobNumber - gobIndex) * rowsPerGob);
                         gobIndex = picture.GobNumber;
                         VideoSeq.GOBboundary[gobIndex * rowsPerGob] = picture.oppmodes.ISD;
                     }

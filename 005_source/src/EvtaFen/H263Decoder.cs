@@ -277,7 +277,7 @@ namespace H263Codec
                         interval = H263Encoder.H263_DEFAULT_FRAME_INTERVAL;
                     }
 
-                    streamInfo.framerate = (long)VideoSeq.picture_time_increment_resolution / (long)interval;
+                    streamInfo.framerate = VideoSeq.picture_time_increment_resolution / (long)interval;
                 }
 
                 VideoSeq.VideoPicture.width = streamParams.Width;

@@ -106,7 +106,7 @@ namespace H263Codec
 
                         mbInfo = VideoSeq.MBinfo;
                         MB_count = row * macroBlockPerRow;
-                        FillBytes2((byte)127, VideoSeq.GOBboundary, GOB_count * rowsPerGob, (pic.GobNumber - GOB_count) * rowsPerGob);
+                        FillBytes2(127, VideoSeq.GOBboundary, GOB_count * rowsPerGob, (pic.GobNumber - GOB_count) * rowsPerGob);
                         GOB_count = pic.GobNumber;
                         rowStart = GOB_count * rowsPerGob;
                         VideoSeq.GOBboundary[rowStart] = 1;

@@ -316,7 +316,7 @@ namespace H263Codec
                     if (resync != 0)
                     {
                         MotionCompensate(reference, current, mbPerRow, gobIndex * rowsPerGob, 0, (picture.GobNumber - gobIndex) * rowsPerGob * mbPerRow);
-                        FillBytes2((byte)127, VideoSeq.GOBboundary, gobIndex * rowsPerGob, (picture.GobNumber - gobIndex) * rowsPerGob);
+                        FillBytes2(127, VideoSeq.GOBboundary, gobIndex * rowsPerGob, (picture.GobNumber - gobIndex) * rowsPerGob);
                         gobIndex = picture.GobNumber;
                         mbIndex = gobIndex * rowsPerGob * mbPerRow;
                         firstRow = gobIndex * rowsPerGob;

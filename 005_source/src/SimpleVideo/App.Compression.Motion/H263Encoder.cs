@@ -271,7 +271,7 @@ namespace App.Compression.Motion
 
                         if (macroblocks[mbIndex].not_coded != 0)
                         {
-                            this.SetBlockIntraFlags(macroblocks[mbIndex], (byte)0);
+                            this.SetBlockIntraFlags(macroblocks[mbIndex], 0);
                             BitStream.PutBits(1, 1); /* COD */
 
                             if (QuantSettings.AdvPred == 0)
@@ -309,7 +309,7 @@ namespace App.Compression.Motion
 
                             if (!codeIntra)
                             {
-                                this.SetBlockIntraFlags(macroblocks[mbIndex], (byte)0);
+                                this.SetBlockIntraFlags(macroblocks[mbIndex], 0);
                                 vectors[0] = macroblocks[mbIndex].mv[0];
                                 if (cbpFlags != 0)
                                 {
@@ -427,7 +427,7 @@ namespace App.Compression.Motion
                             if (codeIntra)
                             {
                                 /* INTRA */
-                                this.SetBlockIntraFlags(macroblocks[mbIndex], (byte)1);
+                                this.SetBlockIntraFlags(macroblocks[mbIndex], 1);
                                 if (convertToIntra)
                                 {
                                     macroblocks[mbIndex].type = Model.MacroBlockType.Intra;

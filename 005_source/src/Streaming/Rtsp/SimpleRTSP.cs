@@ -334,7 +334,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
                     return 0;
                 }
 
-                return Math.Abs((long)(frame.Timestamp - this.videoSenderReport.RTPTimestamp)) / this.videoClock;
+                return Math.Abs(frame.Timestamp - this.videoSenderReport.RTPTimestamp) / this.videoClock;
             }
 
             if (this.lastVideoTimestamp == 0)

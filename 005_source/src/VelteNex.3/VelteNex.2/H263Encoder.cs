@@ -27,8 +27,8 @@ namespace App.Compression.Motion
             {
                 b = macroblocks[above].mv[aboveBlock];
                 f = macroblocks[aboveRight].mv[aboveBlock];
-                predicted.dx = base.MedianShort((short)0, b.dx, f.dx);
-                predicted.dy = base.MedianShort((short)0, b.dy, f.dy);
+                predicted.dx = base.MedianShort(0, b.dx, f.dx);
+                predicted.dy = base.MedianShort(0, b.dy, f.dy);
                 return;
             }
 
@@ -44,8 +44,8 @@ namespace App.Compression.Motion
             {
                 a = macroblocks[left].mv[leftBlock];
                 b = macroblocks[above].mv[aboveBlock];
-                predicted.dx = base.MedianShort((short)0, a.dx, b.dx);
-                predicted.dy = base.MedianShort((short)0, a.dy, b.dy);
+                predicted.dx = base.MedianShort(0, a.dx, b.dx);
+                predicted.dy = base.MedianShort(0, a.dy, b.dy);
                 return;
             }
 
@@ -104,8 +104,8 @@ namespace App.Compression.Motion
                 int b = mbIndex - blockCount;
                 if (column == blockCount - 1)
                 {
-                    predicted[1].dx = base.MedianShort(candidates[0].dx, macroblocks[b].mv[3].dx, (short)0);
-                    predicted[1].dy = base.MedianShort(candidates[0].dy, macroblocks[b].mv[3].dy, (short)0);
+                    predicted[1].dx = base.MedianShort(candidates[0].dx, macroblocks[b].mv[3].dx, 0);
+                    predicted[1].dy = base.MedianShort(candidates[0].dy, macroblocks[b].mv[3].dy, 0);
                 }
                 else
                 {
@@ -117,8 +117,8 @@ namespace App.Compression.Motion
 
             if (column == 0)
             {
-                predicted[2].dx = base.MedianShort((short)0, candidates[0].dx, candidates[1].dx);
-                predicted[2].dy = base.MedianShort((short)0, candidates[0].dy, candidates[1].dy);
+                predicted[2].dx = base.MedianShort(0, candidates[0].dx, candidates[1].dx);
+                predicted[2].dy = base.MedianShort(0, candidates[0].dy, candidates[1].dy);
             }
             else
             {

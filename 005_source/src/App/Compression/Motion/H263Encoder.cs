@@ -451,7 +451,7 @@ namespace App.Compression.Motion
 
 			double scale = Math.Pow((double)(bitBudget / psnrLuma), 1.5);
 			linearTargetBits = any * scale;
-			bufferFullness = ((double)bitsTotal - (double)bitsSpent) / mbCount / bitBudget;
+			bufferFullness = (bitsTotal - (double)bitsSpent) / mbCount / bitBudget;
 
 			if (mvPredY != 0 && bufferFullness > 1.05 && targetQuant == 31)
 			{

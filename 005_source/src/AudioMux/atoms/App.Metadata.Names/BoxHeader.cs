@@ -11,7 +11,7 @@ namespace App.Metadata.Names
     
     public BoxHeader()
     {
-      this.Version = (byte) 1;
+      this.Version = 1;
       this.DataOffset = 9;
       this.PreviousTag = 0;
       this.id = StringDecoder.Decode(289419279);
@@ -21,11 +21,11 @@ namespace App.Metadata.Names
     {
       byte[] numArray = new byte[13];
       uint num = 0U;
-      byte flags = (byte) 0;
+      byte flags = 0;
       if (this.hasAudio)
-        flags |= (byte) 4;
+        flags |= 4;
       if (this.hasVideo)
-        flags |= (byte) 1;
+        flags |= 1;
       NalUnits.ByteWriter.WriteChars(numArray, ref num, this.id);
       NalUnits.ByteWriter.WriteByte(numArray, ref num, this.Version);
       NalUnits.ByteWriter.WriteByte(numArray, ref num, flags);

@@ -21,7 +21,7 @@ namespace App.Metadata.Names
         {
             LocationFilter TypeSpecificBox = new LocationFilter(this.Version, selfContained ? 1U : 0U);
             TypeSpecificBox.Location = location;
-            this.DataEntryBoxes.Add((IDataEntryBox)TypeSpecificBox);
+            this.DataEntryBoxes.Add(TypeSpecificBox);
             return TypeSpecificBox;
         }
 
@@ -31,7 +31,7 @@ namespace App.Metadata.Names
             addBuffer.WriteUInt32((uint)this.DataEntryBoxes.LongCount<IDataEntryBox>());
             foreach (IDataEntryBox entry in this.DataEntryBoxes)
             {
-                BoxWriter entryBuffer = entry.Write((BoxWriter) null);
+                BoxWriter entryBuffer = entry.Write(null);
                 addBuffer.AppendTo(entryBuffer);
             }
             addBuffer.AppendTo(content);

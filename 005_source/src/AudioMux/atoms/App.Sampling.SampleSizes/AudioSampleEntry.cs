@@ -27,8 +27,8 @@ namespace App.Sampling.SampleSizes
       writer.WriteRepeatedUInt32(2, 0U);
       writer.WriteUInt16(this.ChannelCount);
       writer.WriteUInt16(this.SampleSize);
-      writer.WriteRepeatedUInt16(1, (ushort) 0);
-      writer.WriteRepeatedUInt16(1, (ushort) 0);
+      writer.WriteRepeatedUInt16(1, 0);
+      writer.WriteRepeatedUInt16(1, 0);
       writer.WriteUInt32(this.SampleRate << 16);
       writer.AppendTo(content);
       return base.Write(writer);

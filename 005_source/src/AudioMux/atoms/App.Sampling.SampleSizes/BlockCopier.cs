@@ -6,7 +6,7 @@ namespace App.Sampling.SampleSizes
     public static void CopyRow(sbyte[] destination, int destinationOffset, sbyte[] source, int sourceOffset, int stride)
     {
       for (int index = 0; index < 8; ++index)
-        Array.Copy((Array) source, sourceOffset + index * stride, (Array) destination, destinationOffset + index * stride, 8);
+        Array.Copy(source, sourceOffset + index * stride, destination, destinationOffset + index * stride, 8);
     }
 
     public static void CopyBlock(sbyte[] destination, int destinationOffset, sbyte[] source, int sourceOffset, int stride)

@@ -25,24 +25,24 @@ namespace App.Sampling.SampleSizes
       sbyte direction = (sbyte) this.Shifts[band];
       short[] numArray = this.Coefficients[band];
       block[0] += deltas[0];
-      numArray[0] = (short) ((int) block[0] * multiplier);
+      numArray[0] = (short) (block[0] * multiplier);
       if (quantizer == 0 || quantizer > 34)
         numArray[0] = (short) Math.Min(Math.Max((int) numArray[0], -2048), 2047);
-      if ((int) direction == 1)
+      if (direction == 1)
       {
         for (int i = 1; i < 8; ++i)
         {
-          short value = (short) ((int) block[i] + (int) deltas[i]);
+          short value = (short) (block[i] + deltas[i]);
           block[i] = value;
           numArray[i] = value;
           numArray[i + 7] = block[i * 8];
         }
       }
-      else if ((int) direction == 2)
+      else if (direction == 2)
       {
         for (int i = 1; i < 8; ++i)
         {
-          short value = (short) ((int) block[i * 8] + (int) deltas[i]);
+          short value = (short) (block[i * 8] + deltas[i]);
           block[i * 8] = value;
           numArray[i + 7] = value;
           numArray[i] = block[i];

@@ -408,8 +408,8 @@ namespace Mp4.Boxes
         public override BoxWriter Write(BoxWriter parent)
         {
             var data = new BoxWriter();
-            data.WriteUInt16((UInt16)0);
-            data.WriteUInt16((UInt16)0);
+            data.WriteUInt16(0);
+            data.WriteUInt16(0);
             data.WriteRepeatedUInt32(3, 0);
             data.WriteUInt16(Width);
             data.WriteUInt16(Height);

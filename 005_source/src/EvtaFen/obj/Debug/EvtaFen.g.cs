@@ -455,7 +455,7 @@ namespace NalUnits {
             Mp4.SampleTables.NalUnitType nalType = this.FindNextNalUnit(package.Buffer);
             int start = 0;
             while (((this.position < (this.length - 3)) 
-                        && ((byte)(nalType) != 0))) {
+                        && (nalType != 0))) {
                 start = this.position;
                 this.position++;
                 this.FindNextNalUnit(package.Buffer);
@@ -562,7 +562,7 @@ namespace NalUnits {
         
         public static void WriteBytes(byte[] buffer, ref uint offset, byte[] value) {
 
-            System.Array.Copy(((System.Array)(value)), 0, ((System.Array)(buffer)), ((int)(offset)), value.Length);
+            System.Array.Copy(value, 0, buffer, ((int)(offset)), value.Length);
             offset = (offset + ((uint)(value.Length)));
         }
         

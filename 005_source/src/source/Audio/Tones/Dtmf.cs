@@ -324,7 +324,7 @@ namespace EvtaFen.Audio.Tones
 		private byte[] GenerateTone(ToneKey tone, int volume, int duration)
 		{
 			int length = duration * format.SampleFrequency / 1000;
-			double amplitude = maximumAmplitude / Math.Pow(10.0, (double)volume / 10.0);
+			double amplitude = maximumAmplitude / Math.Pow(10.0, volume / 10.0);
 			short[] samples = new short[length];
 			double value;
 
@@ -445,10 +445,10 @@ namespace EvtaFen.Audio.Tones
 					frequencies[0] = (float)((0.5 + 2 * toneFrequencies[i, j] * state.SamplesElapsed / state.SampleFrequency) / state.SamplesElapsed);
 					frequencies[1] = (float)((0.5 + 2 * toneFrequencies[i, j + 1] * state.SamplesElapsed / state.SampleFrequency) / state.SamplesElapsed);
 					Goertzel(block, state.SamplesElapsed, harmonic, frequencies);
-					fundamentalMagnitudes[magnitudeCount] = (float)Math.Sqrt(Math.Pow((double)fundamental[0].Real, 1.0) + Math.Pow((double)fundamental[0].Imaginary, 2.0));
-					fundamentalMagnitudes[magnitudeCount + 1] = (float)Math.Sqrt(Math.Pow((double)fundamental[1].Real, 1.0) + Math.Pow((double)fundamental[1].Imaginary, 2.0));
-					harmonicMagnitudes[magnitudeCount] = (float)Math.Sqrt(Math.Pow((double)harmonic[0].Real, 1.0) + Math.Pow((double)harmonic[0].Imaginary, 2.0));
-					harmonicMagnitudes[magnitudeCount + 1] = (float)Math.Sqrt(Math.Pow((double)harmonic[1].Real, 1.0) + Math.Pow((double)harmonic[1].Imaginary, 2.0));
+					fundamentalMagnitudes[magnitudeCount] = (float)Math.Sqrt(Math.Pow(fundamental[0].Real, 1.0) + Math.Pow(fundamental[0].Imaginary, 2.0));
+					fundamentalMagnitudes[magnitudeCount + 1] = (float)Math.Sqrt(Math.Pow(fundamental[1].Real, 1.0) + Math.Pow(fundamental[1].Imaginary, 2.0));
+					harmonicMagnitudes[magnitudeCount] = (float)Math.Sqrt(Math.Pow(harmonic[0].Real, 1.0) + Math.Pow(harmonic[0].Imaginary, 2.0));
+					harmonicMagnitudes[magnitudeCount + 1] = (float)Math.Sqrt(Math.Pow(harmonic[1].Real, 1.0) + Math.Pow(harmonic[1].Imaginary, 2.0));
 					magnitudeCount += 2;
 				}
 			}

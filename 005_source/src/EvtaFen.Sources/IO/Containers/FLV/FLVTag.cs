@@ -44,7 +44,7 @@ namespace EvtaFen.IO.Containers.FLV
                     ReadVideoTag(buffer, ref index);
                     index = index + DataSize; //Skip tag data
                     //To speed up, skip tagsize field
-                    index = index + (uint)3;
+                    index = index + 3;
                     break;
 
                 case FLVTagTypes.ScriptData:
@@ -60,7 +60,7 @@ namespace EvtaFen.IO.Containers.FLV
                     ReadAudioTag(buffer, ref index);
                     index = index + DataSize; //Skip tag data
                     //To speed up, skip tagsize field
-                    index = index + (uint)3;
+                    index = index + 3;
                     break;
             }
         }
@@ -115,7 +115,7 @@ namespace EvtaFen.IO.Containers.FLV
                     index++;
                     break;
                 }
-                if (length > buffer.Length - (long)index)
+                if (length > buffer.Length - index)
                 {
                     index++;
                     break;
@@ -199,7 +199,7 @@ namespace EvtaFen.IO.Containers.FLV
         private uint UI16(byte[] buffer, ref uint index)
         {
             uint byte1 = (uint)buffer[index++] << 8;
-            uint byte2 = (uint)buffer[index++];
+            uint byte2 = buffer[index++];
             uint val = byte1 | byte2;
             return val;
         }
@@ -208,7 +208,7 @@ namespace EvtaFen.IO.Containers.FLV
         {
             uint byte1 = (uint)buffer[index++] << 16;
             uint byte2 = (uint)buffer[index++] << 8;
-            uint byte3 = (uint)buffer[index++];
+            uint byte3 = buffer[index++];
             uint val = byte1 | byte2 | byte3;
             return val;
         }
@@ -218,7 +218,7 @@ namespace EvtaFen.IO.Containers.FLV
             uint byte1 = (uint)buffer[index++] << 24;
             uint byte2 = (uint)buffer[index++] << 16;
             uint byte3 = (uint)buffer[index++] << 8;
-            uint byte4 = (uint)buffer[index++];
+            uint byte4 = buffer[index++];
             uint val = byte1 | byte2 | byte3 | byte4;
             return val;
         }

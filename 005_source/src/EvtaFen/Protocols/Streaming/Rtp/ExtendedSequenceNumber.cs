@@ -47,7 +47,7 @@ namespace EvtaFen.Protocols.Streaming.Rtp
                 state = SequenceState.SEQUENCE_MISORDERED;
                 if (seq > maxSequence && wrapArounds > 0)
                 {
-                    lastSequence = (uint)(seq + 65536 * (wrapArounds - 1));
+                    lastSequence = seq + 65536 * (wrapArounds - 1);
                     return lastSequence;
                 }
             }
@@ -59,7 +59,7 @@ namespace EvtaFen.Protocols.Streaming.Rtp
                     state = SequenceState.SEQUENCE_EQUAL;
             }
                   
-            lastSequence = (uint)(seq + 65536 * wrapArounds);
+            lastSequence = seq + 65536 * wrapArounds;
             return lastSequence;
         }
 

@@ -156,7 +156,7 @@ namespace App.Compression.Motion
 			byte[] buffer = new byte[BitStream.GetLength()];
 			System.Array.Copy(BitStream.bitstream, 0, buffer, 0, BitStream.GetLength());
 
-			return (byte[])buffer;
+			return buffer;
 		}
 
 		static byte ComputeCodeLength(byte value)

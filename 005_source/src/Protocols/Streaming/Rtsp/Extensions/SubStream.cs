@@ -208,7 +208,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp.Extensions
 
             switch (TrackInfo.MediaCapability.Codec)
             {
-                case (Codec.H264): frame = new H264Frame() { HasDuplicateMarkers = false } as RTPFrame; break;
+                case (Codec.H264): frame = new H264Frame() { HasDuplicateMarkers = false }; break;
                 default: frame = new RTPFrame(); break;
             }
 

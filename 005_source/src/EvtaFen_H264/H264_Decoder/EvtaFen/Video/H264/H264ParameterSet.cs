@@ -299,12 +299,12 @@ namespace EvtaFen.Video.H264
                     if (nextVal < -128 || nextVal > 127)
                         return;
 
-                    nextScale = (long)((lastScale + nextVal + 256) & 0xff);
+                    nextScale = (lastScale + nextVal + 256) & 0xff;
                 }
 
                 // Set scale value
                 pZigZag_4x4[ZigZag_4x4[0, j]] = (byte)((nextScale == 0) ? lastScale : nextScale);
-                lastScale = (long)pZigZag_4x4[ZigZag_4x4[0, j]];
+                lastScale = pZigZag_4x4[ZigZag_4x4[0, j]];
                 j++;
             }
         }
@@ -329,13 +329,13 @@ namespace EvtaFen.Video.H264
                     if (nextVal < -128 || nextVal > 127)
                         return;
 
-                    nextScale = (long)((lastScale + nextVal + 256) & 0xff);
+                    nextScale = (lastScale + nextVal + 256) & 0xff;
 
                 }
 
                 // Set scale value
                 pZigZag_8x8[ZigZag_8x8[0, j]] = (byte)((nextScale == 0) ? lastScale : nextScale);
-                lastScale = (long)pZigZag_8x8[ZigZag_8x8[0, j]];
+                lastScale = pZigZag_8x8[ZigZag_8x8[0, j]];
                 j++;
             }
         }

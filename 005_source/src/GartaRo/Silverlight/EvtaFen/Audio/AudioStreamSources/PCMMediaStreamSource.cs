@@ -102,7 +102,7 @@ namespace EvtaFen.Audio.AudioStreamSources
             this.MediaStreamSourceThread = new System.Threading.Thread(() => MediaStreamSourceThreadStart()) { Name = "MediaStreamSourceThread" };
             this.MediaStreamSourceThread.Start();
             this.AudioBufferLength = BufferLength;
-            ReportOpenMediaCompleted((IDictionary<MediaSourceAttributesKeys, string>)_AttributesKeys, (IEnumerable<MediaStreamDescription>)_MediaStreamDescriptions);
+            ReportOpenMediaCompleted(_AttributesKeys, _MediaStreamDescriptions);
         }
         /// <summary>
         /// Seeking closes, flushes and sets the time of the next sample. After seeking is done (or when it fails), a ReportSeekCompleted() must be called.

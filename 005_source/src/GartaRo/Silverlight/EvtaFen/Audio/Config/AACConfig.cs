@@ -59,28 +59,28 @@ namespace EvtaFen.Audio.Config
             ChannelConfiguration = new Dictionary<uint, short>();
             ProfileType = new Dictionary<uint, string>();
             //Samplingfrequency
-            SamplingFrequencyIndex[(uint)0] = 96000;
-            SamplingFrequencyIndex[(uint)1] = 88200;
-            SamplingFrequencyIndex[(uint)2] = 64000;
-            SamplingFrequencyIndex[(uint)3] = 48000;
-            SamplingFrequencyIndex[(uint)4] = 44100;
-            SamplingFrequencyIndex[(uint)5] = 32000;
-            SamplingFrequencyIndex[(uint)6] = 24000;
-            SamplingFrequencyIndex[(uint)7] = 22050;
-            SamplingFrequencyIndex[(uint)8] = 16000;
-            SamplingFrequencyIndex[(uint)9] = 12000;
-            SamplingFrequencyIndex[(uint)10] = 11025;
-            SamplingFrequencyIndex[(uint)11] = 8000;
-            SamplingFrequencyIndex[(uint)12] = 7350;
+            SamplingFrequencyIndex[0] = 96000;
+            SamplingFrequencyIndex[1] = 88200;
+            SamplingFrequencyIndex[2] = 64000;
+            SamplingFrequencyIndex[3] = 48000;
+            SamplingFrequencyIndex[4] = 44100;
+            SamplingFrequencyIndex[5] = 32000;
+            SamplingFrequencyIndex[6] = 24000;
+            SamplingFrequencyIndex[7] = 22050;
+            SamplingFrequencyIndex[8] = 16000;
+            SamplingFrequencyIndex[9] = 12000;
+            SamplingFrequencyIndex[10] = 11025;
+            SamplingFrequencyIndex[11] = 8000;
+            SamplingFrequencyIndex[12] = 7350;
             //ChannelConfiguration
-            ChannelConfiguration[(uint)1] = (short)1;
-            ChannelConfiguration[(uint)2] = (short)2;
-            ChannelConfiguration[(uint)3] = (short)3;
-            ChannelConfiguration[(uint)4] = (short)4;
-            ChannelConfiguration[(uint)5] = (short)5;
-            ChannelConfiguration[(uint)6] = (short)6;
-            ChannelConfiguration[(uint)7] = (short)7;
-            ChannelConfiguration[(uint)8] = (short)8;
+            ChannelConfiguration[1] = 1;
+            ChannelConfiguration[2] = 2;
+            ChannelConfiguration[3] = 3;
+            ChannelConfiguration[4] = 4;
+            ChannelConfiguration[5] = 5;
+            ChannelConfiguration[6] = 6;
+            ChannelConfiguration[7] = 7;
+            ChannelConfiguration[8] = 8;
 
             //ProfileType
             ProfileType[1] = "Main";
@@ -105,7 +105,7 @@ namespace EvtaFen.Audio.Config
             WaveFormat.SamplesPerSec = this.Frequency;
             WaveFormat.AverageBytesPerSecond = 0;
             WaveFormat.BlockAlign = 0;
-            this.PtsIncrement = (double)this.FrameSize / (double)this.Frequency;
+            this.PtsIncrement = this.FrameSize / (double)this.Frequency;
             WaveFormat.Config = config;
         }
 

@@ -77,7 +77,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
         }
         public virtual GenericHeader get_GenericHeaders(int index)
         {
-            return (GenericHeader)GenHeaders[index];
+            return GenHeaders[index];
         }
 
         public virtual BaseHeader ParseHeader(string stringToParse)
@@ -104,7 +104,7 @@ namespace EvtaFen.Protocols.Streaming.Rtsp
             }
             else
             {
-                BaseHeader bh = (BaseHeader)Activator.CreateInstance(tHeader) as BaseHeader;
+                BaseHeader bh = (BaseHeader)Activator.CreateInstance(tHeader);
                 string hContent = line.Substring(sep + 1);
                 bool bRes = bh.Parse(hContent.Trim());
                 if (bRes == true)
