@@ -64,7 +64,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
             // --------------------------------------
             try
             {
-                VNPMediaHeader vnpSendHeader = new VNPMediaHeader(this._mediaSessionID, CmdResDirection.Response, 0, (Int32)(packet.Length));
+                VNPMediaHeader vnpSendHeader = new VNPMediaHeader(this._mediaSessionID, CmdResDirection.Response, 0, packet.Length);
                 this._tcpClient.Send(vnpSendHeader.ToByte());
                 this._tcpClient.Send(packet);
             }

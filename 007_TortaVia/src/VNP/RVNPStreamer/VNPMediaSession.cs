@@ -61,11 +61,11 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
                 
             if(ipAddress.Contains(":"))
             {
-                _tcpClient= new TCPClient((AddressFamily)System.Net.Sockets.AddressFamily.InterNetworkV6, true, (short)255, (int)196607);
+                _tcpClient= new TCPClient(System.Net.Sockets.AddressFamily.InterNetworkV6, true, 255, 196607);
             }
             else
             {
-                _tcpClient= new TCPClient((AddressFamily)System.Net.Sockets.AddressFamily.InterNetwork, true, (short)255, (int)196607);
+                _tcpClient= new TCPClient(System.Net.Sockets.AddressFamily.InterNetwork, true, 255, 196607);
             }
             
             DnsEndPoint ep = new DnsEndPoint(ipAddress, port);

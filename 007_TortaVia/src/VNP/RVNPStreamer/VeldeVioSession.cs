@@ -54,11 +54,11 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
                 
             if(ipAddress.Contains(":"))
             {
-                _tcpClient = new TCPClient((AddressFamily)System.Net.Sockets.AddressFamily.InterNetworkV6, true, (short)255, (int)65535);
+                _tcpClient = new TCPClient(System.Net.Sockets.AddressFamily.InterNetworkV6, true, 255, 65535);
             }
             else
             {
-                _tcpClient = new TCPClient((AddressFamily)System.Net.Sockets.AddressFamily.InterNetwork, true, (short)255, (int)65535);
+                _tcpClient = new TCPClient(System.Net.Sockets.AddressFamily.InterNetwork, true, 255, 65535);
             }
             
             DnsEndPoint ep = new DnsEndPoint(ipAddress, port);

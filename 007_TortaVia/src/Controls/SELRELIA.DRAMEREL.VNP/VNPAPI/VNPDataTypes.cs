@@ -2,7 +2,7 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
 {
     public enum EventType
     {
-        EVENT_NONE = unchecked((int)0xFFFF),
+        EVENT_NONE = unchecked(0xFFFF),
         EVENT_MOTION = 0,
         EVENT_VIDEO_LOSS,
         EVENT_ALARM,
