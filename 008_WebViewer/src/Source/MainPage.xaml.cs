@@ -68,18 +68,18 @@ namespace WebViewer
             {
                 if (_megaMode == 2)
                 {
-                    ratioX = (double)1920 / (double)this.Width;
-                    ratioY = (double)1080 / (double)this.Height;
+                    ratioX = 1920 / (double)this.Width;
+                    ratioY = 1080 / (double)this.Height;
                 }
                 else if (_megaMode == 3)
                 {
-                    ratioX = (double)2048 / (double)this.Width;
-                    ratioY = (double)1536 / (double)this.Height;
+                    ratioX = 2048 / (double)this.Width;
+                    ratioY = 1536 / (double)this.Height;
                 }
                 else
                 {
-                    ratioX = (double)1280 / (double)this.Width;
-                    ratioY = (double)1024 / (double)this.Height;
+                    ratioX = 1280 / (double)this.Width;
+                    ratioY = 1024 / (double)this.Height;
                     if (_iswide && _pageMode == PageMode.Live)
                         ratioY = 1;
                 }
@@ -346,18 +346,18 @@ namespace WebViewer
             {
                 if (_megaMode == 2)
                 {
-                    ratioX = (double)1920 / (double)this.Width;
-                    ratioY = (double)1080 / (double)this.Height;
+                    ratioX = 1920 / (double)this.Width;
+                    ratioY = 1080 / (double)this.Height;
                 }
                 else if (_megaMode == 3)
                 {
-                    ratioX = (double)2048 / (double)this.Width;
-                    ratioY = (double)1536 / (double)this.Height;
+                    ratioX = 2048 / (double)this.Width;
+                    ratioY = 1536 / (double)this.Height;
                 }
                 else
                 {
-                    ratioX = (double)1280 / (double)this.Width;
-                    ratioY = (double)1024 / (double)this.Height;
+                    ratioX = 1280 / (double)this.Width;
+                    ratioY = 1024 / (double)this.Height;
                     if (_iswide && _pageMode == PageMode.Live)
                         ratioY = 1;
                 }

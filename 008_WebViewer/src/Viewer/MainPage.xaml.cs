@@ -311,11 +311,11 @@ namespace WebViewer
 
             _captureSource = new CaptureSource();
 
-            ((ListBoxItem)menu_areazoom).Content = WebViewer.Resources.Strings.AREAZOOM;
-            ((ListBoxItem)menu_close).Content = WebViewer.Resources.Strings.EXIT_AREAZOOM;
-            ((ListBoxItem)menu_goto1x).Content = WebViewer.Resources.Strings.GOTO_1X;
-            ((ListBoxItem)menu_next).Content = WebViewer.Resources.Strings.NEXT;
-            ((ListBoxItem)menu_prev).Content = WebViewer.Resources.Strings.PREV;
+            menu_areazoom.Content = WebViewer.Resources.Strings.AREAZOOM;
+            menu_close.Content = WebViewer.Resources.Strings.EXIT_AREAZOOM;
+            menu_goto1x.Content = WebViewer.Resources.Strings.GOTO_1X;
+            menu_next.Content = WebViewer.Resources.Strings.NEXT;
+            menu_prev.Content = WebViewer.Resources.Strings.PREV;
 
             if (Application.Current.Host.InitParams.ContainsKey("model"))
             {

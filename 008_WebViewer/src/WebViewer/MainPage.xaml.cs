@@ -362,7 +362,7 @@ namespace WebViewer
 
         private double CalculateAreaZoomZ(int rectX, int rectY)
         {
-            double newzoom = (double)(this.Width * this.Height * 0.8) / ((double)rectX * (double)rectY);
+            double newzoom = (double)(this.Width * this.Height * 0.8) / (rectX * (double)rectY);
             newzoom = newzoom + _curZoom;
 
             if (newzoom > 12) newzoom = 12;

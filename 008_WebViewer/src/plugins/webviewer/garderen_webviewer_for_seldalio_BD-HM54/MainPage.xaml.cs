@@ -132,18 +132,18 @@ namespace WebViewer
             stream.WriteByte((byte)(fullSize >> 16));
             stream.WriteByte((byte)(fullSize >> 24));
 
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)54);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)40);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(54);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(40);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
             stream.WriteByte((byte)(CAPTURE_WIDTH));
             stream.WriteByte((byte)(CAPTURE_WIDTH >> 8));
             stream.WriteByte((byte)(CAPTURE_WIDTH >> 16));
@@ -152,34 +152,34 @@ namespace WebViewer
             stream.WriteByte((byte)(CAPTURE_HEIGHT >> 8));
             stream.WriteByte((byte)(CAPTURE_HEIGHT >> 16));
             stream.WriteByte((byte)(CAPTURE_HEIGHT >> 24));
-            stream.WriteByte((byte)1);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)32); //Bit Counts
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
-            stream.WriteByte((byte)0);
+            stream.WriteByte(1);
+            stream.WriteByte(0);
+            stream.WriteByte(32); //Bit Counts
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
+            stream.WriteByte(0);
 
             for (int j = CAPTURE_HEIGHT - 1; j >= 0; j--)
             {
@@ -191,7 +191,7 @@ namespace WebViewer
                     stream.WriteByte((byte)(pixel & 0xFF));
                     stream.WriteByte((byte)((pixel >> 8) & 0xFF));
                     stream.WriteByte((byte)((pixel >> 16) & 0xFF));
-                    stream.WriteByte((byte)0);
+                    stream.WriteByte(0);
 
                 }
 
