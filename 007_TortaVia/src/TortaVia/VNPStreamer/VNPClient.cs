@@ -791,11 +791,11 @@ namespace SELRELIA.DRAMEREL.VNPStreamer
 
                         if (veldeVioSession == null)
                         {
-                            FirmwareType firmwareType2 = VNPProprietaryMsg.GetMessage2(_abytDataTemp);
+                            FirmwareType baseTemperature = VNPProprietaryMsg.GetMessage2(_abytDataTemp);
                             if (upgradeMessage == UpgradeMessage.CAMERA_TEMPERATURE)
                             {
-                                Debug.WriteLine("Current Temperature : [{0}], Base Temp. : [{1}]",(int)firmwareType,(int)firmwareType2);
-                                if (((int)firmwareType) < (int)firmwareType2)
+                                Debug.WriteLine("Current Temperature : [{0}], Base Temp. : [{1}]",(int)firmwareType,(int)baseTemperature);
+                                if (((int)firmwareType) < (int)baseTemperature)
                                 {
                                     Debug.WriteLine("LOW TEMP");
                                     if (OnTemperatureReceived != null)
