@@ -222,15 +222,7 @@ namespace SDBackup
             {
                 if (recvByte.Length < 232)
                 {
-                    Dispatcher.BeginInvoke(delegate {
-                        _issaving = false;
-                        HtmlPage.Window.Alert(Strings.MESSAGEBOX_SAVEFAIL);
-                        SDBackupNormal.Opacity = 1;
-                        SDBackupClick.Opacity = 0;
-                        SDBackupNormal.Visibility = Visibility.Visible;
-                        SDBackupClick.Visibility = Visibility.Visible;
-                        SDBackupDim.Visibility = Visibility.Collapsed;
-                    });
+                    ShowSaveFail();
 
                     return;
                 }
@@ -252,16 +244,7 @@ namespace SDBackup
                 if (recvByte.Length < 2048)
                 {
 
-                    Dispatcher.BeginInvoke(delegate
-                    {
-                        _issaving = false;
-                        HtmlPage.Window.Alert(Strings.MESSAGEBOX_SAVEFAIL);
-                        SDBackupNormal.Opacity = 1;
-                        SDBackupClick.Opacity = 0;
-                        SDBackupNormal.Visibility = Visibility.Visible;
-                        SDBackupClick.Visibility = Visibility.Visible;
-                        SDBackupDim.Visibility = Visibility.Collapsed;
-                    });
+                    ShowSaveFail();
 
                     return;
                 }
