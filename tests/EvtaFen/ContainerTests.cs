@@ -177,9 +177,11 @@ namespace Tests.EvtaFen
             byte[] header = new BoxHeader { hasAudio = true, hasVideo = true }.Serialize();
             Assert.Equal("464C5601050000000900000000", Convert.ToHexString(header));
 
-            byte[] meta = Bytes("02 000A 6F6E4D65746144617461 08 00000003"
+            byte[] meta = Bytes("02 000A 6F6E4D65746144617461 08 00000005"
                 + "0008 6475726174696F6E 00 4029000000000000"     // duration = 12.5
                 + "0006 73746572656F 01 01"                        // stereo = true
+                + "0005 74696D6573 0A 00000002 00 3FF0000000000000 00 4000000000000000" // times = [1, 2]
+                + "0004 696E666F 08 00000001 0001 61 01 01 0000 09" // info = { a: true }
                 + "0007 656E636F646572 02 0003 616263"              // encoder = "abc"
                 + "0000 09");
             byte[] video = Bytes("17 01 000000 65889900");         // key frame, AVC NALU
@@ -201,6 +203,8 @@ namespace Tests.EvtaFen
             Assert.Equal(12.5, metaTag.ObjectValues["duration"].DataValue);
             Assert.Equal(true, metaTag.ObjectValues["stereo"].DataValue);
             Assert.Equal("abc", metaTag.ObjectValues["encoder"].DataValue);
+            Assert.Equal(new object[] { 1.0, 2.0 }, ((List<ObjectDataReference>)metaTag.ObjectValues["times"].DataValue).Select(v => v.DataValue));
+            Assert.Equal(true, ((Dictionary<string, ObjectDataReference>)metaTag.ObjectValues["info"].DataValue)["a"].DataValue);
 
             FLVTag videoTag = new FLVTag(buffer, ref index);
             Assert.Equal(FLVFrameTypes.KeyFrame, videoTag.videoTag.FrameType);

@@ -156,7 +156,7 @@ namespace EvtaFen.IO.Containers.FLV
                     return new ObjectDataReference(str);
                 case ScriptDataValuesTypes.SDV_Object:
                     return this.ReadObjectProperties(buffer, ref index);
-                case ScriptDataValuesTypes.SDV_ECMAArray:
+                case ScriptDataValuesTypes.SDV_StrictArray:
                     uint count = this.UI32(buffer, ref index);
                     List<ObjectDataReference> objectDataReferenceList = new List<ObjectDataReference>();
                     uint item = 0;
@@ -167,7 +167,7 @@ namespace EvtaFen.IO.Containers.FLV
                         ++item;
                     }
                     return new ObjectDataReference(objectDataReferenceList);
-                case ScriptDataValuesTypes.SDV_StrictArray:
+                case ScriptDataValuesTypes.SDV_ECMAArray:
                     index += 4;
                     return this.ReadObjectProperties(buffer, ref index);
                 default:
