@@ -113,6 +113,10 @@ namespace Tests.EvtaFen
                 Assert.True(session.SendKeepAlive());
                 Assert.True(session.TearDownSession());
                 Assert.True(Logged("TEARDOWN " + url + "/ CSeq"));
+                // the camera has no session now: resuming the paused track fails, and so does playing it afresh
+                Assert.False(video.Play());
+                Assert.False(video.Play());
+                Assert.Equal(VcrStates.Error, video.State);
             }
         }
 

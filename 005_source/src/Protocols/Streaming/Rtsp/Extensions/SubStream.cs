@@ -159,8 +159,8 @@ namespace EvtaFen.Protocols.Streaming.Rtsp.Extensions
                             }
                         }
                         this.State = VcrStates.Play;
+                        return (true);
                     }
-                    return (true);
                 }
             }
             this.State = VcrStates.Error;
