@@ -82,15 +82,17 @@ namespace H263Codec
                 int stride;
                 byte[] target;
                 int targetOffset;
+                int targetStride;
 
                 if (plane == 0)
                 {
                     factor = 2;
                     source = refY;
                     sourceOffset = refYOffset;
-                    stride = outYStride;
+                    stride = refYStride;
                     target = outY;
                     targetOffset = outYOffset;
+                    targetStride = outYStride;
                 }
                 else if (plane == 1)
                 {
@@ -100,6 +102,7 @@ namespace H263Codec
                     stride = refUStride;
                     target = outU;
                     targetOffset = outUOffset;
+                    targetStride = outUStride;
                 }
                 else
                 {
@@ -109,6 +112,7 @@ namespace H263Codec
                     stride = refVStride;
                     target = outV;
                     targetOffset = outVOffset;
+                    targetStride = outVStride;
                 }
 
                 for (int column = 0; column < factor * YFrameWidth / 2; column++)
@@ -135,7 +139,7 @@ namespace H263Codec
                         int a_x_k = realxk - hx * precision;
                         int a_x_u = realyk - hy * precision;
 
-                        target[targetOffset + line * stride + column] = (byte)(((precision - a_x_u) * ((precision - a_x_k) * SamplePixel(hx, hy, bounds, sampleIndex, fallback, source, sourceOffset, stride)
+                        target[targetOffset + line * targetStride + column] = (byte)(((precision - a_x_u) * ((precision - a_x_k) * SamplePixel(hx, hy, bounds, sampleIndex, fallback, source, sourceOffset, stride)
                             + a_x_k * SamplePixel(hx + 1, hy, bounds, sampleIndex, fallback, source, sourceOffset, stride))
                             + a_x_u * ((precision - a_x_k) * SamplePixel(hx, hy + 1, bounds, sampleIndex, fallback, source, sourceOffset, stride)
                             + a_x_k * SamplePixel(hx + 1, hy + 1, bounds, sampleIndex, fallback, source, sourceOffset, stride))
